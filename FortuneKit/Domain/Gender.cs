@@ -1,0 +1,8 @@
+namespace FortuneKit.Domain;
+
+public enum Gender
+{
+    Unknown,
+    Male,
+    Female,
+}

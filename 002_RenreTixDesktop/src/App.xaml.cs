@@ -190,7 +190,7 @@ public partial class App : System.Windows.Application
                 _serviceProvider,
                 exportSamplePdfPath,
                 TryGetArgValue(e.Args, "--pdf-kind"),
-                useTrialSampleMode: e.Args.Contains("--trial"));
+                trial: e.Args.Contains("--trial"));
             Shutdown(0);
             return;
         }
@@ -398,7 +398,7 @@ public partial class App : System.Windows.Application
         var shell = _serviceProvider.GetRequiredService<ShellViewModel>();
         if (openScreenKey is not null)
         {
-            RenreTix.Desktop.Cli.VerificationCli.ApplyScreen(shell, openScreenKey, toggleTrialMode: false);
+            RenreTix.Desktop.Cli.VerificationCli.ApplyScreen(shell, openScreenKey, keepTrial: false);
         }
 
         // The main window is shown before the update check starts, so that window is available to

@@ -38,7 +38,7 @@ public sealed class BramerelCompatibilityComposer(IBramerelEngine engine, Bramer
         // Unspecified because DateTimeOffset rejects a Utc or Local value whose offset differs
         // from the one given.
         CastResult cast = request.Cast ?? engine.Cast(request.CastRequest ?? new CastRequest(
-            CastMethod.CurrentTime, string.IsNullOrWhiteSpace(request.Question) ? null : request.Question,
+            CastMethod.Coin, string.IsNullOrWhiteSpace(request.Question) ? null : request.Question,
             null, null, null, new DateTimeOffset(DateTime.SpecifyKind(request.MomentJst, DateTimeKind.Unspecified), JstOffset)));
         // Only PersonA's gender is passed to the chart here and to the header below.
         BramerelChart chart = engine.Build(cast, request.MomentJst, Purpose.Compatibility, request.PersonA.Gender, request.Profile);
@@ -73,9 +73,9 @@ public sealed class BramerelCompatibilityComposer(IBramerelEngine engine, Bramer
         };
         // DeepDive is filled only while the premium library is enabled. Otherwise it is an empty
         // collection.
-        doc.DeepDive = PremiumReadingLibrary.Enabled
+        doc = doc with { DeepDive = PremiumReadingLibrary.Enabled
             ? BramerelDeepDive.BuildCompatibility(chart)
-            : [];
+            : [] };
         return doc;
     }
 
@@ -85,21 +85,21 @@ public sealed class BramerelCompatibilityComposer(IBramerelEngine engine, Bramer
         // Adjustments records each step's contribution in order, so the shown reasoning adds up to
         // the final score.
         List<string> adjustments = [];
-        // Worked example: MutualGenerate starts at 60, a Wang yong adds 10, a LiuHe hexagram adds
+        // Worked example: ShiGeneratesYing starts at 60, a Wang yong adds 10, a LiuHe hexagram adds
         // 5 and a helping moving line adds 5, giving 80 and the "high" band.
         int score = relation switch
         {
-            ShiYingRelation.Identical => 85,
-            ShiYingRelation.YongOnShi => 75,
-            ShiYingRelation.MutualGenerate => 60,
-            ShiYingRelation.ShiRestrains => 55,
+            ShiYingRelation.BiHe => 85,
+            ShiYingRelation.YingGeneratesShi => 75,
+            ShiYingRelation.ShiGeneratesYing => 60,
+            ShiYingRelation.ShiOvercomesYing => 55,
             _ => 40,
         };
         adjustments.Add($"基準点 {score}（{RationaleLabels.ShiYingLabel(relation)}）");
         if (facts.YongLevel is { } y)
         {
-            // Hira adds nothing, and any level other than Wang or Hira subtracts 10.
-            int delta = y switch { WangShuai3.Wang => 10, WangShuai3.Hira => 0, _ => -10 };
+            // Ping adds nothing, and any level other than Wang or Ping subtracts 10.
+            int delta = y switch { WangShuai3.Wang => 10, WangShuai3.Ping => 0, _ => -10 };
             score += delta;
             adjustments.Add($"用神の旺弱 {Signed(delta)}（{RationaleLabels.Level3(y)}）");
         }
@@ -143,7 +143,7 @@ public sealed class BramerelCompatibilityComposer(IBramerelEngine engine, Bramer
     /// other key yields null, meaning no filter.
     /// </summary>
     static HashSet<Relative>? FocusRelatives(string themeKey, BramerelChart chart)
-        => themeKey switch { "love" => [chart.YongShen.YongRelative], "work" => [Relative.Guan], "friend" => [Relative.Xiong], "family" => [Relative.Fu, Relative.Qi], _ => null };
+        => themeKey switch { "love" => [chart.YongShen.YongRelative], "work" => [Relative.Guangui], "friend" => [Relative.Xiongdi], "family" => [Relative.Fumu, Relative.Qicai], _ => null };
 
     /// <summary>
     /// Zero renders as "+0".

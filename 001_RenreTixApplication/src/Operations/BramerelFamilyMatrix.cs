@@ -12,7 +12,6 @@ using RenreTix.Application.Compatibility;
 using RenreTix.Application.Readings;
 using RenreTix.Text;
 using RenreTix.Rulesets;
-using RenreTix.Rulesets.Abstractions;
 
 namespace RenreTix.Application.Operations;
 
@@ -93,12 +92,12 @@ public static class BramerelFamilyMatrixBuilder
             var seed = BramerelSeed.Stable($"family|{orderedIds[0]}|{orderedIds[1]}|{moment:yyyyMMdd}");
 
             var cast = new CastRequest(
-                Method: CastMethod.Meihua,
-                Director: null,
-                CommonSeed: null,
-                OverrideSeed: seed,
-                Lines: null,
-                NowJst: new DateTimeOffset(moment, JstOffset));
+                Method: CastMethod.Coin,
+                Question: null,
+                Theme: null,
+                Seed: seed,
+                ManualLines: null,
+                CastAt: new DateTimeOffset(moment, JstOffset));
 
             var document = composer.Compose(new BramerelCompatibilityRequest(
                 new BramerelCompatibilityPerson(a.DisplayName, a.CustomerId, a.Gender),

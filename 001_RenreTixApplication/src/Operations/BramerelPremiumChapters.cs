@@ -50,11 +50,11 @@ public static class BramerelPremiumChapters
     /// <summary>六親ごとの、宮の五行との関係と象意。</summary>
     public static readonly IReadOnlyList<(Relative Relative, string Definition, string Nature)> RelativeDefinitions = new[]
     {
-        (Relative.FuMu, "我を生ずる五行", "文書・親・住まい・乗り物など"),
-        (Relative.XiongDi, "我と同じ五行（比和）", "兄弟・友人・同輩・競争相手など"),
-        (Relative.ZiSun, "我が生ずる五行", "子・部下・福徳・薬など"),
-        (Relative.QiCai, "我が剋する五行", "金銭・妻（男性から見た恋人）・品物など"),
-        (Relative.GuanGui, "我を剋する五行", "仕事・地位・夫（女性から見た恋人）・病・災いなど"),
+        (Relative.Fumu, "我を生ずる五行", "文書・親・住まい・乗り物など"),
+        (Relative.Xiongdi, "我と同じ五行（比和）", "兄弟・友人・同輩・競争相手など"),
+        (Relative.Zisun, "我が生ずる五行", "子・部下・福徳・薬など"),
+        (Relative.Qicai, "我が剋する五行", "金銭・妻（男性から見た恋人）・品物など"),
+        (Relative.Guangui, "我を剋する五行", "仕事・地位・夫（女性から見た恋人）・病・災いなど"),
     };
 
     /// <summary>
@@ -78,25 +78,25 @@ public static class BramerelPremiumChapters
 
             // この六親がどの占的で用いられるか
             var purposeUses = new List<string>();
-            // Every purpose except Purpose.End is checked against its use-god rule. For example, a
-            // BySex rule with male QiCai and female GuanGui lists that purpose under QiCai with
+            // Every purpose is checked against its use-god rule. For example, a
+            // Gender rule with male QiCai and female GuanGui lists that purpose under QiCai with
             // （男性） and under GuanGui with （女性）.
-            foreach (var purpose in Enum.GetValues<Purpose>().Where(p => p != Purpose.End))
+            foreach (var purpose in Enum.GetValues<Purpose>())
             {
                 var rule = m.YongShen.Rule(purpose);
-                if (rule.Mode == YongMode.OfRelative && rule.RelativeMale == rel)
+                if (rule.Mode == YongMode.Relative && rule.RelativeMale == rel)
                 {
                     purposeUses.Add(RationaleLabels.PurposeLabel(purpose));
                 }
-                else if (rule.Mode == YongMode.BySex && rule.RelativeMale == rel && rule.RelativeFemale == rel)
+                else if (rule.Mode == YongMode.Gender && rule.RelativeMale == rel && rule.RelativeFemale == rel)
                 {
                     purposeUses.Add(RationaleLabels.PurposeLabel(purpose));
                 }
-                else if (rule.Mode == YongMode.BySex && rule.RelativeMale == rel)
+                else if (rule.Mode == YongMode.Gender && rule.RelativeMale == rel)
                 {
                     purposeUses.Add(RationaleLabels.PurposeLabel(purpose) + "（男性）");
                 }
-                else if (rule.Mode == YongMode.BySex && rule.RelativeFemale == rel)
+                else if (rule.Mode == YongMode.Gender && rule.RelativeFemale == rel)
                 {
                     purposeUses.Add(RationaleLabels.PurposeLabel(purpose) + "（女性）");
                 }
@@ -238,11 +238,11 @@ public static class BramerelPremiumChapters
     /// <summary>人生領域（総合/恋愛/仕事/金運/健康）と、その占的・鑑定文のキー。</summary>
     public static readonly IReadOnlyList<(string Name, Purpose Purpose, string Key)> Domains = new[]
     {
-        ("総合", Purpose.General, "general"),
+        ("総合", Purpose.Fortune, "general"),
         ("恋愛", Purpose.Love, "love"),
         ("仕事", Purpose.Work, "work"),
         ("金運", Purpose.Money, "money"),
-        ("健康", Purpose.Health, "health"),
+        ("健康", Purpose.HealthSelf, "health"),
     };
 
     /// <summary>

@@ -56,10 +56,10 @@ public static class BramerelPrepSheetContentBuilder
             // 既存顧客と突き合わない動線（§4.1.3）＝前回の立卦・履歴・メモ・追客のない新規扱いのシートを出す。
             return new PrepSheetAppointmentInput(appointment.CustomerName, appointment.ScheduledAt, appointment.Theme,
                 appointment.Status, appointment.Memo,
-                DayAnchorText: dayAnchor,
-                LastReading: null, LastVisitText: null, LastNoteText: null,
-                FollowUps: Array.Empty<BramerelFollowUpEvent>(),
-                NoticeText: isAmbiguousMatch
+                CalendarLine: dayAnchor,
+                Snapshot: null, LastReadingSummary: null, LastCockpitNoteSummary: null,
+                RecentChanges: Array.Empty<BramerelFollowUpEvent>(),
+                UnmatchedReason: isAmbiguousMatch
                     ? "同姓同名の顧客が複数登録されているため、顧客に紐づく情報（前回の立卦・履歴・メモ・転機）の自動突合を見送りました。顧客管理から対象者を確認してください。"
                     : null);
         }
@@ -85,12 +85,12 @@ public static class BramerelPrepSheetContentBuilder
         // A matched customer never gets the ambiguity notice.
         return new PrepSheetAppointmentInput(appointment.CustomerName, appointment.ScheduledAt, appointment.Theme,
             appointment.Status, appointment.Memo,
-            DayAnchorText: dayAnchor,
-            LastReading: lastReading,
-            LastVisitText: lastSession is null ? null : $"{lastSession.CreatedAt.ToLocalTime():yyyy/MM/dd} {lastSession.Theme}",
-            LastNoteText: lastNote is null ? null : Truncate(lastNote.Text, 220),
-            FollowUps: followUps,
-            NoticeText: null);
+            CalendarLine: dayAnchor,
+            Snapshot: lastReading,
+            LastReadingSummary: lastSession is null ? null : $"{lastSession.CreatedAt.ToLocalTime():yyyy/MM/dd} {lastSession.Theme}",
+            LastCockpitNoteSummary: lastNote is null ? null : Truncate(lastNote.Text, 220),
+            RecentChanges: followUps,
+            UnmatchedReason: null);
     }
 
     /// <summary>事前準備シートに要る顧客の名寄せ情報（生年月日＝次の誕生日＋年齢に使う／CustomerId＝誤名寄せ防止用）。</summary>

@@ -49,30 +49,30 @@ public static class BramerelRulesetComparisonBuilder
             ("標準（日界23時・旺衰3段表示・本卦の宮・進退神8組）",
                 RenreTixfilePresets.SeishuZosan, ""),
             ("日界＝0時で切替", RenreTixfilePresets.UserDefined(
-                DayBoundaryMode.MidnightZero, WangShuaiLevels.ThreeTier,
-                ChangedLinePalace.HonGuakuPalace, KakushinMode.AlwaysSamePalace,
-                JinshinPairs.Eight),
+                DayBoundaryMode.Midnight, WangShuaiLevels.Three,
+                ChangedLinePalace.Primary, KakushinMode.Off,
+                JinshinPairs.S1Eight),
                 "この立卦時刻では日界の差は出ません（23時台に立卦したときに日辰が変わります。末尾の例を参照）。"),
             ("旺衰の表示＝旺相休囚死の5段", RenreTixfilePresets.UserDefined(
-                DayBoundaryMode.LateNight23, WangShuaiLevels.FiveTier,
-                ChangedLinePalace.HonGuakuPalace, KakushinMode.AlwaysSamePalace,
-                JinshinPairs.Eight),
+                DayBoundaryMode.LateZiNextDay, WangShuaiLevels.Five,
+                ChangedLinePalace.Primary, KakushinMode.Off,
+                JinshinPairs.S1Eight),
                 "表示段階だけの違いで、計算結果は標準と同じです。"),
             ("変爻の六親＝変卦の宮を基準にする", RenreTixfilePresets.UserDefined(
-                DayBoundaryMode.LateNight23, WangShuaiLevels.ThreeTier,
-                ChangedLinePalace.ChangedGuakuPalace, KakushinMode.AlwaysSamePalace,
-                JinshinPairs.Eight),
+                DayBoundaryMode.LateZiNextDay, WangShuaiLevels.Three,
+                ChangedLinePalace.Changed, KakushinMode.Off,
+                JinshinPairs.S1Eight),
                 "この卦では変爻の六親が標準と同じです。"),
             ("進退神＝7組（戌丑組を除く）", RenreTixfilePresets.UserDefined(
-                DayBoundaryMode.LateNight23, WangShuaiLevels.ThreeTier,
-                ChangedLinePalace.HonGuakuPalace, KakushinMode.AlwaysSamePalace,
-                JinshinPairs.Seven),
+                DayBoundaryMode.LateZiNextDay, WangShuaiLevels.Three,
+                ChangedLinePalace.Primary, KakushinMode.Off,
+                JinshinPairs.S2Seven),
                 "この卦には戌丑組の進退神が無く、標準と同じ結果です。"),
             ("全ての軸を変えた流派（0時・5段・変卦の宮・7組）",
                 RenreTixfilePresets.UserDefined(
-                    DayBoundaryMode.MidnightZero, WangShuaiLevels.FiveTier,
-                    ChangedLinePalace.ChangedGuakuPalace, KakushinMode.AlwaysSamePalace,
-                    JinshinPairs.Seven),
+                    DayBoundaryMode.Midnight, WangShuaiLevels.Five,
+                    ChangedLinePalace.Changed, KakushinMode.Off,
+                    JinshinPairs.S2Seven),
                 "標準と同一の結果"),
         };
     }
@@ -108,9 +108,9 @@ public static class BramerelRulesetComparisonBuilder
             var post = late.AddMinutes(30.0);
             var atLateNight = Compose(RenreTixfilePresets.SeishuZosan, post, composer, baseDoc, subject);
             var postLate = Compose(RenreTixfilePresets.UserDefined(
-                DayBoundaryMode.MidnightZero, WangShuaiLevels.ThreeTier,
-                ChangedLinePalace.HonGuakuPalace, KakushinMode.AlwaysSamePalace,
-                JinshinPairs.Eight), post, composer, baseDoc, subject);
+                DayBoundaryMode.Midnight, WangShuaiLevels.Three,
+                ChangedLinePalace.Primary, KakushinMode.Off,
+                JinshinPairs.S1Eight), post, composer, baseDoc, subject);
             // The 23:00-boundary document is treated as the standard within this pair.
             lateNight.Add(ToColumn("［例］同日23時30分に立卦・日界23時", atLateNight, null, "",
                                    isStandard: true));
@@ -168,7 +168,7 @@ public static class BramerelRulesetComparisonBuilder
             : string.Join("", doc.ChangedLines.Select(c => c.Relative[0].ToString()));
 
     /// <summary>同じ入力から、指定の流派と立卦時刻（省略時は元の時刻）で完成文書を作る。</summary>
-    private static BramerelReadingDocument Compose(
+    public static BramerelReadingDocument Compose(
         RenreTixfile profile, DateTime? at, BramerelReadingComposer composer,
         BramerelReadingDocument baseDoc, BramerelReadingSubject subject)
     {

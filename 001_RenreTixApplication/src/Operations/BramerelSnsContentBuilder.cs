@@ -66,8 +66,8 @@ public static class BramerelSnsContentBuilder {
     /// for BuildTodayYong to reuse the general reading.
     /// </summary>
     public static readonly IReadOnlyList<Purpose> YongPurposes = new[] {
-        Purpose.General, Purpose.Money, Purpose.Career, Purpose.Relationship,
-        Purpose.Opportunity, Purpose.Study, Purpose.Health, Purpose.Travel, Purpose.Legal,
+        Purpose.Fortune, Purpose.Money, Purpose.Work, Purpose.Love,
+        Purpose.Contract, Purpose.Exam, Purpose.HealthSelf, Purpose.Travel, Purpose.Lawsuit,
     };
 
     /// <summary>
@@ -81,13 +81,13 @@ public static class BramerelSnsContentBuilder {
         // The key is "sns|" followed by the date as yyyyMMdd, so every call for one date produces
         // the same seed.
         var seed = BramerelSeed.Stable( $"sns|{date:yyyyMMdd}" );
-        var cast = new CastRequest( CastMethod.ThreeCoinYaoDevice, null, null, seed, null, new DateTimeOffset( noon, JstOffset ) );
+        var cast = new CastRequest( CastMethod.Coin, null, null, seed, null, new DateTimeOffset( noon, JstOffset ) );
         return composer.Compose( new Readings.BramerelReadingRequest(
             "SNS", null, FortuneKit.Domain.Gender.Unknown, "", purpose, noon, RenreTixfilePresets.SeishuZosan, null, cast ) );
     }
 
     public static SnsCardContent BuildTodayHexagram( DateOnly date, Readings.BramerelReadingComposer composer ) {
-        var doc = ComposeDaily( date, Purpose.General, composer );
+        var doc = ComposeDaily( date, Purpose.Fortune, composer );
         var hx = doc.Hexagram;
         var rows = new List<(string Label, string Value)>( ) {
             ( "宮・卦次", hx.PalaceName + "・" + hx.GenerationLabel ),
@@ -109,13 +109,13 @@ public static class BramerelSnsContentBuilder {
     }
 
     public static SnsCardContent BuildTodayYong( DateOnly date, Readings.BramerelReadingComposer composer ) {
-        var generalDoc = ComposeDaily( date, Purpose.General, composer );
+        var generalDoc = ComposeDaily( date, Purpose.Fortune, composer );
         var hx = generalDoc.Hexagram;
         var rows = new List<(string Label, string Value)>( );
         foreach ( var purpose in YongPurposes ) {
             // The General row reuses the reading already composed; each of the other eight
             // purposes costs one more Compose call.
-            var doc = purpose == Purpose.General ? generalDoc : ComposeDaily( date, purpose, composer );
+            var doc = purpose == Purpose.Fortune ? generalDoc : ComposeDaily( date, purpose, composer );
             var yong = doc.YongShen;
             // Only the first yong candidate is shown, even when several exist.
             var first = yong.Yong.FirstOrDefault( );

@@ -100,15 +100,15 @@ public static class BramerelTakujitsuReportBuilder
             ? $"占的「{doc.YongShen.PurposeLabel}」\u3000用神：{yongRef.Relative}（{yongRef.PosLabel}{(yongRef.IsHidden ? "の伏神" : "")}・{yongRef.BranchElement}）\u3000{yongRef.Level3Label}（月令：{yongRef.Level5Label}）"
             : $"占的「{doc.YongShen.PurposeLabel}」の用神（{doc.YongShen.YongRelative}）は卦にも伏神にも現れません。";
 
-        // YongShenPresent follows the same null check that chose the yongLine text.
+        // HasYong follows the same null check that chose the yongLine text.
         return new BramerelTakujitsuReportContent(
             from, to, days,
             doc.Subject.DisplayName, doc.YongShen.PurposeLabel, hexagramLine, yongLine,
-            Profile: doc.Header.ProfileDisplayName,
+            ProfileName: doc.Header.ProfileDisplayName,
             HorizonFrom: headerDate, HorizonTo: horizonEnd,
-            YongShenPresent: yongRef is not null,
-            Rows: rows, Candidates: candidates, MonthCandidates: monthCandidates,
-            KindSummary: summary);
+            HasYong: yongRef is not null,
+            Rows: rows, DayCandidates: candidates, MonthCandidates: monthCandidates,
+            KindCounts: summary);
     }
 }
 

@@ -82,7 +82,7 @@ public static class BramerelTechoBuilder
         segments.Add(new BramerelTechoXunSegment(segLabel, segKong, segStart, end));
         // The month label comes from the branch in force at midnight on the 1st, even if a term
         // starts later that month.
-        var hd = calendar.Header(start.ToDateTime(new TimeOnly(0, 0)), DayBoundaryMode.Standard);
+        var hd = calendar.Header(start.ToDateTime(new TimeOnly(0, 0)), DayBoundaryMode.LateZiNextDay);
         var label = BramerelGlyphs.Kanji(hd.MonthBranch) + "月";
         return new BramerelTechoMonth(month, start, end, label, notes, segments, rows);
     }

@@ -46,20 +46,20 @@ public static class BramerelYongCycle
     /// <summary>五行相生の順に並べた六親。</summary>
     public static readonly IReadOnlyList<Relative> GenerationOrder = new[]
     {
-        Relative.Self,
-        Relative.Output,
-        Relative.Wealth,
-        Relative.Authority,
-        Relative.Resource
+        Relative.Xiongdi,
+        Relative.Zisun,
+        Relative.Qicai,
+        Relative.Guangui,
+        Relative.Fumu
     };
 
     /// <summary>宮の五行を“我”とみたときの、六親にあたる五行。</summary>
     public static Element ElementOf(Element palace, Relative relative) => relative switch
     {
-        Relative.Self => palace,
-        Relative.Output => palace.Generates(),
-        Relative.Wealth => palace.Overcomes(),
-        Relative.Authority => palace.OvercomeBy(),
+        Relative.Xiongdi => palace,
+        Relative.Zisun => palace.Generates(),
+        Relative.Qicai => palace.Overcomes(),
+        Relative.Guangui => palace.OvercomeBy(),
         _ => palace.GeneratedBy()
     };
 

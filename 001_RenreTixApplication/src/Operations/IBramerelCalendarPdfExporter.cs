@@ -2,7 +2,6 @@
  * The calendar PDF exporter takes one request and returns one result. When the free edition calls
  * this feature, it shows RenreTixToolMessages.CalendarRefused instead.
  */
-using RenreTix.Domain.Models;
 
 namespace RenreTix.Application.Operations
 {

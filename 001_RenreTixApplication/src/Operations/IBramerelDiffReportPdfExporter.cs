@@ -2,7 +2,6 @@
  * The repeat-customer diff exporter works through a single Export call. Its free-edition refusal
  * text is RenreTixToolMessages.DiffRefused, and PremiumBatchKind.Diff selects it in batches.
  */
-using RenreTix.Domain.Models;
 
 namespace RenreTix.Application.Operations
 {

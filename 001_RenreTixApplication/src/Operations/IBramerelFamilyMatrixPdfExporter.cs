@@ -2,7 +2,6 @@
  * A single-method boundary lets the application layer ask for the relationship matrix PDF without
  * depending on any PDF library, which stays in infrastructure.
  */
-using RenreTix.Domain.Models;
 
 namespace RenreTix.Application.Operations
 {

@@ -2,7 +2,6 @@
  * The caller builds a monthly-deep request, calls Export once and reads the outcome from the
  * returned result. PremiumBatchKind.Monthly selects this output in premium batches.
  */
-using RenreTix.Domain.Models;
 
 namespace RenreTix.Application.Operations
 {

@@ -2,7 +2,6 @@
  * The application layer depends only on this one-method contract. A comparison request goes in, a
  * BramerelRulesetPdfResult comes back, and all PDF drawing stays in the implementation.
  */
-using RenreTix.Domain.Models;
 
 namespace RenreTix.Application.Operations
 {

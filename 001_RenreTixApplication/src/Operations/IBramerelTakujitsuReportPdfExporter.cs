@@ -2,7 +2,6 @@
  * One Export call produces one date-selection sheet. When the free edition calls this feature,
  * RenreTixToolMessages.TakujitsuRefused is the text returned instead.
  */
-using RenreTix.Domain.Models;
 
 namespace RenreTix.Application.Operations
 {

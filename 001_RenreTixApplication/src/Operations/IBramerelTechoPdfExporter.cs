@@ -2,7 +2,6 @@
  * The yearly planner exporter's free-edition refusal text is RenreTixToolMessages.TechoRefused,
  * and PremiumBatchKind.Techo selects it in batches.
  */
-using RenreTix.Domain.Models;
 
 namespace RenreTix.Application.Operations
 {

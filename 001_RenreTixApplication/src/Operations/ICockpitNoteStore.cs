@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using RenreTix.Domain.Models;
 
 namespace RenreTix.Application.Operations
 {

@@ -1,4 +1,3 @@
-using RenreTix.Domain.Models;
 
 namespace RenreTix.Application.Operations
 {

@@ -2,7 +2,6 @@
  * A mail-reading request goes in and a MailReadingPdfResult comes back, so no PDF code lives in
  * this layer.
  */
-using RenreTix.Domain.Models;
 
 namespace RenreTix.Application.Operations
 {

@@ -2,7 +2,6 @@
  * Works on the whole MailTemplateSet at once. Callers Load it, change it, then Save the entire set
  * back.
  */
-using RenreTix.Domain.Models;
 
 namespace RenreTix.Application.Operations
 {

@@ -3,7 +3,6 @@
  * delete: snapshots are only appended and are removed all together.
  */
 using System.Collections.Generic;
-using RenreTix.Domain.Models;
 
 namespace RenreTix.Application.Operations
 {

@@ -1,7 +1,6 @@
 /*
  * Loads and saves the print layout settings as one object. The contract offers no partial update.
  */
-using RenreTix.Domain.Models;
 
 namespace RenreTix.Application.Operations
 {

@@ -136,7 +136,7 @@ public sealed class JsonCockpitNoteStore : ICockpitNoteStore
     /// prefix. Identical content always gives the same id, so two identical entries without ids
     /// share one, and Delete removes both.
     /// </summary>
-    private static CockpitNoteEntry EnsureId(CockpitNoteEntry entry)
+    internal static CockpitNoteEntry EnsureId(CockpitNoteEntry entry)
     {
         if (!string.IsNullOrWhiteSpace(entry.EntryId))
         {
@@ -149,4 +149,33 @@ public sealed class JsonCockpitNoteStore : ICockpitNoteStore
         string hash = Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(content))).ToLowerInvariant();
         return entry with { EntryId = "N-legacy-" + hash[..20] };
     }
+}
+
+/// <summary>メモリ上のみの鑑定メモ。プロセス終了で失われる。</summary>
+public sealed class EphemeralCockpitNoteStore : ICockpitNoteStore
+{
+    private readonly Dictionary<string, List<CockpitNoteEntry>> _map = new();
+
+    public IReadOnlyList<CockpitNoteEntry> Load(string customerId)
+        => _map.TryGetValue(customerId, out var l) ? l.ToList() : new List<CockpitNoteEntry>();
+
+    public void Append(string customerId, CockpitNoteEntry entry)
+    {
+        if (!_map.TryGetValue(customerId, out var l)) { _map[customerId] = l = new List<CockpitNoteEntry>(); }
+        l.Add(JsonCockpitNoteStore.EnsureId(entry));
+    }
+
+    public void Update(string customerId, CockpitNoteEntry entry)
+    {
+        var index = _map.TryGetValue(customerId, out var l) ? l.FindIndex(x => x.EntryId == entry.EntryId) : -1;
+        if (index < 0) { throw new InvalidOperationException("更新対象の鑑定メモが見つかりません。"); }
+        l![index] = JsonCockpitNoteStore.EnsureId(entry);
+    }
+
+    public void Delete(string customerId, string entryId)
+    {
+        if (_map.TryGetValue(customerId, out var l) && l.RemoveAll(x => x.EntryId == entryId) > 0 && l.Count == 0) { _map.Remove(customerId); }
+    }
+
+    public void DeleteAll(string customerId) => _map.Remove(customerId);
 }

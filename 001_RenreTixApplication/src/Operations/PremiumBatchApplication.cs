@@ -5,7 +5,6 @@
  * resolved through the existing registered theme catalog, so the exporter contract needs no new
  * value.
  */
-using RenreTix.Domain.Models;
 
 namespace RenreTix.Application.Operations
 {

@@ -92,7 +92,7 @@ public static class ReadingSnapshotRestorer
             profile,
             null,
             new CastRequest(
-                CastMethod.Remote,
+                CastMethod.Manual,
                 question.Length == 0 ? null : question,
                 null,
                 null,

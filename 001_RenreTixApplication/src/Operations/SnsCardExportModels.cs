@@ -3,7 +3,17 @@
  * theme, and declares the record that reports the written image's path, pixel size, byte count and
  * message.
  */
+using FortuneKit.Application.Operations;
+
 namespace RenreTix.Application.Operations;
+
+public sealed record SnsCardExportRequest(
+    DateOnly Date,
+    SnsCardTemplateKind Template,
+    SnsCardSizeKind Size,
+    SnsCardColorThemeKind ColorTheme,
+    string OutputDirectory,
+    PractitionerProfile? Profile = null);
 
 public sealed record SnsCardExportResult(
     string OutputPath,

@@ -72,22 +72,22 @@ public static class BramerelDeepDive
     /// </summary>
     public static string RelativeKey(Relative relative) => relative switch
     {
-        Relative.Parent => "父母",
-        Relative.Sibling => "兄弟",
-        Relative.Descendant => "子孫",
-        Relative.Wealth => "妻財",
-        Relative.Officer => "官鬼",
+        Relative.Fumu => "父母",
+        Relative.Xiongdi => "兄弟",
+        Relative.Zisun => "子孫",
+        Relative.Qicai => "妻財",
+        Relative.Guangui => "官鬼",
         _ => throw new ArgumentOutOfRangeException(nameof(relative))
     };
 
     public static string BeastKey(Beast beast) => beast switch
     {
-        Beast.Green => "青龍",
-        Beast.Vermilion => "朱雀",
-        Beast.Yellow => "勾陳",
-        Beast.Serpent => "螣蛇",
-        Beast.White => "白虎",
-        Beast.Black => "玄武",
+        Beast.Qinglong => "青龍",
+        Beast.Zhuque => "朱雀",
+        Beast.Gouchen => "勾陳",
+        Beast.Tengshe => "螣蛇",
+        Beast.Baihu => "白虎",
+        Beast.Xuanwu => "玄武",
         _ => throw new ArgumentOutOfRangeException(nameof(beast))
     };
 
@@ -105,8 +105,8 @@ public static class BramerelDeepDive
     /// </summary>
     public static string ChangeKey(ChangeRelation relation) => relation switch
     {
-        ChangeRelation.ReturnSheng => "回頭生",
-        ChangeRelation.ReturnKe => "回頭剋",
+        ChangeRelation.HuiTouSheng => "回頭生",
+        ChangeRelation.HuiTouKe => "回頭剋",
         ChangeRelation.JinShen => "進神",
         ChangeRelation.TuiShen => "退神",
         ChangeRelation.HuaMu => "化墓",
@@ -116,8 +116,8 @@ public static class BramerelDeepDive
         ChangeRelation.BiHe => "比和",
         ChangeRelation.HuaHe => null,
         ChangeRelation.HuaChong => null,
-        ChangeRelation.HuaChangSheng => null,
-        ChangeRelation.FanYin => null,
+        ChangeRelation.DongSheng => null,
+        ChangeRelation.DongKe => null,
         ChangeRelation.FuYin => null,
         _ => throw new ArgumentOutOfRangeException(nameof(relation))
     };
@@ -270,20 +270,20 @@ public static class BramerelDeepDive
 
     public static string ShiYingKey(ShiYingRelation relation) => relation switch
     {
-        ShiYingRelation.YingShengShi => "応が世を生ずる",
-        ShiYingRelation.ShiShengYing => "世が応を生ずる",
-        ShiYingRelation.ShiKeYing => "世が応を剋す",
-        ShiYingRelation.YingKeShi => "応が世を剋す",
+        ShiYingRelation.YingGeneratesShi => "応が世を生ずる",
+        ShiYingRelation.ShiGeneratesYing => "世が応を生ずる",
+        ShiYingRelation.ShiOvercomesYing => "世が応を剋す",
+        ShiYingRelation.YingOvercomesShi => "応が世を剋す",
         ShiYingRelation.BiHe => "世応比和",
         _ => throw new ArgumentOutOfRangeException(nameof(relation))
     };
 
     public static string FlyKey(FlyRelation relation) => relation switch
     {
-        FlyRelation.FeiShengFu => "飛来生伏",
-        FlyRelation.FuShengFei => "伏去生飛",
-        FlyRelation.FeiKeFu => "飛来克伏",
-        FlyRelation.FuKeFei => "伏克飛",
+        FlyRelation.FlyGeneratesHidden => "飛来生伏",
+        FlyRelation.HiddenGeneratesFly => "伏去生飛",
+        FlyRelation.FlyOvercomesHidden => "飛来克伏",
+        FlyRelation.HiddenOvercomesFly => "伏克飛",
         FlyRelation.BiHe => "比和",
         _ => throw new ArgumentOutOfRangeException(nameof(relation))
     };

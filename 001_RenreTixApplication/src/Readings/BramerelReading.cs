@@ -67,14 +67,14 @@ public sealed class BramerelReadingComposer
         // Purpose is stored by its enum name, and the cast signature comes from the chart rather
         // than from the cast.
         var subject = new BramerelReadingSubject(
-            display_name: request.DisplayName,
-            customer_id: request.CustomerId,
-            moment_jst: request.MomentJst,
-            profile_id: request.Profile.Id,
-            purpose: request.Purpose.ToString(),
-            gender: request.Gender,
-            question: request.Question,
-            cast_signature: chart.CastSignature.Value);
+            DisplayName: request.DisplayName,
+            CustomerId: request.CustomerId,
+            MomentJst: request.MomentJst,
+            ProfileId: request.Profile.Id,
+            PurposeId: request.Purpose.ToString(),
+            Gender: request.Gender,
+            Question: request.Question,
+            CastSignature: chart.CastSignature.Value);
 
         // Every section is derived from the same chart; only some sections also read the text
         // repository or the masters.
@@ -101,9 +101,9 @@ public sealed class BramerelReadingComposer
         };
 
         // deep_dive は premium_reading が有効な場合のみ展開する。
-        document.DeepDive = PremiumReadingLibrary.Enabled
+        document = document with { DeepDive = PremiumReadingLibrary.Enabled
             ? BramerelDeepDive.BuildReading(chart)
-            : [];
+            : [] };
 
         return document;
     }
@@ -317,9 +317,9 @@ public sealed class BramerelReadingComposer
         // An explicit CastRequest wins. Otherwise the default is a six-coin cast, with a blank
         // question passed as null.
         var cast = request.CastRequest ?? new CastRequest(
-            CastMethod.SixCoin,
+            CastMethod.Coin,
             string.IsNullOrWhiteSpace(request.Question) ? null : request.Question,
-            MomentJst: new DateTimeOffset(
+            CastAt: new DateTimeOffset(
                 DateTime.SpecifyKind(request.MomentJst, DateTimeKind.Unspecified),
                 JstOffset));
 

@@ -73,3 +73,6 @@ public sealed record BramerelReadingDocument
     /// </summary>
     public IReadOnlyList<BramerelDeepDiveItem> DeepDive { get; init; } = Array.Empty<BramerelDeepDiveItem>();
 }
+
+/// <summary>深掘り解説の1項目（節・見出し・本文）。</summary>
+public sealed record BramerelDeepDiveItem(string Section, string Title, string Body);

@@ -32,11 +32,11 @@ public sealed record BramerelReadingRequest(
 internal static class BramerelTextKeys
 {
     /// <summary>
-    /// These relations are checked before Helpful, so a list holding both Kong and Birth yields
+    /// These relations are checked before Helpful, so a list holding both HuaKong and HuiTouSheng yields
     /// "huake".
     /// </summary>
-    private static readonly ChangeRelation[] Harmful = { ChangeRelation.Kong, ChangeRelation.An, ChangeRelation.Xing, ChangeRelation.Break, ChangeRelation.BreakShi, ChangeRelation.PrivateAnXing };
-    private static readonly ChangeRelation[] Helpful = { ChangeRelation.Yuanming, ChangeRelation.Birth, ChangeRelation.Merge, ChangeRelation.SeasonalMerge };
+    private static readonly ChangeRelation[] Harmful = { ChangeRelation.HuiTouKe, ChangeRelation.TuiShen, ChangeRelation.HuaMu, ChangeRelation.HuaJue, ChangeRelation.HuaKong, ChangeRelation.HuaPo };
+    private static readonly ChangeRelation[] Helpful = { ChangeRelation.HuiTouSheng, ChangeRelation.JinShen };
 
     /// <summary>用神（YONG_STATE）：月破/日破＞空（真空以外）＞化凶＞化吉＞旺相＞休囚。</summary>
     public static string YongState(Strength strength, IReadOnlyList<ChangeRelation>? relations)
@@ -75,13 +75,13 @@ internal static class BramerelTextKeys
     /// <summary>世応の五行関係（応→世）。</summary>
     public static ShiYingRelation ShiYingOf(Element shi, Element ying)
     {
-        // The order matters: Same first, then shi generating ying (Life), ying generating shi
-        // (Support), and shi overcoming ying (Restrain). Any pair left over falls to Drain.
-        if (shi == ying) return ShiYingRelation.Same;
-        if (Wuxing.Generates(shi) == ying) return ShiYingRelation.Life;
-        if (Wuxing.Generates(ying) == shi) return ShiYingRelation.Support;
-        if (Wuxing.Overcomes(shi) == ying) return ShiYingRelation.Restrain;
-        return ShiYingRelation.Drain;
+        // The order matters: BiHe first, then shi generating ying, ying generating shi, and shi
+        // overcoming ying. Any pair left over is ying overcoming shi.
+        if (shi == ying) return ShiYingRelation.BiHe;
+        if (Wuxing.Generates(shi) == ying) return ShiYingRelation.ShiGeneratesYing;
+        if (Wuxing.Generates(ying) == shi) return ShiYingRelation.YingGeneratesShi;
+        if (Wuxing.Overcomes(shi) == ying) return ShiYingRelation.ShiOvercomesYing;
+        return ShiYingRelation.YingOvercomesShi;
     }
 
     /// <summary>八種の「相」（断易は「象」でなく「相」）。</summary>

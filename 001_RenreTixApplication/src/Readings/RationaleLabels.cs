@@ -33,28 +33,28 @@ public static class RationaleLabels
     /// </summary>
     public static string PurposeLabel(Purpose purpose) => purpose switch
     {
-        Purpose.Personal => "自分の運勢",
+        Purpose.Fortune => "自分の運勢",
         Purpose.Love => "恋愛・結婚",
         Purpose.Work => "仕事・転職",
         Purpose.Exam => "試験・資格",
         Purpose.Money => "金運・商売",
-        Purpose.Health => "健康（自分）",
-        Purpose.HealthSuperior => "健康（目上）",
+        Purpose.HealthSelf => "健康（自分）",
+        Purpose.HealthElder => "健康（目上）",
         Purpose.HealthChild => "健康（子）",
         Purpose.HealthHusband => "健康（夫）",
         Purpose.HealthWife => "健康（妻）",
         Purpose.HealthSibling => "健康（兄弟）",
         Purpose.LostItem => "失せ物",
         Purpose.WeatherRain => "天候（雨）",
-        Purpose.WeatherFine => "天候（晴）",
-        Purpose.WeatherFavorable => "天候（順風）",
-        Purpose.WeatherAdverse => "天候（逆風・雷電）",
-        Purpose.Realty => "住まい・不動産",
+        Purpose.WeatherClear => "天候（晴）",
+        Purpose.WeatherWind => "天候（順風）",
+        Purpose.WeatherThunder => "天候（逆風・雷電）",
+        Purpose.Housing => "住まい・不動産",
         Purpose.Contract => "契約・書類",
         Purpose.Child => "子ども・出産",
         Purpose.Lawsuit => "訴訟・紛争",
         Purpose.Travel => "旅行・出行",
-        Purpose.Human => "友人・人間関係",
+        Purpose.Friend => "友人・人間関係",
         Purpose.Compatibility => "相性",
         _ => "占的",
     };
@@ -69,11 +69,11 @@ public static class RationaleLabels
         Purpose.Work => "work",
         Purpose.Exam => "exam",
         Purpose.Money => "money",
-        Purpose.Health or Purpose.HealthSuperior or Purpose.HealthChild
+        Purpose.HealthSelf or Purpose.HealthElder or Purpose.HealthChild
             or Purpose.HealthHusband or Purpose.HealthWife or Purpose.HealthSibling => "health",
         Purpose.LostItem => "lost",
         Purpose.Contract or Purpose.Child or Purpose.Lawsuit or Purpose.Travel
-            or Purpose.Human => "relation",
+            or Purpose.Friend => "relation",
         _ => "general",
     };
 
@@ -129,18 +129,18 @@ public static class RationaleLabels
     /// </summary>
     public static string FlyRelationLabel(FlyRelation relation) => relation switch
     {
-        FlyRelation.FlyGeneratesHide => "飛来生伏",
-        FlyRelation.HideGeneratesFly => "伏去生飛",
-        FlyRelation.FlyOvercomesHide => "飛来克伏",
-        FlyRelation.HideOvercomesFly => "伏克飛",
+        FlyRelation.FlyGeneratesHidden => "飛来生伏",
+        FlyRelation.HiddenGeneratesFly => "伏去生飛",
+        FlyRelation.FlyOvercomesHidden => "飛来克伏",
+        FlyRelation.HiddenOvercomesFly => "伏克飛",
         _ => "比和",
     };
 
     public static string ChangeRelationLabel(ChangeRelation relation) => relation switch
     {
-        ChangeRelation.MovingGeneratesChanged => "動爻が変爻を生ず",
-        ChangeRelation.MovingOvercomesChanged => "動爻が変爻を剋す",
-        ChangeRelation.Tong => "比和",
+        ChangeRelation.DongSheng => "動爻が変爻を生ず",
+        ChangeRelation.DongKe => "動爻が変爻を剋す",
+        ChangeRelation.BiHe => "比和",
         ChangeRelation.JinShen => "進神",
         ChangeRelation.TuiShen => "退神",
         ChangeRelation.HuaMu => "化墓",
@@ -150,8 +150,8 @@ public static class RationaleLabels
         ChangeRelation.HuaHe => "化合",
         ChangeRelation.HuaChong => "化冲",
         ChangeRelation.FuYin => "爻伏吟",
-        ChangeRelation.ReturningGeneration => "回頭生",
-        ChangeRelation.ReturningOvercoming => "回頭剋",
+        ChangeRelation.HuiTouSheng => "回頭生",
+        ChangeRelation.HuiTouKe => "回頭剋",
         _ => "動変",
     };
 
@@ -171,28 +171,28 @@ public static class RationaleLabels
     /// </summary>
     public static string FactorLabel(StrengthFactor factor) => factor.Kind switch
     {
-        FactorKind.MonthGenerates => "月建に生じられる",
-        FactorKind.MonthTong => "月建と同じ五行（比和）",
-        FactorKind.MonthOvercome => "月建に剋される",
-        FactorKind.MonthCombine => "月建と合する",
-        FactorKind.MonthClash => "月建に冲される（月破）",
-        FactorKind.MonthTie => "月建と同じ支（月併）",
-        FactorKind.MonthTomb => "月建が自身の墓にあたる",
-        FactorKind.DayGenerates => "日辰に生じられる",
-        FactorKind.DayTong => "日辰と同じ五行（比和）",
-        FactorKind.DayOvercome => "日辰に剋される",
-        FactorKind.DayCombine => "日辰と合する",
-        FactorKind.DayClash => "日辰に冲される",
-        FactorKind.DayTie => "日辰と同じ支（日併）",
-        FactorKind.DayTomb => "日辰が自身の墓にあたる",
-        FactorKind.MovingSelf => "自身が動爻",
-        FactorKind.MovingGenerates => $"{PosLabel(factor.SourcePos ?? 0)}の動爻に生じられる",
-        FactorKind.MovingOvercomes => $"{PosLabel(factor.SourcePos ?? 0)}の動爻に剋される",
-        FactorKind.ChangedRelation =>
+        FactorKind.MonthSheng => "月建に生じられる",
+        FactorKind.MonthBi => "月建と同じ五行（比和）",
+        FactorKind.MonthKe => "月建に剋される",
+        FactorKind.MonthHe => "月建と合する",
+        FactorKind.MonthBreak => "月建に冲される（月破）",
+        FactorKind.MonthBing => "月建と同じ支（月併）",
+        FactorKind.MonthMu => "月建が自身の墓にあたる",
+        FactorKind.DaySheng => "日辰に生じられる",
+        FactorKind.DayBi => "日辰と同じ五行（比和）",
+        FactorKind.DayKe => "日辰に剋される",
+        FactorKind.DayHe => "日辰と合する",
+        FactorKind.DayChong => "日辰に冲される",
+        FactorKind.DayBing => "日辰と同じ支（日併）",
+        FactorKind.DayMu => "日辰が自身の墓にあたる",
+        FactorKind.Moving => "自身が動爻",
+        FactorKind.MovingSheng => $"{PosLabel(factor.SourcePos ?? 0)}の動爻に生じられる",
+        FactorKind.MovingKe => $"{PosLabel(factor.SourcePos ?? 0)}の動爻に剋される",
+        FactorKind.Change =>
             "変爻との関係" + (factor.Change is { } c ? "：" + ChangeRelationLabel(c) : ""),
-        FactorKind.Kong => "旬空",
-        FactorKind.KongDayClash => "旬空に日辰の冲（冲空）",
-        FactorKind.KongCombine => "旬空に日月の併（填実）",
+        FactorKind.XunKong => "旬空",
+        FactorKind.ChongKong => "旬空に日辰の冲（冲空）",
+        FactorKind.TianShi => "旬空に日月の併（填実）",
         _ => "旺衰の要因",
     };
 
@@ -229,17 +229,17 @@ public static class RationaleLabels
         // ExitKong and ExitMonth ignore the unit. For example, Clash with Day gives "冲日".
         return kind switch
         {
-            TimingKind.Conjunction => "値" + unitLabel,
-            TimingKind.Clash => "冲" + unitLabel,
-            TimingKind.Combine => "合" + unitLabel,
-            TimingKind.Tie => "填実" + unitLabel,
-            TimingKind.Tomb => "入墓" + unitLabel,
-            TimingKind.Gen => "生" + unitLabel,
+            TimingKind.Zhi => "値" + unitLabel,
+            TimingKind.Chong => "冲" + unitLabel,
+            TimingKind.He => "合" + unitLabel,
+            TimingKind.Tian => "填実" + unitLabel,
+            TimingKind.Mu => "入墓" + unitLabel,
+            TimingKind.Sheng => "生" + unitLabel,
             TimingKind.Wang => "旺" + unitLabel,
-            TimingKind.TombOpen => "墓庫開" + unitLabel,
-            TimingKind.ClashOpen => "冲開" + unitLabel,
-            TimingKind.ExitKong => "出旬",
-            TimingKind.ExitMonth => "出月",
+            TimingKind.KaiMu => "墓庫開" + unitLabel,
+            TimingKind.KaiHe => "冲開" + unitLabel,
+            TimingKind.ChuXun => "出旬",
+            TimingKind.ChuYue => "出月",
             _ => "候補",
         };
     }
@@ -258,5 +258,5 @@ public static class RationaleLabels
     /// second wording; for example, every level setting except Five shows "3段".
     /// </summary>
     public static string ProfileSummary(Rulesets.RenreTixfile profile) =>
-        $"{profile.DisplayName}（日界：{DayBoundaryLabel(profile.DayBoundary)}／旺衰表示：{(profile.WangShuaiLevels == Rulesets.WangShuaiLevels.Five ? "5段" : "3段")}／変爻の六親：{(profile.ChangedLinePalace == Rulesets.ChangedLinePalace.PrimaryPalace ? "本卦の宮基準" : "変卦の宮基準")}／卦身：{(profile.Kakushin == Rulesets.KakushinMode.Explicit ? "表示" : "非表示")}／進退神：{(profile.JinshinPairs == Rulesets.JinshinPairs.Eight ? "8組" : "7組")}）";
+        $"{profile.DisplayName}（日界：{DayBoundaryLabel(profile.DayBoundary)}／旺衰表示：{(profile.WangShuaiLevels == Rulesets.WangShuaiLevels.Five ? "5段" : "3段")}／変爻の六親：{(profile.ChangedLinePalace == Rulesets.ChangedLinePalace.Primary ? "本卦の宮基準" : "変卦の宮基準")}／卦身：{(profile.Kakushin == Rulesets.KakushinMode.Show ? "表示" : "非表示")}／進退神：{(profile.JinshinPairs == Rulesets.JinshinPairs.S1Eight ? "8組" : "7組")}）";
 }

@@ -32,7 +32,7 @@ public static class SnsCardElementBuilder
         var middle = new StackPanel { Width = inner, VerticalAlignment = VerticalAlignment.Center };
         // The compact headline size is used only for the UpcomingDayClear template with exactly
         // seven rows and a title that starts with the shown prefix.
-        var isSummary = template == SnsCardTemplateKind.UpcomingDayClear && content.Rows.Count == 7 && content.Title.StartsWith("今週", StringComparison.Ordinal);
+        var isSummary = template == SnsCardTemplateKind.TodayDay && content.Rows.Count == 7 && content.Title.StartsWith("今週", StringComparison.Ordinal);
         middle.Children.Add(Text(content.Title, width * 0.044, muted, TextAlignment.Center, true));
         // The headline is 7.5% of the width for the summary, 12.5% when it is longer than three
         // characters and 19% otherwise. At width 1080 that gives 81, 135 or 205.2.
@@ -92,13 +92,13 @@ public static class SnsCardElementBuilder
     }
 
     /// <summary>
-    /// BrandPaper uses the profile's accent colour as its background. Any unlisted theme gets the
+    /// Ink uses the profile's accent colour as its background. Any unlisted theme gets the
     /// white default.
     /// </summary>
     private static (Brush Bg, Brush Fg, Brush Muted, Brush Accent) ThemeColors(SnsCardColorThemeKind theme, PractitionerProfile profile) => theme switch
     {
-        SnsCardColorThemeKind.BrandPaper => (Brush(profile.AccentColorHex, 31, 42, 48), Brushes.White, Brush(185, 194, 202), Brush(227, 201, 138)),
-        SnsCardColorThemeKind.WarmPaper => (Brush(243, 235, 221), Brush(31, 36, 48), Brush(124, 115, 99), Brush(138, 90, 30)),
+        SnsCardColorThemeKind.Ink => (Brush(profile.AccentColorHex, 31, 42, 48), Brushes.White, Brush(185, 194, 202), Brush(227, 201, 138)),
+        SnsCardColorThemeKind.Kinari => (Brush(243, 235, 221), Brush(31, 36, 48), Brush(124, 115, 99), Brush(138, 90, 30)),
         _ => (Brushes.White, Brush(31, 36, 48), Brush(107, 114, 128), Brush(31, 78, 92))
     };
 

@@ -95,7 +95,7 @@ public sealed class BramerelCalendar : IBramerelCalendar
     public CalendarHeader Header(DateTime momentJst, DayBoundaryMode dayBoundary)
     {
         // The day pillar follows the effective date, but the hour pillar uses the raw clock time.
-        // So 23:30 under CalendarMidnight gets the next day's pillar together with hour index 0.
+        // So 23:30 under LateZiNextDay gets the next day's pillar together with hour index 0.
         var effectiveDate = EffectiveDate(momentJst, dayBoundary);
         var dayPillar = DayPillarOfDate(effectiveDate);
         var hourIndex = HourBranchIndex(momentJst.TimeOfDay);
@@ -125,7 +125,7 @@ public sealed class BramerelCalendar : IBramerelCalendar
 
     /// <summary>Date used for the day pillar under each 零時 convention.</summary>
     public DateTime EffectiveDate(DateTime momentJst, DayBoundaryMode dayBoundary) =>
-        dayBoundary == DayBoundaryMode.CalendarMidnight && momentJst.Hour >= 23
+        dayBoundary == DayBoundaryMode.LateZiNextDay && momentJst.Hour >= 23
             ? momentJst.Date.AddDays(1)
             : momentJst.Date;
 

@@ -124,7 +124,7 @@ public sealed class BramerelMasters
 
         // Generated rules are keyed by line pattern so that each CSV row can be matched through
         // its hexagram's lines rather than its number.
-        var expected = PalaceRule.Generate().ToDictionary(x => x.lines6);
+        var expected = PalaceRule.Generate().ToDictionary(x => x.Lines);
         foreach (var r in Palaces.Csv)
         {
             var h = Palaces.ByNo(r.No);
@@ -132,7 +132,7 @@ public sealed class BramerelMasters
                 errors.Add($"palaces: 卦{r.No} が生成規則に存在しません。");
             else
             {
-                if (g.palace != r.Palace || g.gen != r.Generation)
+                if (g.Palace != r.Palace || g.Generation != r.Generation)
                     errors.Add($"palaces: 卦{r.No} の宮・卦次が生成規則と不一致です。");
 
                 int shi = PalaceRule.ShiPos(r.Generation);
@@ -227,10 +227,10 @@ public sealed class BramerelMasters
                 // The order of these tests matters: same element first, then month generates line,
                 // then line generates month, then line overcomes month. Every remaining pair falls
                 // to Killing.
-                WangShuai5 expect = sh == dh ? WangShuai5.Same
-                    : Wuxing.Generates(sh) == dh ? WangShuai5.Useless
-                    : Wuxing.Generates(dh) == sh ? WangShuai5.Generated
-                    : Wuxing.Overcomes(dh) == sh ? WangShuai5.Killed : WangShuai5.Killing;
+                WangShuai5 expect = sh == dh ? WangShuai5.Wang
+                    : Wuxing.Generates(sh) == dh ? WangShuai5.Xiang
+                    : Wuxing.Generates(dh) == sh ? WangShuai5.Xiu
+                    : Wuxing.Overcomes(dh) == sh ? WangShuai5.Qiu : WangShuai5.Si;
                 if (WangShuai.Get(sh, dh) != expect)
                     errors.Add($"wangshuai.csv: 月令{sh}×爻{dh} が生剋規則と不一致です。");
             }

@@ -10,7 +10,7 @@ public interface IStrengthAnalyzer
 {
     /// <summary>月令＋日辰＋動爻＋変爻から爻の旺衰を判定する。</summary>
     Strength Analyze(int pos, Branch branch, bool isMoving,
-        IReadOnlyList<(int pos, Branch branch)> otherMoving,
+        IReadOnlyList<(int Pos, Branch Branch)> otherMoving,
         ChangedLine? changed, CalendarHeader header);
 
     /// <summary>月支に対する爻五行の旺相休囚死。</summary>

@@ -67,8 +67,8 @@ internal static class ShapeAnalyzer
 		return new GuaShape(
 			isYaoFan, isJing,
 			movingHuaChong, movingFuYin,
-			IsQuGua: moving.Count == 1, QuPos: moving.Count == 1 ? moving[0].Pos : null,
-			IsChangSheng: moving.Count == 5, ChangShengRestPos: moving.Count == 5 ? lines.Single(l => !l.IsMoving).Pos : null,
+			DuFa: moving.Count == 1, DuFaPos: moving.Count == 1 ? moving[0].Pos : null,
+			DuJing: moving.Count == 5, DuJingPos: moving.Count == 5 ? lines.Single(l => !l.IsMoving).Pos : null,
 			transform,
 			SanHe(moving, changedLines, header),
 			moving.Count

@@ -43,7 +43,7 @@ public sealed class StrengthAnalyzer : IStrengthAnalyzer
 
     /// <summary>判定五級旺衰是否屬於衰弱。</summary>
     public static bool IsWeak(WangShuai5 level5)
-        => level5 is WangShuai5.Non or WangShuai5.Si or WangShuai5.Qiu;
+        => level5 is WangShuai5.Xiu or WangShuai5.Si or WangShuai5.Qiu;
 
     /// <summary>
     /// Changed is null for a static line. Pos tags this line's own factors and the result.

@@ -180,9 +180,9 @@ public sealed class TimingResolver : ITimingResolver
             case "YONG_MOVING":
                 return s.IsMoving;
             case "YONG_TAI_WANG":
-                // Extreme strength alone is not enough; a day factor of sheng, bi or bing must
+                // Wang alone is not enough for 太旺; a day factor of sheng, bi or bing must
                 // also be present.
-                return s.Level5 == WangShuai5.TaiWang && s.Factors.Any(f => f.Kind is FactorKind.DaySheng or FactorKind.DayBi or FactorKind.DayBing);
+                return s.Level5 == WangShuai5.Wang && s.Factors.Any(f => f.Kind is FactorKind.DaySheng or FactorKind.DayBi or FactorKind.DayBing);
             case "YONG_WEAK":
                 return StrengthAnalyzer.IsWeak(s.Level5);
             case "YONG_RU_MU":

@@ -185,10 +185,10 @@ internal static class YongShenSelector
     private static bool IsKongOrBroken(Strength s) => s.Kong.IsXunKong || s.IsYueBreak;
 
     /// <summary>
-    /// Supported means the five-level strength is Wang or YouQi, or any factor comes from the day
+    /// Supported means the five-level strength is Wang or Xiang, or any factor comes from the day
     /// (sheng, bi, he or bing).
     /// </summary>
     private static bool IsSupported(Strength s) =>
-        s.Level5 is WangShuai5.Wang or WangShuai5.YouQi ||
+        s.Level5 is WangShuai5.Wang or WangShuai5.Xiang ||
         s.Factors.Any(f => f.Kind is FactorKind.DaySheng or FactorKind.DayBi or FactorKind.DayHe or FactorKind.DayBing);
 }

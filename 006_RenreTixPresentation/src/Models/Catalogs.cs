@@ -18,7 +18,7 @@ public static class PurposeCatalog
     /// order.
     /// </summary>
     public static IReadOnlyList<Purpose> All { get; } =
-        Enum.GetValues<Purpose>().Where(p => p != Purpose.Trial).ToArray();
+        Enum.GetValues<Purpose>().Where(p => p != Purpose.Compatibility).ToArray();
 
     public static IReadOnlyList<string> Labels { get; } =
         All.Select(RationaleLabels.PurposeLabel).ToArray();
@@ -47,8 +47,8 @@ public static class PurposeCatalog
             // is null.
             var head = r.Mode switch
             {
-                YongMode.MyPalaceAndWorld => "用神：世爻",
-                YongMode.ByGender => $"用神：男性は{BramerelGlyphs.Kanji(r.RelativeMale ?? Relative.Wealth)}・女性は{BramerelGlyphs.Kanji(r.RelativeFemale ?? Relative.Officer)}",
+                YongMode.Shi => "用神：世爻",
+                YongMode.Gender => $"用神：男性は{BramerelGlyphs.Kanji(r.RelativeMale ?? Relative.Qicai)}・女性は{BramerelGlyphs.Kanji(r.RelativeFemale ?? Relative.Guangui)}",
                 _ => $"用神：{BramerelGlyphs.Kanji(r.RelativeMale.GetValueOrDefault())}"
             };
             return string.IsNullOrWhiteSpace(r.Aux) ? head : $"{head}（{r.Aux}）";
@@ -63,7 +63,7 @@ public static class PurposeCatalog
 /// <summary>卦の作り方の表示名と逆引き（View.cs CastMethodCombo）。</summary>
 public static class CastMethodCatalog
 {
-    public static IReadOnlyList<CastMethod> All { get; } = [CastMethod.Simulate, CastMethod.Manual];
+    public static IReadOnlyList<CastMethod> All { get; } = [CastMethod.Coin, CastMethod.Manual];
     public static IReadOnlyList<string> Labels { get; } = All.Select(m => m.Label()).ToArray();
 
     public static CastMethod OfLabel(string label)
@@ -72,7 +72,7 @@ public static class CastMethodCatalog
     /// <summary>選択中の作り方のヒント文（View.cs CastMethodHint）。</summary>
     public static string Hint(CastMethod method) => method switch
     {
-        CastMethod.Simulate => "三枚の銅貨を六回投げた結果を再現します。「鑑定実行」を押すたびに新しい卦を立てます。",
+        CastMethod.Coin => "三枚の銅貨を六回投げた結果を再現します。「鑑定実行」を押すたびに新しい卦を立てます。",
         _ => "初爻から上爻の順に、6（老陰）・7（少陽）・8（少陰）・9（老陽）の数字を6つ並べて入力します。実際に投げた銅貨の結果をそのまま入れられます。"
     };
 }
@@ -100,7 +100,7 @@ public static class RuleSetAxisLabels
     /// </summary>
     public static readonly (string Label, DayBoundaryMode Value)[] Day =
     [
-        ("23時から翌日扱い（子初換日・標準）", DayBoundaryMode.ZiInitialChange),
+        ("23時から翌日扱い（子初換日・標準）", DayBoundaryMode.LateZiNextDay),
         ("0時で切替", DayBoundaryMode.Midnight),
     ];
 
@@ -112,19 +112,19 @@ public static class RuleSetAxisLabels
 
     public static readonly (string Label, ChangedLinePalace Value)[] ChangedPalace =
     [
-        ("本卦の宮を基準にする（標準）", ChangedLinePalace.BasedOnOriginalPalace),
-        ("変卦の宮を基準にする", ChangedLinePalace.BasedOnChangedPalace),
+        ("本卦の宮を基準にする（標準）", ChangedLinePalace.Primary),
+        ("変卦の宮を基準にする", ChangedLinePalace.Changed),
     ];
 
     public static readonly (string Label, KakushinMode Value)[] Kakushin =
     [
-        ("卦身は表示しない（標準）", KakushinMode.None),
-        ("卦身を参考表示する", KakushinMode.ReferenceDisplay),
+        ("卦身は表示しない（標準）", KakushinMode.Off),
+        ("卦身を参考表示する", KakushinMode.Show),
     ];
 
     public static readonly (string Label, JinshinPairs Value)[] Jinshin =
     [
-        ("進退神は8組（標準）", JinshinPairs.Eight),
-        ("進退神は7組（戌丑組を除く）", JinshinPairs.Seven),
+        ("進退神は8組（標準）", JinshinPairs.S1Eight),
+        ("進退神は7組（戌丑組を除く）", JinshinPairs.S2Seven),
     ];
 }

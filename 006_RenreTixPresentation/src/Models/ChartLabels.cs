@@ -64,21 +64,21 @@ public static class ChartLabels
     /// <summary>応期の種別を示す短い記号。</summary>
     public static string TimingMark(TimingKind kind, TimingUnit unit, string? ruleId = null) => kind switch
     {
-        TimingKind.EffectiveValue => "値",
-        TimingKind.HappeningLine => ruleId == "YQ25" ? "原冲" : ruleId == "YQ22" ? "克冲" : "冲",
-        TimingKind.HappeningCombine => "合",
-        TimingKind.HappeningFill => "填",
-        TimingKind.StateLineEnters => "墓",
-        TimingKind.StateLineEmerges => "生",
-        TimingKind.StateLineFull => "旺",
-        TimingKind.StateContainOpened => "開墓",
-        TimingKind.StateChongOpened => "開冲",
-        TimingKind.RankTenDays => "出旬",
-        TimingKind.RankMonth => unit == TimingUnit.Month ? "出月" : "出旬",
+        TimingKind.Zhi => "値",
+        TimingKind.Chong => ruleId == "YQ25" ? "原冲" : ruleId == "YQ22" ? "克冲" : "冲",
+        TimingKind.He => "合",
+        TimingKind.Tian => "填",
+        TimingKind.Mu => "墓",
+        TimingKind.Sheng => "生",
+        TimingKind.Wang => "旺",
+        TimingKind.KaiMu => "開墓",
+        TimingKind.KaiHe => "開冲",
+        TimingKind.ChuXun => "出旬",
+        TimingKind.ChuYue => unit == TimingUnit.Month ? "出月" : "出旬",
         _ => "候補",
     };
 
     /// <summary>旺衰3段の表示比率。</summary>
     public static double LevelRatio(WangShuai3 level)
-        => level == WangShuai3.Full ? 1.0 : level == WangShuai3.Mild ? 0.6 : 0.25;
+        => level == WangShuai3.Wang ? 1.0 : level == WangShuai3.Ping ? 0.6 : 0.25;
 }

@@ -69,7 +69,7 @@ public static class MasterCatalog
                 Palace: BramerelGlyphs.Kanji(h.Palace) + "宮",
                 Generation: BramerelGlyphs.Kanji(h.Generation),
                 ShiYing: "世" + RationaleLabels.PosLabel(h.ShiPos) + "・応" + RationaleLabels.PosLabel(h.YingPos),
-                Note: h.IsLiuChong ? "六冲卦" : h.IsLiuHe ? "六合卦" : ""))];
+                Special: h.IsLiuChong ? "六冲卦" : h.IsLiuHe ? "六合卦" : ""))];
 
     /// <summary>六十甲子の旬空</summary>
     public static IReadOnlyList<XunKongRow> BuildXunKongRows(BramerelMasters masters)
@@ -88,7 +88,7 @@ public static class MasterCatalog
             rows.Add(new XunKongRow(
                 Xun: $"{head}旬",
                 Range: $"{head}〜{tail}",
-                Blanks: string.Concat(pair.Select(b => BramerelGlyphs.Kanji(b)))));
+                Kong: string.Concat(pair.Select(b => BramerelGlyphs.Kanji(b)))));
         }
         return rows;
     }
@@ -107,7 +107,7 @@ public static class MasterCatalog
             string gen = "", cons = "", cho = "";
             // In TimeMonth mode the target is the 世 line itself, so the role columns hold fixed
             // descriptive text instead of relatives looked up from the table.
-            if (rule.Mode == YongMode.TimeMonth) { target = "世爻"; gen = "世を生ずる爻"; cons = "世を剋する爻"; cho = "忌神を生ずる爻"; }
+            if (rule.Mode == YongMode.Shi) { target = "世爻"; gen = "世を生ずる爻"; cons = "世を剋する爻"; cho = "忌神を生ずる爻"; }
             else
             {
                 // When the rule has no male relative, this gives the enum's default value, because
@@ -118,7 +118,7 @@ public static class MasterCatalog
                 var female = rule.RelativeFemale ?? male;
                 // The target names both relatives only in RelativeGendered mode with differing
                 // relatives, and otherwise it shows just the male relative.
-                target = rule.Mode == YongMode.RelativeGendered && male != female
+                target = rule.Mode == YongMode.Gender && male != female
                     ? $"男性は{BramerelGlyphs.Kanji(male)}・女性は{BramerelGlyphs.Kanji(female)}"
                     : BramerelGlyphs.Kanji(male);
                 // Roles gives the yuan, ji and chou relatives for the target, and these fill the
@@ -168,8 +168,8 @@ public static class MasterCatalog
         // Rows follow Element enum order, but the columns are fixed as Jin, Mu, Shui, Huo, Tu, so
         // column order does not depend on the enum.
         return [.. Enum.GetValues<Element>().Select(m => new WangShuaiTableRow(
-            BramerelGlyphs.Kanji(m) + "の月", Cell(m, Element.Jin), Cell(m, Element.Mu),
-            Cell(m, Element.Shui), Cell(m, Element.Huo), Cell(m, Element.Tu)))];
+            BramerelGlyphs.Kanji(m) + "の月", Cell(m, Element.Metal), Cell(m, Element.Wood),
+            Cell(m, Element.Water), Cell(m, Element.Fire), Cell(m, Element.Earth)))];
     }
 
     /// <summary>採用流派とマスタの概要</summary>

@@ -51,4 +51,4 @@ public sealed record MasterRow(
     string Group,
     string Label,
     string Value,
-    string Note);
+    string Note = "");

@@ -33,11 +33,3 @@ public enum AppScreen
     MailReadingPack,
     PresentationMode
 }
-
-/// <summary>製品エディションの区分（Pro / Premium）。</summary>
-public enum FortuneEditionKind
-{
-    Pro,
-
-    Premium
-}

@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using RenreTix.Licensing;
 
 namespace RenreTix.Presentation.Navigation;
 

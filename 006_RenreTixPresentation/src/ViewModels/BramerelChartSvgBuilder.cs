@@ -386,10 +386,10 @@ public static class BramerelChartSvgBuilder
         Person(490, "お相手（応爻）", ying.DisplayName, yingLine, facts.YingLevel, ying.Gender);
 
         // 関係の線（世応の五行関係）。
-        var lineMk = facts.ElementRelation is ShiYingRelation.WoSheng or ShiYingRelation.SheWo
+        var lineMk = facts.ElementRelation is ShiYingRelation.ShiGeneratesYing or ShiYingRelation.YingGeneratesShi
             ? " stroke-dasharray='6 4'" : "";
-        var fromShi = facts.ElementRelation is ShiYingRelation.WoSheng or ShiYingRelation.WoGui;
-        var fromYing = facts.ElementRelation is ShiYingRelation.SheWo or ShiYingRelation.SheGui;
+        var fromShi = facts.ElementRelation is ShiYingRelation.ShiGeneratesYing or ShiYingRelation.ShiOvercomesYing;
+        var fromYing = facts.ElementRelation is ShiYingRelation.YingGeneratesShi or ShiYingRelation.YingOvercomesShi;
         sb.Append($"<line x1='278' y1='112' x2='482' y2='112' stroke='{Accent}' stroke-width='1.8'{lineMk}/>");
         // The head at x 482 points toward the other person and the head at x 278 toward the person
         // placed first; when the relation marks neither direction, both heads are drawn.

@@ -220,12 +220,12 @@ public sealed class ChartPresenter
 
     private static GaugeBar Bar(string role, YongRef? r)
     {
-        // A missing role still yields a bar, marked Unfilled with dash labels, a zero ratio and
+        // A missing role still yields a bar, marked IsAbsent with dash labels, a zero ratio and
         // empty lists. This keeps one gauge row per role.
         if (r is null)
         {
             return new GaugeBar(role, "該当する爻がありません", "－", "－", 0.0,
-                Array.Empty<string>(), Array.Empty<string>(), Unfilled: true);
+                Array.Empty<string>(), Array.Empty<string>(), IsAbsent: true);
         }
 
         Strength s = r.Strength;
@@ -234,7 +234,7 @@ public sealed class ChartPresenter
         // label.
         return new GaugeBar(role, SubjectOf(r), BramerelGlyphs.Kanji(s.Level3), BramerelGlyphs.Kanji(s.Level5),
             ChartLabels.LevelRatio(s.Level3),
-            s.Factors.Select(RationaleLabels.FactorLabel).Distinct().ToList(), FlagsOf(s), Unfilled: false);
+            s.Factors.Select(RationaleLabels.FactorLabel).Distinct().ToList(), FlagsOf(s), IsAbsent: false);
     }
 
     private static IReadOnlyList<GaugeBar> BuildGauge(BramerelReadingDocument doc)
@@ -261,7 +261,7 @@ public sealed class ChartPresenter
                 $"{BramerelGlyphs.Kanji(shi.Relative)} {RationaleLabels.PosLabel(shi.Pos)} "
                     + $"{BramerelGlyphs.Kanji(shi.Stem)}{BramerelGlyphs.Kanji(shi.Branch)}{BramerelGlyphs.Kanji(shi.Element)}",
                 BramerelGlyphs.Kanji(s.Level3), BramerelGlyphs.Kanji(s.Level5), ChartLabels.LevelRatio(s.Level3),
-                s.Factors.Select(RationaleLabels.FactorLabel).Distinct().ToList(), FlagsOf(s), Unfilled: false));
+                s.Factors.Select(RationaleLabels.FactorLabel).Distinct().ToList(), FlagsOf(s), IsAbsent: false));
         }
 
         return bars;

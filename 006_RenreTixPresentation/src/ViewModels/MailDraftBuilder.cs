@@ -27,9 +27,9 @@ public static class MailDraftBuilder
     {
         new CategoryOption("general", "総合（現在の占的）", null),
         new CategoryOption("love", "恋愛・結婚", Purpose.Love),
-        new CategoryOption("work", "仕事・転職", Purpose.Career),
-        new CategoryOption("health", "健康", Purpose.Health),
-        new CategoryOption("money", "金運・商売", Purpose.Wealth)
+        new CategoryOption("work", "仕事・転職", Purpose.Work),
+        new CategoryOption("health", "健康", Purpose.HealthSelf),
+        new CategoryOption("money", "金運・商売", Purpose.Money)
     };
 
     /// <summary>カテゴリ解決（保存された id から選び直して文面を作る用）。</summary>

@@ -127,8 +127,8 @@ public sealed partial class MailReadingPackViewModel : ObservableObject
         var category = MailDraftBuilder.ResolveCategory(SelectedCategoryId);
         try
         {
-            // The narrative is built with forPlayback set to true and shaped toward TargetChars.
-            var result = MailDraftBuilder.Build(ShellViewModel.BuildReadingNarrative(ResolveSource(_document, category, _composer), forPlayback: true), category.Id, TargetChars);
+            // The narrative is built with the deep dive included and shaped toward TargetChars.
+            var result = MailDraftBuilder.Build(ShellViewModel.BuildReadingNarrative(ResolveSource(_document, category, _composer), includeDeepDive: true), category.Id, TargetChars);
             DraftText = result.Text;
             CharCount = result.CharCount;
             // The wording reads WithinBounds as ±15% of the target, so a target of 1600 means 1360

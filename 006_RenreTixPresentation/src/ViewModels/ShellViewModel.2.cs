@@ -34,9 +34,6 @@ public partial class ShellViewModel : FortuneShellViewModelBase
         ? "Professional Edition"
         : "Professional Premium Edition";
 
-    public ReportStudioViewModel ReportStudio { get; }
-    public LiveCockpitViewModel LiveCockpit { get; }
-
     public override string AssistantIntroText =>
         "アプリの使い方や、断易の用語、表示中の卦についてお答えします。回答はこのPC内のAIが生成し、外部送信はありません。占いの最終的な判断は鑑定結果（計算）が正です。";
 
@@ -52,7 +49,6 @@ public partial class ShellViewModel : FortuneShellViewModelBase
 
     public bool IsTrialEdition => IsTrial;
     public bool ShowBackup => !IsTrial;
-    public MailReadingPackViewModel MailReadingPack { get; }
 
     public string TrialNotice =>
         "体験版：サンプルの方・立卦日時（2026年10月19日 14時30分）・占的「自分の運勢」で、六爻盤と鑑定文の閲覧のみご利用いただけます。顧客管理・相性鑑定・PDF出力・予約売上・バックアップ・AIアシスタントは製品版の機能です。";
@@ -171,7 +167,7 @@ public partial class ShellViewModel : FortuneShellViewModelBase
 
         // 占的: 製品版は全種別、体験版は「自分の運勢」のみ。
         PurposeOptions = trial
-            ? new[] { PurposeCatalog.LabelOf(Purpose.SelfFortune) }
+            ? new[] { PurposeCatalog.LabelOf(Purpose.Fortune) }
             : PurposeCatalog.Labels;
 
         // Purposes follow the same rule: a label that is no longer offered falls back to the first
@@ -225,14 +221,14 @@ public partial class ShellViewModel : FortuneShellViewModelBase
         {
             return _userProfileStore?.Load()
                    ?? RenreTixfilePresets.UserDefined(
-                       DayBoundaryMode.ZiSho, WangShuaiLevels.Three,
-                       ChangedLinePalace.OriginalPalaceLiuQin, KakushinMode.TraditionalPairOnly, JinshinPairs.All);
+                       DayBoundaryMode.LateZiNextDay, WangShuaiLevels.Three,
+                       ChangedLinePalace.Primary, KakushinMode.Off, JinshinPairs.S1Eight);
         }
         catch
         {
             return RenreTixfilePresets.UserDefined(
-                DayBoundaryMode.ZiSho, WangShuaiLevels.Three,
-                ChangedLinePalace.OriginalPalaceLiuQin, KakushinMode.TraditionalPairOnly, JinshinPairs.All);
+                DayBoundaryMode.LateZiNextDay, WangShuaiLevels.Three,
+                ChangedLinePalace.Primary, KakushinMode.Off, JinshinPairs.S1Eight);
         }
     }
 

@@ -18,7 +18,7 @@ using RenreTix.Application.Compatibility;
 using RenreTix.Application.Operations;
 using RenreTix.Application.Readings;
 using RenreTix.Core.Domain;
-using RenreTix.Pdf;
+//TEMPusing RenreTix.Pdf;
 using RenreTix.Presentation.Models;
 using FortuneKit.Application.Customers;
 using FortuneKit.Application.Practice;
@@ -62,7 +62,7 @@ public partial class ShellViewModel : FortuneShellViewModelBase
                 ReadingEditorText ?? PreviewText ?? "",
                 BramerelTextReportSummary.Build(doc),
                 outDir,
-                asRtf ? TextReportFormat.Rtf : TextReportFormat.Text,
+                asRtf ? TextReportFormat.Rtf : TextReportFormat.Txt,
                 CurrentProfile());
             var result = _textReportExporter.Export(request);
             // The output path is added on a second line only when the exporter reports one, while
@@ -131,7 +131,7 @@ public partial class ShellViewModel : FortuneShellViewModelBase
     public bool UsesManualInput => SelectedCastMethod == CastMethod.Manual;
 
     /// <summary>立卦法が乱数なら true（再現用シード欄カードを出す）。</summary>
-    public bool UsesCoinInput => SelectedCastMethod == CastMethod.Random;
+    public bool UsesCoinInput => SelectedCastMethod == CastMethod.Coin;
 
     /// <summary>選択中の占的のヒント。</summary>
     public string PurposeHint => PurposeCatalog.Hint(_masters, PurposeCatalog.OfLabel(SelectedPurposeLabel));
@@ -252,7 +252,7 @@ public partial class ShellViewModel : FortuneShellViewModelBase
             var t = TimeOnly.TryParse(IntakeCastTimeText, out var tp) ? tp : new TimeOnly(12, 0);
             moment = DateTime.SpecifyKind(d.ToDateTime(t), DateTimeKind.Unspecified);
         }
-        var purpose = IsTrial ? Purpose.General : PurposeCatalog.OfLabel(SelectedPurposeLabel);
+        var purpose = IsTrial ? Purpose.Fortune : PurposeCatalog.OfLabel(SelectedPurposeLabel);
         var question = (IntakeQuestion ?? "").Trim();
         // The moment is read as JST wall time by pairing it with JstOffset.
         var offset = new DateTimeOffset(moment, JstOffset);
@@ -272,23 +272,23 @@ public partial class ShellViewModel : FortuneShellViewModelBase
             castRequest = new CastRequest(
                 CastMethod.Manual,
                 Question: question.Length == 0 ? null : question,
-                Lines: manualLines,
-                CreatedAt: offset);
+                ManualLines: manualLines,
+                CastAt: offset);
         } else if (forceNewCast) {
             // seedOverride wins; otherwise the trimmed seed text is used when it parses as a long,
             // and blank or invalid text gives a null seed.
             var seed = seedOverride ?? (long.TryParse((CoinSeedText ?? "").Trim(), out var s) ? (long?)s : null);
             // シードを指定すると同じ卦を再現できる。
             castRequest = new CastRequest(
-                CastMethod.Random,
+                CastMethod.Coin,
                 Question: question.Length == 0 ? null : question,
                 Seed: seed,
-                CreatedAt: offset);
+                CastAt: offset);
         } else {
             var current = _currentCast;
             // Only a random cast is reused; with no cast, or a cast of another method, no request
             // can be built.
-            if (current is { Method: CastMethod.Random }) {
+            if (current is { Method: CastMethod.Coin }) {
                 existing = current;
             } else {
                 return null;
@@ -297,7 +297,7 @@ public partial class ShellViewModel : FortuneShellViewModelBase
         return new BramerelReadingRequest(
             name, customerId, ParseGenderLabel(IntakeGenderText),
             question, purpose, moment, CurrentSelectedProfile(),
-            ExistingCast: existing, CastRequest: castRequest);
+            Cast: existing, CastRequest: castRequest);
     }
 
     /// <summary>
@@ -551,16 +551,16 @@ private async Task SaveReadingSessionAsync(BramerelReadingRequest request)
     }
 
     /// <summary>
-    /// Null or unrecognised kinds fall back to Full; "complete" maps to CastDetail and is told
-    /// apart from it by IsCompleteKind.
+    /// Null or unrecognised kinds fall back to StandardReport; "complete" maps to ChartDetailReport
+    /// and is told apart from it by IsCompleteKind.
     /// </summary>
     private static ReportExportKind MapPreviewKind(string kind) => (kind ?? "").ToLowerInvariant() switch
     {
-        "summary" or "要約" => ReportExportKind.Summary,
-        "相性" or "compatibility" => ReportExportKind.Compatibility,
-        "cast-detail" or "castdetail" or "auxiliary" or "装卦詳解" => ReportExportKind.CastDetail,
-        "完全" or "complete" => ReportExportKind.CastDetail,
-        _ => ReportExportKind.Full,
+        "summary" or "要約" => ReportExportKind.SummaryReport,
+        "相性" or "compatibility" => ReportExportKind.CompatibilityReport,
+        "cast-detail" or "castdetail" or "auxiliary" or "装卦詳解" => ReportExportKind.ChartDetailReport,
+        "完全" or "complete" => ReportExportKind.ChartDetailReport,
+        _ => ReportExportKind.StandardReport,
     };
 
     /// <summary>完全鑑定書かどうか。装卦詳解と区別する（試算版は提供しない）。</summary>
@@ -584,7 +584,7 @@ private async Task SaveReadingSessionAsync(BramerelReadingRequest request)
         {
             // A compatibility report depends only on the last compatibility result, not on a
             // reading.
-            if (reportKind == ReportExportKind.Compatibility)
+            if (reportKind == ReportExportKind.CompatibilityReport)
             {
                 var compatibility = LastCompatibility;
                 if (compatibility is null)
@@ -602,7 +602,7 @@ private async Task SaveReadingSessionAsync(BramerelReadingRequest request)
             {
                 error = isComplete
                     ? "完全鑑定書は、鑑定実行後に作成できます。"
-                    : reportKind == ReportExportKind.CastDetail
+                    : reportKind == ReportExportKind.ChartDetailReport
                         ? "装卦詳解の鑑定書は、鑑定実行後に作成できます。"
                         : "PDFは鑑定実行後に作成できます。";
                 return null;
@@ -633,7 +633,7 @@ private async Task SaveReadingSessionAsync(BramerelReadingRequest request)
                 : BramerelPdfRequestFactory.FromReading(doc, expected, reportKind, outputDirectory, lines, IsTrial, CurrentProfile(), SelectedDesignThemeId, fortune);
             // Premium chapters and the yong cycle chart are added only to full and complete
             // reports.
-            if (Navigation.AppEdition.IsPremium && !IsTrial && (reportKind == ReportExportKind.Full || isComplete))
+            if (Navigation.AppEdition.IsPremium && !IsTrial && (reportKind == ReportExportKind.StandardReport || isComplete))
             {
                 request = BramerelPdfRequestFactory.WithPremiumChapters(request, BuildPremiumChapterRows(doc), BramerelChartSvgBuilder.YongCycleSvg(BramerelYongCycle.Build(doc, _masters)));
             }

@@ -3,8 +3,7 @@
  * text and shows calendar pillars for a chosen date and time. Preview and export both start from
  * BuildPreviewRequest and differ only in output folder and in which service takes the request.
  * Progress and failure are reported through status strings rather than thrown. Theme changes
- * re-run the preview through OnDesignThemeChanged. The observable fields at the end hold
- * rule-profile, navigation, customer, compatibility and appointment input state.
+ * re-run the preview through OnDesignThemeChanged.
  */
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
@@ -155,12 +154,12 @@ public partial class ShellViewModel : FortuneShellViewModelBase
             // A placeholder reading with a fixed cast of six Young lines is composed only to
             // obtain its Header. The pillars come from the time and the selected profile.
             var header = _readingComposer.Compose(new BramerelReadingRequest(
-                CustomerName: "暦の確認", BirthDateText: null, Gender: Gender.Unknown,
-                BirthPlace: "", Purpose: Purpose.General, StampedAt: when,
+                DisplayName: "暦の確認", CustomerId: null, Gender: Gender.Unknown,
+                Question: "", Purpose: Purpose.Fortune, MomentJst: when,
                 Profile: CurrentSelectedProfile(),
-                Cast: new CastRequest(CastMethod.ThreeCoins,
-                    Lines: Enumerable.Repeat(LineValue.Young, 6).ToArray(),
-                    EffectiveAt: new DateTimeOffset(when, JstOffset)))).Header;
+                CastRequest: new CastRequest(CastMethod.Manual,
+                    ManualLines: Enumerable.Repeat(LineValue.YoungYang, 6).ToArray(),
+                    CastAt: new DateTimeOffset(when, JstOffset)))).Header;
 
             LookupRows.Add(new LookupRow("日時", $"{when:yyyy年M月d日 H時mm分}（日本時間）"));
             LookupRows.Add(new LookupRow("年柱", $"{header.YearPillar}（立春で切替）"));
@@ -187,43 +186,4 @@ public partial class ShellViewModel : FortuneShellViewModelBase
     /// </summary>
     private void RebuildMasterRows()
         => MasterRows = MasterCatalog.BuildMasterRows(CurrentSelectedProfile(), _masters);
-
-    // ------------------------------------------------------- ルールプロファイル
-    [ObservableProperty] private string _selectedRuleSetId = null!;
-    /// <summary>
-    /// null! only silences the nullable warning; these strings stay null until assigned.
-    /// </summary>
-    [ObservableProperty] private string _userDay = null!;
-    [ObservableProperty] private string _userWangShuai = null!;
-    [ObservableProperty] private string _userChangedPalace = null!;
-    [ObservableProperty] private string _userKakushin = null!;
-    [ObservableProperty] private string _userJinshin = null!;
-    [ObservableProperty] private string _userRuleSetStatus = null!;
-
-    [ObservableProperty] private RenreTix.Presentation.Navigation.AppScreen _selectedScreen;
-    [ObservableProperty] private RenreTix.Presentation.Navigation.NavItem _selectedNavItem;
-
-    // --------------------------------------------------------- 顧客カルテUI
-    [ObservableProperty] private CustomerListItem? _selectedCustomer;
-    [ObservableProperty] private string _newCustomerDisplayName = null!;
-    [ObservableProperty] private string _newCustomerKana = null!;
-    [ObservableProperty] private string _newCustomerGenderText = null!;
-    [ObservableProperty] private string _newCustomerMemo = null!;
-    [ObservableProperty] private string _readingHistoryStatus = null!;
-    [ObservableProperty] private string _alertSummary = null!;
-
-    /// <summary>
-    /// The second customer of a compatibility pairing, used with the selected customer.
-    /// </summary>
-    [ObservableProperty] private CustomerListItem? _selectedCompatibilityCustomerB;
-    [ObservableProperty] private BramerelCompatibilityDocument? _lastCompatibility;
-    [ObservableProperty] private string _groupSummary = null!;
-    [ObservableProperty] private string _compatibilitySvg = null!;
-
-    /// <summary>
-    /// Appointment fields are kept as raw text, including the fee.
-    /// </summary>
-    [ObservableProperty] private string _newAppointmentName = null!;
-    [ObservableProperty] private string _newAppointmentDate = null!;
-    [ObservableProperty] private string _newAppointmentFee = null!;
 }

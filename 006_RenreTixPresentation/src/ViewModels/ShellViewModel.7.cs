@@ -20,38 +20,17 @@ namespace RenreTix.Presentation.ViewModels;
 public partial class ShellViewModel : FortuneShellViewModelBase
 {
     private static readonly FortuneKit.Application.Operations.PractitionerProfile DefaultBranding = new(
-        BrandName: "断易プロ鑑定",
-        LogoPath: "",
-        WatermarkPath: "",
-        AccentHex: "#1F2A30",
-        KyouKouMark: "断",
+        Brand: "断易プロ鑑定",
+        ContactLine: "",
+        LicenseLine: "",
+        AccentColorHex: "#1F2A30",
+        SealText: "断",
         Disclaimer: "本鑑定は伝統技法に基づく参考情報であり、医療・法律・投資等の専門判断の代替ではありません。");
 
     private static readonly DateOnly PlaceholderBirthDate = new(1990, 1, 1);
     private static readonly TimeSpan JstOffset = TimeSpan.FromHours(9);
     private static readonly Regex Digit = new("[0-9]", RegexOptions.Compiled);
     public static readonly DateTime TrialFixedMoment = new(2026, 10, 19, 14, 30, 0);
-
-    [ObservableProperty]
-    private string _lookupTimeText;
-
-    [ObservableProperty]
-    private string _lookupStatus;
-
-    [ObservableProperty]
-    private IReadOnlyList<PalaceRow> _palaceRows;
-
-    [ObservableProperty]
-    private string _palaceFilter;
-
-    [ObservableProperty]
-    private IReadOnlyList<GlossaryRow> _glossaryRows;
-
-    [ObservableProperty]
-    private string _glossaryFilter;
-
-    [ObservableProperty]
-    private IReadOnlyList<MasterRow> _masterRows;
 
     /// <summary>
     /// The new rule set's name is announced and its master rows are rebuilt before the chart and

@@ -21,6 +21,7 @@ using FortuneKit.Diagnostics;
 using FortuneKit.Presentation.Services;
 using FortuneKit.Presentation.ViewModels;
 using FortuneKit.Licensing;
+using FortuneKit.Security;
 using ChatBubble = FortuneKit.Presentation.Models.ChatBubble;
 using RenreTix.Application.Compatibility;
 using RenreTix.Application.Operations;
@@ -29,7 +30,6 @@ using RenreTix.Core.Domain;
 using RenreTix.Core.Services;
 using RenreTix.Presentation.Models;
 using RenreTix.Presentation.Navigation;
-using RenreTix.Presentation.Rendering;
 using RenreTix.Rulesets;
 using RenreTix.Text;
 

@@ -1,0 +1,3 @@
+using System.Windows.Controls;
+namespace RenreTix.Desktop.Views;
+public partial class ActivationView : UserControl { public ActivationView() { InitializeComponent(); } }

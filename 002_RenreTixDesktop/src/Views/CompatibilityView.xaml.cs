@@ -1,0 +1,3 @@
+using System.Windows.Controls;
+namespace RenreTix.Desktop.Views;
+public partial class CompatibilityView : UserControl { public CompatibilityView() { InitializeComponent(); } }

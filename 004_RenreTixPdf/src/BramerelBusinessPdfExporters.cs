@@ -119,9 +119,9 @@ public sealed class BramerelFamilyMatrixPdfExporter : IBramerelFamilyMatrixPdfEx
                         // Odd indexes get the washi background, so with members 0,1,2 only the
                         // second row is tinted.
                         var bg = i % 2 == 1 ? p.Washi : "#FFFFFF";
-                        BramerelToolPdf.Body(table.Cell(), p, bg, (i + 1).ToString(CultureInfo.InvariantCulture), 9f, centered: true, pad: 3);
-                        BramerelToolPdf.Body(table.Cell(), p, bg, m.DisplayName, 9.4f, strong: true, pad: 3);
-                        BramerelToolPdf.Body(table.Cell(), p, bg, GenderLabel(m.Gender), 9f, centered: true, pad: 3);
+                        BramerelToolPdf.Body(table.Cell(), p, bg, (i + 1).ToString(CultureInfo.InvariantCulture), 9f, center: true, pad: 3);
+                        BramerelToolPdf.Body(table.Cell(), p, bg, m.DisplayName, 9.4f, bold: true, pad: 3);
+                        BramerelToolPdf.Body(table.Cell(), p, bg, GenderLabel(m.Gender), 9f, center: true, pad: 3);
                     }
                 });
             });
@@ -174,7 +174,7 @@ public sealed class BramerelFamilyMatrixPdfExporter : IBramerelFamilyMatrixPdfEx
                             // on a grey background instead of a score.
                             if (row == col)
                             {
-                                BramerelToolPdf.Body(table.Cell(), p, "#F3F3F1", "―", 9f, centered: true, pad: 6);
+                                BramerelToolPdf.Body(table.Cell(), p, "#F3F3F1", "―", 9f, center: true, pad: 6);
                             }
                             else
                             {
@@ -189,7 +189,7 @@ public sealed class BramerelFamilyMatrixPdfExporter : IBramerelFamilyMatrixPdfEx
                                 BramerelToolPdf.Body(
                                     table.Cell(), p, "#FFFFFF",
                                     $"{pair.FamilyScore}\n{pair.FamilyBand}",
-                                    9.4f, centered: true, pad: 6);
+                                    9.4f, center: true, pad: 6);
                             }
                         }
                     }

@@ -42,9 +42,9 @@ public sealed class BramerelLecturerKitPdfExporter : ILecturerKitPdfExporter
         // setting and design theme.
         var ctx = BramerelToolPdf.CreateContext(request.Profile, request.IsTrial, request.DesignThemeId);
 
-        // Any level other than Advanced is labelled 初級. The label feeds the covers, the file name
+        // Any level other than Intermediate is labelled 初級. The label feeds the covers, the file name
         // and the result message.
-        var levelLabel = request.Level == LecturerKitLevel.Advanced ? "中級" : "初級";
+        var levelLabel = request.Level == LecturerKitLevel.Intermediate ? "中級" : "初級";
         // Counts masked steps whatever the reveal setting. For example, 3 masked steps out of 8
         // give 3 on both covers, in the message and in the result.
         var maskedCount = request.Steps.Count(s => s.IsMasked);

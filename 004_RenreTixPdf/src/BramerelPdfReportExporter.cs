@@ -37,7 +37,7 @@ public sealed class BramerelPdfReportExporter : IReadingReportExporter, IReading
     /// </summary>
     private static readonly PractitionerProfile FallbackProfile = new(
         Brand: "断易プロ鑑定", ContactLine: "", LicenseLine: "",
-        AccentHex: "#1F2A30", SealText: "断", Disclaimer: "本鑑定は伝統技法に基づく参考情報であり、医療・法律・投資等の専門判断の代替ではありません。");
+        AccentColorHex: "#1F2A30", SealText: "断", Disclaimer: "本鑑定は伝統技法に基づく参考情報であり、医療・法律・投資等の専門判断の代替ではありません。");
 
     /// <summary>
     /// Family name the bundled fonts are registered under. The same name is passed into the page
@@ -81,7 +81,7 @@ public sealed class BramerelPdfReportExporter : IReadingReportExporter, IReading
         // created. Once rendering starts, the token is no longer consulted.
         Validate(request);
         cancellationToken.ThrowIfCancellationRequested();
-        if (IsComplete(request) && !IsPremiumBuild) throw new InvalidOperationException(CompleteRefusedMessage);
+        if (IsComplete(request) && (!IsPremiumBuild || request.IsTrial)) throw new InvalidOperationException(CompleteRefusedMessage);
 
         // Creates the output folder, including missing parent folders, so the first export into a
         // new location does not fail.
@@ -110,7 +110,7 @@ public sealed class BramerelPdfReportExporter : IReadingReportExporter, IReading
         // customer name still is.
         Validate(request, needDir: false);
         cancellationToken.ThrowIfCancellationRequested();
-        if (IsComplete(request) && !IsPremiumBuild) throw new InvalidOperationException(CompleteRefusedMessage);
+        if (IsComplete(request) && (!IsPremiumBuild || request.IsTrial)) throw new InvalidOperationException(CompleteRefusedMessage);
 
         // 150 DPI PNG at high quality. Raising RasterDpi enlarges every page image in memory,
         // because all pages are held in the returned list together.

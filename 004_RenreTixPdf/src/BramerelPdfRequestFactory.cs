@@ -48,8 +48,8 @@ public static class BramerelPdfRequestFactory
         if (!string.Equals(doc.Subject.SubjectKey, expectedSubjectKey, StringComparison.Ordinal))
             throw new InvalidOperationException("鑑定書の対象者が現在の入力と一致しません。鑑定を再実行してください。");
         // This builder only reads the single-reading document, so the Compatibility kind is
-        // refused while Reading and Complete pass.
-        if (kind == ReportExportKind.Compatibility)
+        // refused while the standard, summary and chart-detail kinds pass.
+        if (kind == ReportExportKind.CompatibilityReport)
             throw new ArgumentException("相性は FromCompatibility を使用してください。", nameof(kind));
         // The fortune document is optional, but when given it must belong to the same subject, so
         // year, month and day rows cannot come from another person.
@@ -137,9 +137,9 @@ public static class BramerelPdfRequestFactory
         T("卦の形の読み", string.Join("\n", doc.Shape.Select(s => s.Name + "：" + s.Text)));
 
         // 深読み（通常の鑑定書のときだけ載せる）
-        if (kind == ReportExportKind.Reading)
+        if (kind == ReportExportKind.StandardReport)
         {
-            // Deep-dive blocks are written only for the Reading kind, so the Complete report built
+            // Deep-dive blocks are written only for the standard kind, so the Complete report built
             // through FromReadingComplete leaves them out.
             foreach (var (heading, body) in BramerelDeepDive.ToReadingBlocks(doc.DeepDive, BramerelDeepDive.ReadingSections))
                 T(heading, body);
@@ -180,9 +180,9 @@ public static class BramerelPdfRequestFactory
         if (!RenreTix.Application.Operations.BramerelPremiumBuild.IsPremium)
             throw new InvalidOperationException("完全鑑定書はプロプレミアム版限定の機能です。プロプレミアム版でご利用いただけます。");
 
-        // Reusing the single-reading builder with the Complete kind keeps the subject checks and
+        // Reusing the single-reading builder with the chart-detail kind keeps the subject checks and
         // base rows identical, and leaves out the deep-dive text blocks.
-        var baseReq = FromReading(doc, expectedSubjectKey, ReportExportKind.Complete, outputDirectory,
+        var baseReq = FromReading(doc, expectedSubjectKey, ReportExportKind.ChartDetailReport, outputDirectory,
             chartSvgs, isTrial, profile, designThemeId, fortune);
         // ToList makes a new list, so adding rows does not change the base request's list; a null
         // list starts empty.
@@ -282,7 +282,7 @@ public static class BramerelPdfRequestFactory
         // The title joins both names, and Gender is null because the report covers two people.
         return new ReportExportRequest(
             a.DisplayName + "様＆" + b.DisplayName + "様", "相性鑑定", h.ProfileDisplayName, texts.ToString(),
-            lines, outputDirectory, ReportExportKind.Compatibility, profile, Normalize(chartSvgs), isTrial,
+            lines, outputDirectory, ReportExportKind.CompatibilityReport, profile, Normalize(chartSvgs), isTrial,
             DesignThemeId: designThemeId, Gender: null);
     }
 

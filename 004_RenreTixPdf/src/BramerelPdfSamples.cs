@@ -52,7 +52,7 @@ internal static class BramerelPdfSamples
             var leftPerson = new BramerelCompatibilityPerson("サンプル花子", "SAMPLE-A", Gender.Female);
             var rightPerson = new BramerelCompatibilityPerson("サンプル太郎", "SAMPLE-B", Gender.Male);
             var request = new BramerelCompatibilityRequest(leftPerson, rightPerson, MomentJst, profile, "二人の相性",
-                null, new CastRequest(CastMethod.CoinSimulation, "二人の相性", null, CoinSeed, null, offset));
+                null, new CastRequest(CastMethod.Coin, "二人の相性", null, CoinSeed, null, offset));
             var composer = new BramerelCompatibilityComposer(engine, repository);
             var compatibilityDocument = composer.Compose(request);
             // The subject key of the composed document, not the request's "SAMPLE-A" or
@@ -61,7 +61,7 @@ internal static class BramerelPdfSamples
         }
 
         var composerReading = new BramerelReadingComposer(engine, repository);
-        var readingRequest = new BramerelReadingRequest("サンプル花子", "SAMPLE-A", Gender.Female, "転職を考えています", Purpose.Career, MomentJst, profile, null, new CastRequest(CastMethod.CoinSimulation, "転職を考えています", null, CoinSeed, null, offset));
+        var readingRequest = new BramerelReadingRequest("サンプル花子", "SAMPLE-A", Gender.Female, "転職を考えています", Purpose.Work, MomentJst, profile, null, new CastRequest(CastMethod.Coin, "転職を考えています", null, CoinSeed, null, offset));
         var document = composerReading.Compose(readingRequest);
         // The "complete" kind always composes the fortune and hands the repository to the factory
         // as well.
@@ -69,16 +69,16 @@ internal static class BramerelPdfSamples
         {
             return BramerelPdfRequestFactory.FromReadingComplete(document, document.Subject.SubjectKey, repository, outputDir, designOptions, composerReading.ComposeFortune(document, null), isTrial, null, null);
         }
-        // Any unrecognised kind, including an empty one, falls to DetailedFortune; for example,
-        // "Chart-Detail" lowercases to "chart-detail" and selects ChartDetail.
+        // Any unrecognised kind, including an empty one, falls to StandardReport; for example,
+        // "Chart-Detail" lowercases to "chart-detail" and selects ChartDetailReport.
         var reportKind = kind.ToLowerInvariant() switch
         {
-            "summary" => ReportExportKind.Summary,
-            "chart-detail" => ReportExportKind.ChartDetail,
-            _ => ReportExportKind.DetailedFortune,
+            "summary" => ReportExportKind.SummaryReport,
+            "chart-detail" => ReportExportKind.ChartDetailReport,
+            _ => ReportExportKind.StandardReport,
         };
-        // Only ChartDetail gets a composed fortune; Summary and DetailedFortune pass null.
-        var fortune = reportKind == ReportExportKind.ChartDetail
+        // Only ChartDetailReport gets a composed fortune; SummaryReport and StandardReport pass null.
+        var fortune = reportKind == ReportExportKind.ChartDetailReport
             ? composerReading.ComposeFortune(document, null)
             : null;
         return BramerelPdfRequestFactory.FromReading(document, document.Subject.SubjectKey, reportKind, outputDir, designOptions, isTrial, null, null, fortune);

@@ -126,8 +126,8 @@ public sealed class BramerelPrepSheetPdfExporter : IPrepSheetPdfExporter
                                         // `Washi`, i = 2 is white again, so every second row is
                                         // shaded.
                                         string bg = i % 2 == 1 ? p.Washi : "#FFFFFF";
-                                        BramerelToolPdf.Body(table.Cell(), p, bg, cockpit.NearTiming[i].DateLabel, 8.6f, bold: false, verticalPadding: 3);
-                                        BramerelToolPdf.Body(table.Cell(), p, bg, cockpit.NearTiming[i].Text, 8.6f, bold: false, verticalPadding: 3);
+                                        BramerelToolPdf.Body(table.Cell(), p, bg, cockpit.NearTiming[i].DateLabel, 8.6f, bold: false, pad: 3);
+                                        BramerelToolPdf.Body(table.Cell(), p, bg, cockpit.NearTiming[i].Text, 8.6f, bold: false, pad: 3);
                                     }
                                 });
                             }

@@ -286,14 +286,14 @@ public sealed class BramerelTakujitsuReportPdfExporter : IBramerelTakujitsuRepor
                         Body(table.Cell(), palette, bg, $"{row.Date.Month}月{row.Date.Day}日",
                             8.6f, bold: hl);
                         Body(table.Cell(), palette, bg, row.Weekday, 8.6f,
-                            alignCenter: true,
-                            ink: row.Weekday == "日" ? palette.Enji : row.Weekday == "土" ? palette.Navy : null);
-                        Body(table.Cell(), palette, bg, row.DayPillar, 8.8f, alignCenter: true, bold: hl);
-                        Body(table.Cell(), palette, bg, row.XunKong, 8.8f, alignCenter: true);
-                        Body(table.Cell(), palette, bg, row.MonthBranch, 8.2f, alignCenter: true);
+                            center: true,
+                            color: row.Weekday == "日" ? palette.Enji : row.Weekday == "土" ? palette.Navy : null);
+                        Body(table.Cell(), palette, bg, row.DayPillar, 8.8f, center: true, bold: hl);
+                        Body(table.Cell(), palette, bg, row.XunKong, 8.8f, center: true);
+                        Body(table.Cell(), palette, bg, row.MonthBranch, 8.2f, center: true);
                         // Out-of-range notes use SubInk to mute them; in-range notes use the
                         // default ink.
-                        Body(table.Cell(), palette, bg, notes, 8.2f, false, ink: row.InHorizon ? null : palette.SubInk);
+                        Body(table.Cell(), palette, bg, notes, 8.2f, false, color: row.InHorizon ? null : palette.SubInk);
                     }
                 });
             });

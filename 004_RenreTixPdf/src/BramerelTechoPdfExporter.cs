@@ -302,11 +302,11 @@ public sealed class BramerelTechoPdfExporter : IBramerelTechoPdfExporter
                     });
                     foreach (BramerelTechoXunSegment seg in m.Segments)
                     {
-                        BramerelToolPdf.Body(table.Cell(), pal, "#FFFFFF", seg.XunLabel, 8.6f, bold: true, center: true, paddingV: 2f);
-                        BramerelToolPdf.Body(table.Cell(), pal, "#FFFFFF", seg.XunKong, 8.6f, bold: true, paddingV: 2f);
+                        BramerelToolPdf.Body(table.Cell(), pal, "#FFFFFF", seg.XunLabel, 8.6f, bold: true, center: true, pad: 2f);
+                        BramerelToolPdf.Body(table.Cell(), pal, "#FFFFFF", seg.XunKong, 8.6f, bold: true, pad: 2f);
                         // Only month and day are printed. A segment that began in the previous
                         // month therefore shows that month's number in its From part.
-                        BramerelToolPdf.Body(table.Cell(), pal, "#FFFFFF", $"{seg.From.Month}月{seg.From.Day}日〜{seg.To.Month}月{seg.To.Day}日", 8.4f, paddingV: 2f);
+                        BramerelToolPdf.Body(table.Cell(), pal, "#FFFFFF", $"{seg.From.Month}月{seg.From.Day}日〜{seg.To.Month}月{seg.To.Day}日", 8.4f, pad: 2f);
                     }
                 });
                 // A line height of 1.05 and 2pt vertical padding on every cell keep the day rows
@@ -347,16 +347,16 @@ public sealed class BramerelTechoPdfExporter : IBramerelTechoPdfExporter
                         string bg = (sekiiri ? "#EFEFEF" : ((i % 2 == 1) ? pal.Washi : "#FFFFFF"));
                         // Formats the day number with the invariant culture, independent of the
                         // current thread culture.
-                        BramerelToolPdf.Body(table.Cell(), pal, bg, d.Date.Day.ToString(global::System.Globalization.CultureInfo.InvariantCulture), 8.2f, bold: true, center: true, paddingV: 2f);
+                        BramerelToolPdf.Body(table.Cell(), pal, bg, d.Date.Day.ToString(global::System.Globalization.CultureInfo.InvariantCulture), 8.2f, bold: true, center: true, pad: 2f);
                         // Sunday is drawn in Enji and Saturday in Navy, matched by exact string
                         // comparison. Other weekdays pass null for the color.
-                        BramerelToolPdf.Body(table.Cell(), pal, bg, d.Weekday, 8.2f, bold: true, color: (d.Weekday == "日") ? pal.Enji : ((d.Weekday == "土") ? pal.Navy : null), paddingV: 2f);
-                        BramerelToolPdf.Body(table.Cell(), pal, bg, d.DayPillar, 8.4f, bold: true, center: true, paddingV: 2f);
-                        BramerelToolPdf.Body(table.Cell(), pal, bg, d.XunKong, 8.4f, bold: true, paddingV: 2f);
+                        BramerelToolPdf.Body(table.Cell(), pal, bg, d.Weekday, 8.2f, bold: true, color: (d.Weekday == "日") ? pal.Enji : ((d.Weekday == "土") ? pal.Navy : null), pad: 2f);
+                        BramerelToolPdf.Body(table.Cell(), pal, bg, d.DayPillar, 8.4f, bold: true, center: true, pad: 2f);
+                        BramerelToolPdf.Body(table.Cell(), pal, bg, d.XunKong, 8.4f, bold: true, pad: 2f);
                         // Centred only on term-entry rows, which sets apart the day on which the
                         // month branch changes.
-                        BramerelToolPdf.Body(table.Cell(), pal, bg, d.MonthBranch, 8f, bold: true, center: sekiiri, paddingV: 2f);
-                        BramerelToolPdf.Body(table.Cell(), pal, bg, d.Note, 7.8f, paddingV: 2f);
+                        BramerelToolPdf.Body(table.Cell(), pal, bg, d.MonthBranch, 8f, bold: true, center: sekiiri, pad: 2f);
+                        BramerelToolPdf.Body(table.Cell(), pal, bg, d.Note, 7.8f, pad: 2f);
                     }
                 });
             });

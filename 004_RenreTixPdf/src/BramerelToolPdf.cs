@@ -28,10 +28,10 @@ internal static class BramerelToolPdf
 
     /// <summary>断易の標準の鑑定者表記。</summary>
     public static readonly PractitionerProfile DefaultProfile = new(
-        DisplayName: "断易プロ鑑定",
-        OfficeName: "",
-        PublisherLine: "",
-        AccentColor: "#1F2A30",
+        Brand: "断易プロ鑑定",
+        ContactLine: "",
+        LicenseLine: "",
+        AccentColorHex: "#1F2A30",
         SealText: "断",
         Disclaimer: "本鑑定は伝統技法に基づく参考情報であり、医療・法律・投資等の専門判断の代替ではありません。");
 

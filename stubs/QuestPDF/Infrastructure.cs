@@ -23,14 +23,14 @@ public sealed class TextStyle
     internal float? Height { get; private init; }
     internal int? Weight { get; private init; }
 
-    public static TextStyle Default { get; } = new();
+    internal static TextStyle Default { get; } = new();
 
     public TextStyle FontFamily(string family) => new(this) { Family = family };
     public TextStyle FontSize(float size) => new(this) { Size = size };
     public TextStyle FontColor(string color) => new(this) { Color = color };
     public TextStyle LineHeight(float factor) => new(this) { Height = factor };
-    public TextStyle SemiBold() => new(this) { Weight = 600 };
-    public TextStyle Bold() => new(this) { Weight = 700 };
+    internal TextStyle SemiBold() => new(this) { Weight = 600 };
+    internal TextStyle Bold() => new(this) { Weight = 700 };
 
     private TextStyle() { }
     private TextStyle(TextStyle s) { Family = s.Family; Size = s.Size; Color = s.Color; Height = s.Height; Weight = s.Weight; }
@@ -56,7 +56,7 @@ public enum ImageCompressionQuality { High }
 /// <summary>Settings of GenerateImages: one image per page at RasterDpi.</summary>
 public sealed class ImageGenerationSettings
 {
-    public int RasterDpi { get; set; } = 288;
+    public int RasterDpi { get; set; } = 150;
     public ImageFormat ImageFormat { get; set; } = ImageFormat.Png;
     public ImageCompressionQuality ImageCompressionQuality { get; set; } = ImageCompressionQuality.High;
 }

@@ -117,16 +117,11 @@ internal sealed class MigraDocRenderer
         _sections[section] = page;
         var full = page.PageSize.Width - (2 * margin);
         var root = new Ctx(0, full, full, page.Style, null);
-        if (page.Head.Content != null)
-        {
-            section.PageSetup.TopMargin = Pt(margin + Measure(page, page.Head, root));
-            EmitAll(page.Head, section.Headers.Primary.Elements, root);
-        }
-        if (page.Foot.Content != null)
-        {
-            section.PageSetup.BottomMargin = Pt(margin + Measure(page, page.Foot, root));
-            EmitAll(page.Foot, section.Footers.Primary.Elements, root);
-        }
+        // A section without its own header or footer would repeat the previous section's: give it an empty one.
+        section.PageSetup.TopMargin = Pt(margin + Measure(page, page.Head, root));
+        EmitAll(page.Head, section.Headers.Primary.Elements, root);
+        section.PageSetup.BottomMargin = Pt(margin + Measure(page, page.Foot, root));
+        EmitAll(page.Foot, section.Footers.Primary.Elements, root);
         EmitAll(page.Body, section.Elements, root);
     }
 
@@ -135,11 +130,13 @@ internal sealed class MigraDocRenderer
         _pending = 0;
         Emit(slot, target, c);
         Flush(target, true);
+        if (target.Count == 0) target.AddParagraph().Format.Font.Size = Pt(1);
     }
 
     /// <summary>Height of a header or footer: laid out alone on a tall page and read back from the layout.</summary>
     private double Measure(PageDescriptor page, Slot slot, Ctx c)
     {
+        if (slot.Content == null) return 0;
         var doc = new MdDocument();
         Normal(doc);
         var section = NewSection(doc, page.PageSize, page.PageMargin, 5000);
@@ -303,7 +300,7 @@ internal sealed class MigraDocRenderer
                 for (var i = 0; i < lines.Length; i++)
                 {
                     if (i > 0) run.AddLineBreak();
-                    if (lines[i].Length > 0) run.AddText(Breakable(lines[i]));
+                    if (lines[i].Length > 0) run.AddText(lines[i]);
                 }
             }
         }
@@ -337,7 +334,7 @@ internal sealed class MigraDocRenderer
     {
         var style = s.Style?.Over(c.Style) ?? c.Style;
         var text = s.Content as TextDescriptor;
-        var width = text == null ? 0 : text.Runs.Max(r => r.Text?.Split('\n').Max(l => _measure.MeasureString(l, XFontOf(r.Span.Style.Over(style))).Width) ?? 0);
+        var width = text == null ? 0 : text.Runs.Sum(r => r.Text?.Split('\n').Max(l => _measure.MeasureString(l, XFontOf(r.Span.Style.Over(style))).Width) ?? 0);
         return width + s.ML + s.MR + s.PL + s.PR + 1;
     }
 

@@ -3,8 +3,8 @@
  * label/value rows, an explanation and the shared footnote. The two calendar cards read day labels
  * from BramerelToolLabels.DayOf, for one date or for seven consecutive dates. The hexagram and
  * key-relative cards go through ComposeDaily, which casts with a seed taken only from the date.
- * BuildTodayYong composes one reading per entry in YongPurposes and reuses the General reading for
- * the header and the General row.
+ * BuildTodayYong composes one reading per entry in YongPurposes and reuses the Fortune reading for
+ * the header and the Fortune row.
  */
 using RenreTix.Core.Domain;
 using RenreTix.Core.Services;
@@ -62,7 +62,7 @@ public static class BramerelSnsContentBuilder {
     }
 
     /// <summary>
-    /// This order is the row order of the key-relative card, and it must contain Purpose.General
+    /// This order is the row order of the key-relative card, and it must contain Purpose.Fortune
     /// for BuildTodayYong to reuse the general reading.
     /// </summary>
     public static readonly IReadOnlyList<Purpose> YongPurposes = new[] {
@@ -113,7 +113,7 @@ public static class BramerelSnsContentBuilder {
         var hx = generalDoc.Hexagram;
         var rows = new List<(string Label, string Value)>( );
         foreach ( var purpose in YongPurposes ) {
-            // The General row reuses the reading already composed; each of the other eight
+            // The Fortune row reuses the reading already composed; each of the other eight
             // purposes costs one more Compose call.
             var doc = purpose == Purpose.Fortune ? generalDoc : ComposeDaily( date, purpose, composer );
             var yong = doc.YongShen;

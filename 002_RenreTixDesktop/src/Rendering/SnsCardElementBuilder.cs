@@ -30,7 +30,7 @@ public static class SnsCardElementBuilder
         // The middle panel scales down vertically so the profile block stays inside the card
         // even when a page has several rows.
         var middle = new StackPanel { Width = inner, VerticalAlignment = VerticalAlignment.Center };
-        // The compact headline size is used only for the UpcomingDayClear template with exactly
+        // The compact headline size is used only for the TodayDay template with exactly
         // seven rows and a title that starts with the shown prefix.
         var isSummary = template == SnsCardTemplateKind.TodayDay && content.Rows.Count == 7 && content.Title.StartsWith("今週", StringComparison.Ordinal);
         middle.Children.Add(Text(content.Title, width * 0.044, muted, TextAlignment.Center, true));

@@ -18,7 +18,7 @@ using RenreTix.Application.Compatibility;
 using RenreTix.Application.Operations;
 using RenreTix.Application.Readings;
 using RenreTix.Core.Domain;
-//TEMPusing RenreTix.Pdf;
+using RenreTix.Pdf;
 using RenreTix.Presentation.Models;
 using FortuneKit.Application.Customers;
 using FortuneKit.Application.Practice;

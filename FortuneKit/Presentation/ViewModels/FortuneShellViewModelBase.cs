@@ -5,6 +5,7 @@ using FortuneKit.Application.Operations;
 using FortuneKit.Application.Startup;
 using FortuneKit.Diagnostics;
 using FortuneKit.Licensing;
+using FortuneKit.Pdf;
 using FortuneKit.Presentation.Models;
 using FortuneKit.Presentation.Services;
 using FortuneKit.Security;
@@ -246,7 +247,7 @@ public abstract partial class FortuneShellViewModelBase : ObservableObject
     }
 
     public IReadOnlyList<ReportDesignThemeInfo> DesignThemeOptions { get; } =
-        new List<ReportDesignThemeInfo>(); // TEMP until FortuneKit.Pdf exists
+        ReportDesignThemes.All.Select(t => new ReportDesignThemeInfo(t.Id, t.DisplayName)).ToList();
 
     [ObservableProperty] private string? _selectedDesignThemeId;
 

@@ -6,6 +6,7 @@ using RenreTix.Rulesets;
 using RenreTix.Text;
 using RenreTix.Text.Library;
 using RenreTix.Text.Models;
+using static RenreTix.Application.Readings.BramerelDeepDive;
 
 namespace RenreTix.Tests.Text;
 
@@ -15,20 +16,13 @@ public class TextRepositoryTests
     private static readonly BramerelEngine Engine =
         new(Path.Combine(AppContext.BaseDirectory, "resources", "masters", "solar_terms_24_jst_1900_2100.csv"));
 
-    private static readonly Dictionary<ShiYingRelation, string> ShiYingKanji = new()
-    {
-        [ShiYingRelation.YingGeneratesShi] = "応が世を生ずる", [ShiYingRelation.ShiGeneratesYing] = "世が応を生ずる",
-        [ShiYingRelation.ShiOvercomesYing] = "世が応を剋す", [ShiYingRelation.YingOvercomesShi] = "応が世を剋す",
-        [ShiYingRelation.BiHe] = "世応比和",
-    };
-
     [Fact]
     public void EmbeddedTextsValidateAgainstCoreMasters() =>
         Assert.Empty(new BramerelTextRepository().Validate(BramerelMasters.Default));
 
     /// <summary>
     /// 天地否 (六合, 乾宮三世, 子孫 hidden) with its third line moving: every kind of text is found under
-    /// the keys this chart gives.
+    /// the keys that this chart gives through the engine and the deep-dive key helpers.
     /// </summary>
     [Fact]
     public void ChartKeysFindEveryKindOfText()
@@ -39,15 +33,17 @@ public class TextRepositoryTests
         var text = new BramerelTextRepository();
         var hex = chart.PrimaryHexagram;
         var (shi, yong, moving) = (chart.Shi, chart.YongShen.Primary!, chart.Primary.Single(l => l.IsMoving));
+        var hidden = chart.Primary.First(l => l.Hidden is not null).Hidden;
         var facts = Engine.AnalyzeCompatibility(chart);
-        Assert.True(hex.IsLiuHe && chart.Shape.DuFa);
-
-        Assert.NotNull(text.FindYongState(yong.Relative.Kanji(), "wang", "work"));
-        Assert.NotNull(text.FindBeast(shi.Beast.Kanji(), "世爻"));
-        Assert.NotNull(text.FindShape("LIU_HE"));
-        var changes = chart.Changed.Lines[moving.Pos - 1].Relations.Select(r => text.FindChange(r.ToString())).OfType<ChangeEntry>().ToList();
-        Assert.NotEmpty(changes);
+        var relations = chart.Changed.Lines[moving.Pos - 1].Relations.Where(r => ChangeKey(r) is not null).ToList();
+        Assert.Contains("六合卦", ShapeKeys(hex, chart.Shape));
+        Assert.NotEmpty(relations);
         Assert.NotEmpty(chart.TimingCandidates);
+
+        Assert.NotNull(text.FindYongState(RelativeKey(yong.Relative), "wang", "work"));
+        Assert.NotNull(text.FindBeast(BeastKey(shi.Beast), "世爻"));
+        Assert.NotNull(text.FindShape("LIU_HE"));
+        Assert.All(relations, r => Assert.Equal(ChangeKey(r), text.FindChange(r.ToString())?.Name));
         Assert.All(chart.TimingCandidates, c => Assert.NotNull(text.FindTiming(c.RuleId)));
         Assert.NotNull(text.FindRelation("shiying", facts.ElementRelation.ToString()));
         Assert.NotNull(text.FindRelation("yong", facts.YongLevel!.Value.ToString()));
@@ -56,19 +52,19 @@ public class TextRepositoryTests
 
         Assert.Contains(hex.Name, HexagramPalaceLibrary.Find(hex.No)!.Title);
         Assert.Equal(8, HexagramPalaceLibrary.FindByPalace(hex.Palace.Kanji()).Count());
-        Assert.NotNull(BeastRelativeLibrary.Find(shi.Beast.Kanji(), shi.Relative.Kanji()));
-        Assert.All(changes, c => Assert.NotNull(ChangeRelativeLibrary.Find(c.Name, moving.Relative.Kanji())));
-        Assert.NotNull(ShapeThemeLibrary.Find("六合卦", "仕事・学業"));
-        Assert.NotNull(ShapeThemeLibrary.Find("独発", "仕事・学業"));
+        Assert.NotNull(BeastRelativeLibrary.Find(BeastKey(shi.Beast), RelativeKey(shi.Relative)));
+        Assert.All(relations, r => Assert.NotNull(ChangeRelativeLibrary.Find(ChangeKey(r), RelativeKey(moving.Relative))));
+        Assert.All(ShapeKeys(hex, chart.Shape), k => Assert.NotNull(ShapeThemeLibrary.Find(k, ThemeKey5(chart.Purpose))));
         Assert.All(chart.TimingCandidates, c => Assert.NotNull(YingqiRuleLibrary.FindByRule(c.RuleId)));
-        Assert.NotNull(YongMultiHiddenLibrary.FindMulti(yong.Relative.Kanji()));
+        Assert.NotNull(YongMultiHiddenLibrary.FindMulti(RelativeKey(yong.Relative)));
         Assert.NotNull(YongMultiHiddenLibrary.FindMultiState(chart.YongShen.Yong.Any(y => y.IsMoving) ? "動爻を含む" : "すべて静"));
-        Assert.NotNull(YongMultiHiddenLibrary.FindHiddenYong(chart.Primary.First(l => l.Hidden is not null).Hidden.Relative.Kanji()));
-        Assert.NotNull(ShiYingThemeLibrary.Find(ShiYingKanji[facts.ElementRelation], "仕事・転職"));
-        Assert.NotNull(CompatibilityShiYingLibrary.Find(ShiYingKanji[facts.ElementRelation], "仕事"));
-        Assert.NotNull(BranchContextLibrary.Find(chart.Header.DayBranch.Kanji(), "日辰"));
-        Assert.NotNull(BranchContextLibrary.Find(chart.Header.MonthBranch.Kanji(), "月建"));
-        Assert.NotNull(BranchContextLibrary.Find(yong.Branch.Kanji(), "用神"));
+        Assert.NotNull(YongMultiHiddenLibrary.FindHiddenYong(RelativeKey(hidden.Relative)));
+        Assert.NotNull(YongMultiHiddenLibrary.FindFly(FlyKey(hidden.FlyRelation)));
+        Assert.NotNull(ShiYingThemeLibrary.Find(ShiYingKey(facts.ElementRelation), ShiYingThemeKey(chart.Purpose)));
+        Assert.All(CompatThemeKeys, t => Assert.NotNull(CompatibilityShiYingLibrary.Find(ShiYingKey(facts.ElementRelation), t)));
+        Assert.NotNull(BranchContextLibrary.Find(BranchKey(chart.Header.DayBranch), "日辰"));
+        Assert.NotNull(BranchContextLibrary.Find(BranchKey(chart.Header.MonthBranch), "月建"));
+        Assert.NotNull(BranchContextLibrary.Find(BranchKey(yong.Branch), "用神"));
     }
 
     [Fact]

@@ -49,7 +49,7 @@ public static class UpdatePrompt
                     MessageBox.Show(owner, message, "更新の確認", MessageBoxButton.OK, MessageBoxImage.Information));
             }
             catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException or JsonException or IOException
-                                           or UriFormatException or InvalidOperationException)
+                                           or UriFormatException or InvalidOperationException or NotSupportedException)
             {
                 // 確認できないときは何も出さない。
             }

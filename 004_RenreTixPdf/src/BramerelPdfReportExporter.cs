@@ -81,7 +81,7 @@ public sealed class BramerelPdfReportExporter : IReadingReportExporter, IReading
         // created. Once rendering starts, the token is no longer consulted.
         Validate(request);
         cancellationToken.ThrowIfCancellationRequested();
-        if (IsComplete(request) && (!IsPremiumBuild || request.IsTrial)) throw new InvalidOperationException(CompleteRefusedMessage);
+        if (IsComplete(request) && !IsPremiumBuild) throw new InvalidOperationException(CompleteRefusedMessage);
 
         // Creates the output folder, including missing parent folders, so the first export into a
         // new location does not fail.
@@ -110,7 +110,7 @@ public sealed class BramerelPdfReportExporter : IReadingReportExporter, IReading
         // customer name still is.
         Validate(request, needDir: false);
         cancellationToken.ThrowIfCancellationRequested();
-        if (IsComplete(request) && (!IsPremiumBuild || request.IsTrial)) throw new InvalidOperationException(CompleteRefusedMessage);
+        if (IsComplete(request) && !IsPremiumBuild) throw new InvalidOperationException(CompleteRefusedMessage);
 
         // 150 DPI PNG at high quality. Raising RasterDpi enlarges every page image in memory,
         // because all pages are held in the returned list together.

@@ -79,7 +79,7 @@ public sealed class BramerelRulesetComparisonPdfExporter : IBramerelRulesetCompa
                     ("占的", c.PurposeLabel),
                     ("卦", c.HexagramLine),
                     ("比べた流派", $"{c.Columns.Count}通り（先頭が標準）"),
-                    ("標準と違いが出た流派", $"{c.DifferentColumnCount}通り"),
+                    ("標準と違う流派", $"{c.DifferentColumnCount}通り"),
                     ("作成日", DateTime.Now.ToString("yyyy年M月d日")),
                 ]));
                 BizPdf.Note(column, p, "次ページでは、標準の流派と、軸を1つずつ変えた流派を横に並べ、日辰・用神・世爻・動変・変爻の六親・応期の候補を比べています。標準と違う値は色を変えています。違いの出ない流派には、その理由を添えています。", 20);

@@ -300,7 +300,7 @@ internal sealed class MigraDocRenderer
                 for (var i = 0; i < lines.Length; i++)
                 {
                     if (i > 0) run.AddLineBreak();
-                    if (lines[i].Length > 0) run.AddText(lines[i]);
+                    if (lines[i].Length > 0) run.AddText(Breakable(lines[i]));
                 }
             }
         }

@@ -67,7 +67,7 @@ internal static class VerificationCli
             Kong: "辰巳",
             HexNo: 63,
             Palace: Trigram.Kan,
-            Gen: Generation.Third,
+            Gen: Generation.Shi3,
             Shi: 3,
             Ying: 6,
             PrimaryTopDown: Pair,
@@ -81,7 +81,7 @@ internal static class VerificationCli
             Kong: "辰巳",
             HexNo: 63,
             Palace: Trigram.Kan,
-            Gen: Generation.Third,
+            Gen: Generation.Shi3,
             Shi: 3,
             Ying: 6,
             PrimaryTopDown: Pair,
@@ -95,13 +95,13 @@ internal static class VerificationCli
             Kong: "申酉",
             HexNo: 56,
             Palace: Trigram.Li,
-            Gen: Generation.First,
+            Gen: Generation.Shi1,
             Shi: 1,
             Ying: 4,
             PrimaryTopDown: new[] { "玄武兄弟己巳火", "白虎子孫己未土", "螣蛇妻財己酉金", "勾陳妻財丙申金", "朱雀兄弟丙午火", "青龍子孫丙辰土" },
             Moving: new[] { 3 },
             ChangedNo: 35,
-            Purpose: Purpose.AnimalSearch),
+            Purpose: Purpose.LostItem),
         new(
             Id: "G5a",
             Moment: new DateTime(2025, 6, 10, 23, 30, 0),
@@ -110,7 +110,7 @@ internal static class VerificationCli
             Kong: "寅卯",
             HexNo: 1,
             Palace: Trigram.Qian,
-            Gen: Generation.Pure,
+            Gen: Generation.BenGong,
             Shi: 6,
             Ying: 3,
             PrimaryTopDown: Qian,
@@ -124,7 +124,7 @@ internal static class VerificationCli
             Kong: "寅卯",
             HexNo: 1,
             Palace: Trigram.Qian,
-            Gen: Generation.Pure,
+            Gen: Generation.BenGong,
             Shi: 6,
             Ying: 3,
             PrimaryTopDown: Qian,
@@ -147,7 +147,7 @@ internal static class VerificationCli
         string[] PrimaryTopDown,
         int[] Moving,
         int? ChangedNo,
-        Purpose Purpose = Purpose.General);
+        Purpose Purpose = Purpose.Fortune);
 
     /// <summary>
     /// One recorded assertion: Expected and Actual are kept as text so the serialized Checks list
@@ -199,7 +199,7 @@ internal static class VerificationCli
         // ---- ゴールデンケース -------------------------------------------------------------
         foreach (var golden in Goldens)
         {
-            // Each golden is composed with its own Purpose, which defaults to General; only G2
+            // Each golden is composed with its own Purpose, which defaults to Fortune; only G2
             // sets a different one.
             var document = Compose(golden.Moment, golden.Cast, golden.Purpose);
             Assert(checks, $"{golden.Id} 年月日時の干支", golden.Pillars, Pillars(document.Header));
@@ -224,9 +224,9 @@ internal static class VerificationCli
 
         const string ChangedGoldenA = "子孫辛卯木,妻財辛巳火,官鬼辛未土,官鬼庚辰土,子孫庚寅木,兄弟庚子水";
 
-        // G1a is composed again with the same General purpose to inspect the changed lines and
+        // G1a is composed again with the same Fortune purpose to inspect the changed lines and
         // single-line flags that the loop above does not look at.
-        var g1a = Compose(Goldens[0].Moment, Goldens[0].Cast, Purpose.General);
+        var g1a = Compose(Goldens[0].Moment, Goldens[0].Cast, Purpose.Fortune);
         Assert(checks, "G1a 変卦の六親・干支・五行(上爻→初爻)", ChangedGoldenA,
                string.Join(",", g1a.ChangedLines.OrderByDescending(l => l.Pos)
                    .Select(l => $"{l.Relative}{l.GanZhi}{l.BranchElement[^1]}")));
@@ -235,28 +235,28 @@ internal static class VerificationCli
         // to false.
         Assert(checks, "G1a 四爻（戊申）は寅月の月破", true, g1a.Lines[3].IsYueBreak);
 
-        var g1b = Compose(Goldens[1].Moment, Goldens[1].Cast, Purpose.General);
+        var g1b = Compose(Goldens[1].Moment, Goldens[1].Cast, Purpose.Fortune);
         Assert(checks, "G1b 四爻（戊申）は丑月で月破でない", false, g1b.Lines[3].IsYueBreak);
 
-        // G2 is the only AnimalSearch golden; Yong[0] and Strengths[0] are indexed directly, so
+        // G2 is the only LostItem golden; Yong[0] and Strengths[0] are indexed directly, so
         // both lists must be non-empty or the self-test throws.
-        var g2 = Compose(Goldens[2].Moment, Goldens[2].Cast, Purpose.AnimalSearch);
+        var g2 = Compose(Goldens[2].Moment, Goldens[2].Cast, Purpose.LostItem);
         Assert(checks, "G2 用神（財）の選定先は三爻", "三爻", g2.YongShen.Yong[0].PosLabel);
         Assert(checks, "G2 用神は旬空の事実フラグを持つ", true, g2.Strengths[0].Flags.Any(f => f.Contains("旬空")));
 
         // Same 23:30 moment as golden G5a, but with MidnightVariant: under the default profile the
         // golden expects day pillar 辛亥, while this profile must give 庚戌, the day G5b gets at
         // 22:30.
-        var g5a = Compose(Goldens[3].Moment, Goldens[3].Cast, Purpose.General, RenreTixfilePresets.MidnightVariant);
+        var g5a = Compose(Goldens[3].Moment, Goldens[3].Cast, Purpose.Fortune, RenreTixfilePresets.MidnightVariant);
         Assert(checks, "G5a 日界0時モードでは 23:30 でも庚戌日", "庚戌", g5a.Header.DayPillar);
-        var g5b = Compose(Goldens[4].Moment, Goldens[4].Cast, Purpose.General);
+        var g5b = Compose(Goldens[4].Moment, Goldens[4].Cast, Purpose.Fortune);
         // By the same indexing, Lines[2] is the third line.
         Assert(checks, "G5b 22:30 の三爻は暗動", true, g5b.Lines[2].IsAnDong);
 
         // The trial's fixed moment is checked through the composer alone; the expected text is the
         // four pillars, a slash, then XunKong.
         var trialMoment = ShellViewModel.TrialFixedMoment;
-        var trial = Compose(trialMoment, new[] { 8, 7, 8, 7, 7, 8 }, Purpose.General);
+        var trial = Compose(trialMoment, new[] { 8, 7, 8, 7, 7, 8 }, Purpose.Fortune);
         Assert(checks, "体験版固定日時 年月日時の干支・旬空", "丙午 戊戌 丙寅 乙未/戌亥",
                Pillars(trial.Header) + "/" + trial.Header.XunKong);
 
@@ -278,7 +278,7 @@ internal static class VerificationCli
             shell.SelectedCastMethodLabel = CastMethodCatalog.Labels[1];    // 手動
             // With use-now off, the shell reads the date and time text that ShowManual fills in.
             shell.IntakeUseNow = false;
-            shell.SelectedPurposeLabel = PurposeCatalog.LabelOf(Purpose.General);
+            shell.SelectedPurposeLabel = PurposeCatalog.LabelOf(Purpose.Fortune);
 
             // G1a を画面経路へ
             ShowManual(shell, Goldens[0].Moment, "7 8 9 8 7 6");
@@ -434,7 +434,7 @@ internal static class VerificationCli
             // comparisons make the other two flags false in that case as well.
             var momentFixed = document is not null && document.Header.MomentJst == ShellViewModel.TrialFixedMoment;
             var nameFixed = document?.Subject.DisplayName == "体験 太郎";
-            var purposeFixed = document?.Header.PurposeLabel == PurposeCatalog.LabelOf(Purpose.General);
+            var purposeFixed = document?.Header.PurposeLabel == PurposeCatalog.LabelOf(Purpose.Fortune);
 
             // Cleared first so the check reads only the message the compatibility command leaves.
             shell.StatusMessage = null;
@@ -508,11 +508,11 @@ internal static class VerificationCli
             {
                 var p = purpose.Trim();
                 // Accepts a label already in PurposeOptions (exact match) or an enum name
-                // (case-insensitive) turned into its label, e.g. "general" → Purpose.General → its
-                // label; Randomband is refused, Enum.TryParse also accepts numeric text, and
-                // anything else leaves the purpose unchanged.
+                // (case-insensitive) turned into its label, e.g. "fortune" → Purpose.Fortune → its
+                // label; Compatibility, which the purpose list leaves out, is refused, Enum.TryParse
+                // also accepts numeric text, and anything else leaves the purpose unchanged.
                 string? label = shell.PurposeOptions.Contains(p) ? p
-                    : Enum.TryParse<Purpose>(p, true, out var enumPurpose) && enumPurpose != Purpose.Randomband
+                    : Enum.TryParse<Purpose>(p, true, out var enumPurpose) && enumPurpose != Purpose.Compatibility
                         ? PurposeCatalog.LabelOf(enumPurpose)
                         : null;
                 if (label is not null) shell.SelectedPurposeLabel = label;

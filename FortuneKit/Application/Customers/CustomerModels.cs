@@ -5,7 +5,7 @@ namespace FortuneKit.Application.Customers;
 /// <summary>顧客検索の条件。Text は氏名・かなの部分一致（空なら全件）。</summary>
 public sealed record CustomerSearchQuery(string Text, int Take, int Skip);
 
-/// <summary>顧客一覧の 1 行。LastReadingTheme は最後に記録した鑑定のテーマ（なければ null）。</summary>
+/// <summary>顧客一覧の 1 行。LastReadingTheme は最後に記録した鑑定のテーマ（なければ null）。CreatedAt は登録日時。</summary>
 public sealed record CustomerSummaryDto(
     string CustomerId,
     string DisplayName,
@@ -13,7 +13,8 @@ public sealed record CustomerSummaryDto(
     DateOnly BirthDate,
     TimeOnly? BirthTime,
     Gender Gender,
-    string? LastReadingTheme);
+    string? LastReadingTheme,
+    DateTimeOffset CreatedAt);
 
 public sealed record CreateCustomerRequest(
     string DisplayName,

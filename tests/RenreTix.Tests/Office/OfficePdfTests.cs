@@ -1,5 +1,6 @@
 using System.Diagnostics;
 using FortuneKit.Domain;
+using FortuneKit.Pdf;
 using RenreTix.Application.Operations;
 using RenreTix.Application.Readings;
 using RenreTix.Core.Domain;
@@ -57,9 +58,10 @@ public class OfficePdfTests : IDisposable
     {
         var today = new DateOnly(2026, 3, 10);
         var snapshots = new EphemeralReadingSnapshotStore();
-        snapshots.Append("C1", ReadingSnapshotFactory.From(Compose("青木 一郎", "C1", new DateTime(2026, 1, 20, 10, 0, 0), 7), DateTimeOffset.Now));
+        snapshots.Append("C1", ReadingSnapshotFactory.From(Compose("青木 一郎", "C1", new DateTime(2026, 1, 20, 10, 0, 0), 1), DateTimeOffset.Now));
+        // C1's last reading changes strength when 清明 begins; C2 has a birthday in the month; C3 has neither.
         (string Id, string Name, DateOnly Birth)[] customers =
-            [("C1", "青木 一郎", new DateOnly(1980, 4, 2)), ("C2", "佐藤 花子", new DateOnly(1985, 9, 20))];
+            [("C1", "青木 一郎", new DateOnly(1980, 9, 2)), ("C2", "佐藤 花子", new DateOnly(1985, 4, 2)), ("C3", "田中 三郎", new DateOnly(1970, 8, 1))];
 
         var events = customers.SelectMany(c =>
         {
@@ -71,8 +73,18 @@ public class OfficePdfTests : IDisposable
 
         var text = PdfText(result.OutputPath);
         Assert.Contains("青木一郎様", text);
-        Assert.Contains("46歳の誕生日", text);
-        Assert.DoesNotContain("佐藤花子", text);
-        Assert.All(events, e => Assert.Contains(e.Title.Replace(" ", ""), text));
+        Assert.Contains("4月5日清明入りで月建が卯月から辰月へ", text);
+        Assert.Contains("佐藤花子様", text);
+        Assert.Contains("41歳の誕生日", text);
+        Assert.DoesNotContain("田中三郎", text);
+    }
+
+    [Fact]
+    public void DesignThemeIdsResolveAndAnUnknownIdFallsBackToTheDefault()
+    {
+        Assert.Same(BramerelPremiumDesignThemes.DokaKin, BramerelPremiumDesignThemes.Resolve(BramerelPremiumDesignThemeCatalog.DokaKinId));
+        Assert.Same(BramerelPremiumDesignThemes.RokkoSumi, BramerelPremiumDesignThemes.Resolve(BramerelPremiumDesignThemeCatalog.RokkoSumiId));
+        Assert.Same(ReportDesignThemes.Sumi, BramerelPremiumDesignThemes.Resolve("sumi"));
+        Assert.Same(ReportDesignThemes.Classic, BramerelPremiumDesignThemes.Resolve("no-such-theme"));
     }
 }

@@ -91,15 +91,6 @@ public class ReadingReportTests : IDisposable
     }
 
     [Fact]
-    public async Task CompleteReportIsRefusedForATrialRequest()
-    {
-        var request = Request("complete", trial: true, out _, out _);
-
-        await Assert.ThrowsAsync<InvalidOperationException>(() => new ExportPdfReportUseCase(_exporter).ExecuteAsync(request));
-        Assert.False(Directory.Exists(_dir) && Directory.EnumerateFiles(_dir, "*.pdf").Any());
-    }
-
-    [Fact]
     public async Task PreviewGivesOnePngPerPage()
     {
         var request = Request("summary", trial: true, out _, out _);

@@ -186,4 +186,15 @@ public sealed class ShellViewModelTests : IDisposable
         Assert.Contains(file, _shell.PdfStatusMessage);
         Assert.Equal(chosen, _shell.PdfSaveFolder);
     }
+
+    [Fact]
+    public async Task PdfCommand_RefusesTheCompleteReportInTrial()
+    {
+        ExecuteManualReading();
+
+        await _shell.ExportPdfReportCommand.ExecuteAsync("complete");
+
+        Assert.Empty(Directory.GetFiles(_dir, "*.pdf", SearchOption.AllDirectories));
+        Assert.Contains("プロプレミアム版限定", _shell.PdfStatusMessage);
+    }
 }

@@ -7,7 +7,9 @@
  * exports read the SQLite customer and practice stores and the JSON reading-snapshot and
  * cockpit-note stores through the registered use cases and stores; a customer's last reading is
  * the newest snapshot, recomposed by ReadingSnapshotRestorer. DesignThemeId, set by App from
- * --design-theme before any of these runs, goes into every request that takes a theme.
+ * --design-theme before any of these runs, goes into every request that takes a theme. Until the
+ * licence is activated, the PDFs carry the trial mark, and the text/RTF and iCalendar exports are
+ * refused with the shell's trial texts, as the shell refuses them.
  */
 using FortuneKit.Application.Customers;
 using FortuneKit.Application.Practice;
@@ -35,7 +37,7 @@ internal static class PremiumOfficeCli
         if (!TryReading(provider, name, purpose, castAt, seed, SampleMoment, out var doc)) return false;
         var content = BramerelRulesetComparisonBuilder.Build(doc, provider.GetRequiredService<BramerelReadingComposer>());
         var result = provider.GetRequiredService<IBramerelRulesetComparisonPdfExporter>().Export(
-            new BramerelRulesetPdfRequest(content, Path.GetFullPath(path), Profile(provider), DesignThemeId: DesignThemeId));
+            new BramerelRulesetPdfRequest(content, Path.GetFullPath(path), Profile(provider), IsTrial: IsTrial(provider), DesignThemeId: DesignThemeId));
         return Written(result.OutputPath, result.Message);
     }
 
@@ -51,7 +53,7 @@ internal static class PremiumOfficeCli
         var content = BramerelFamilyMatrixBuilder.Build(members, NowJst, RenreTixfilePresets.SeishuZosan,
             provider.GetRequiredService<IBramerelCompatibilityComposer>());
         var result = provider.GetRequiredService<IBramerelFamilyMatrixPdfExporter>().Export(
-            new BramerelFamilyPdfRequest(content, Path.GetFullPath(path), Profile(provider), DesignThemeId: DesignThemeId));
+            new BramerelFamilyPdfRequest(content, Path.GetFullPath(path), Profile(provider), IsTrial: IsTrial(provider), DesignThemeId: DesignThemeId));
         return Written(result.OutputPath, result.Message);
     }
 
@@ -75,7 +77,7 @@ internal static class PremiumOfficeCli
         var result = provider.GetRequiredService<IMailReadingPdfExporter>().Export(new MailReadingPdfRequest(
             customer, category.Label, target, draft.Text,
             Fill(templates.Greeting), Fill(templates.Closing), Fill(templates.Disclaimer),
-            Path.GetFullPath(path), Profile(provider)));
+            Path.GetFullPath(path), Profile(provider), IsTrial: IsTrial(provider)));
         return Written(result.OutputPath, result.Message);
     }
 
@@ -98,7 +100,7 @@ internal static class PremiumOfficeCli
             BramerelLecturerKitContentBuilder.BuildQuiz(doc, kitLevel),
             BramerelLecturerKitContentBuilder.BuildFaq(provider.GetRequiredService<BramerelTextRepository>()),
             kitLevel, doc.Subject!.DisplayName, doc.Header.MomentJst, Path.GetFullPath(path), Profile(provider),
-            DesignThemeId: DesignThemeId));
+            IsTrial: IsTrial(provider), DesignThemeId: DesignThemeId));
         return Written(result.OutputPath, result.Message);
     }
 
@@ -113,7 +115,7 @@ internal static class PremiumOfficeCli
         var events = Customers(provider).SelectMany(c => BramerelFollowUpDetector.Detect(engine, calendar,
             LastReading(provider, c), c.CustomerId, c.DisplayName, c.BirthDate, today, m)).ToList();
         var result = provider.GetRequiredService<IFollowUpCenterPdfExporter>().Export(
-            new FollowUpCenterPdfRequest(events, today, m, Path.GetFullPath(path), Profile(provider), DesignThemeId: DesignThemeId));
+            new FollowUpCenterPdfRequest(events, today, m, Path.GetFullPath(path), Profile(provider), IsTrial: IsTrial(provider), DesignThemeId: DesignThemeId));
         return Written(result.OutputPath, result.Message);
     }
 
@@ -145,7 +147,7 @@ internal static class PremiumOfficeCli
                 engine, calendar, masters, isAmbiguousMatch: matches.Count > 1));
         }
         var result = provider.GetRequiredService<IPrepSheetPdfExporter>().Export(
-            new PrepSheetPdfRequest(inputs, day, Path.GetFullPath(path), Profile(provider), DesignThemeId: DesignThemeId));
+            new PrepSheetPdfRequest(inputs, day, Path.GetFullPath(path), Profile(provider), IsTrial: IsTrial(provider), DesignThemeId: DesignThemeId));
         return Written(result.OutputPath, result.Message);
     }
 
@@ -174,13 +176,14 @@ internal static class PremiumOfficeCli
         if (!TryYear(year, NowJst.Year, out var y)) return false;
         if (!TryReading(provider, name, purpose, null, seed, new DateTime(y, 1, 1), out var doc)) return false;
         return WriteMonthly(provider, Path.GetFullPath(path), y, doc,
-            $"{y}年1月1日 0時00分・コイン法（種 {(string.IsNullOrWhiteSpace(seed) ? SampleSeed.ToString() : seed.Trim())}）");
+            $"{y}年1月1日 0時00分・コイン法（種 {(string.IsNullOrWhiteSpace(seed) ? SampleSeed.ToString() : seed.Trim())}）", IsTrial(provider));
     }
 
     /// <summary>鑑定文のテキスト（txt、既定・BOM 付き UTF-8）か RTF（rtf）。本文は画面の鑑定文と同じ組み方。</summary>
     public static bool ExportText(IServiceProvider provider, string path, string? format, string? name, string? purpose,
         string? castAt, string? seed)
     {
+        if (IsTrial(provider)) return Fail("テキスト/RTF書き出しはプロプレミアム版限定の機能です。プロプレミアム版でご利用いただけます。");
         if (!TryChoice(format, "形式（--format）", out var textFormat,
                 ("txt", TextReportFormat.Txt), ("text", TextReportFormat.Txt), ("rtf", TextReportFormat.Rtf))) return false;
         if (!TryReading(provider, name, purpose, castAt, seed, SampleMoment, out var doc)) return false;
@@ -194,6 +197,7 @@ internal static class PremiumOfficeCli
     /// <summary>予約を iCalendar（.ics）へ。from（既定は今日）から days 日（既定 30）。</summary>
     public static bool ExportIcs(IServiceProvider provider, string path, string? from, string? days)
     {
+        if (IsTrial(provider)) return Fail("予約のカレンダー書き出し（.ics）はプロプレミアム版限定の機能です。プロプレミアム版でご利用いただけます。");
         if (!TryDate(from, out var start, "開始日（--from）")) return false;
         if (!TryInt(days, 30, "日数（--days）", 1, int.MaxValue, out var d)) return false;
         var result = provider.GetRequiredService<IIcsExporter>().Export(new IcsExportRequest(
@@ -227,6 +231,7 @@ internal static class PremiumOfficeCli
         var directory = Path.GetFullPath(path);
         var snapshots = provider.GetRequiredService<IReadingSnapshotStore>();
         var composer = provider.GetRequiredService<BramerelReadingComposer>();
+        var trial = IsTrial(provider);
         var ok = true;
         foreach (var customer in customers)
         {
@@ -243,24 +248,24 @@ internal static class PremiumOfficeCli
                 var last = history.LastOrDefault()!;
                 ok &= kind switch
                 {
-                    PremiumBatchKind.Techo => WriteTecho(provider, directory, y, customer.DisplayName, DesignThemeId),
+                    PremiumBatchKind.Techo => WriteTecho(provider, directory, y, customer.DisplayName, DesignThemeId, trial),
                     PremiumBatchKind.Diff => WriteDiff(provider, directory, customer.DisplayName,
-                        history.Count > 1 ? history[^2] : null, last, DesignThemeId),
+                        history.Count > 1 ? history[^2] : null, last, DesignThemeId, trial),
                     _ => WriteMonthly(provider, directory, y,
                         BramerelRulesetComparisonBuilder.Compose(last.Chart.Profile, new DateTime(y, 1, 1), composer, last, last.Subject!),
-                        $"前回の立卦（{last.Header.MomentJst:yyyy/MM/dd HH:mm}）の卦を{y}年1月1日 0時00分に置いたもの"),
+                        $"前回の立卦（{last.Header.MomentJst:yyyy/MM/dd HH:mm}）の卦を{y}年1月1日 0時00分に置いたもの", trial),
                 };
             }
         }
         return ok;
     }
 
-    private static bool WriteMonthly(IServiceProvider provider, string directory, int year, BramerelReadingDocument doc, string basisNote)
+    private static bool WriteMonthly(IServiceProvider provider, string directory, int year, BramerelReadingDocument doc, string basisNote, bool isTrial)
     {
         var content = BramerelMonthlyDeepBuilder.Build(year, doc.Subject!.DisplayName, doc,
             provider.GetRequiredService<BramerelReadingComposer>(), provider.GetRequiredService<IBramerelCalendar>(), basisNote);
         var result = provider.GetRequiredService<IBramerelMonthlyDeepPdfExporter>().Export(
-            new BramerelMonthlyDeepPdfRequest(content, directory, Profile(provider), DesignThemeId: DesignThemeId));
+            new BramerelMonthlyDeepPdfRequest(content, directory, Profile(provider), IsTrial: isTrial, DesignThemeId: DesignThemeId));
         return Written(result.OutputPath, result.Message);
     }
 

@@ -5,11 +5,13 @@
  * and a value that is present but unusable is reported on the error stream with false as the
  * result (exit code 1). A reading is composed the way VerificationCli.PrepareShell has the shell
  * do it: サンプル 花子 (女), the standard rule set, 2026/10/19 14:30 and a coin cast from seed 12345
- * unless told otherwise. Each export prints the written path and returns true. The helpers here
+ * unless told otherwise. Each export prints the written path and returns true. Until the licence
+ * is activated, every PDF carries the trial mark (watermark and footer note). The helpers here
  * are shared with PremiumOfficeCli.
  */
 using FortuneKit.Application.Operations;
 using FortuneKit.Domain;
+using FortuneKit.Licensing;
 using RenreTix.Application.Operations;
 using RenreTix.Application.Readings;
 using RenreTix.Core.Domain;
@@ -41,7 +43,7 @@ internal static class ProToolsCli
         var content = BramerelCalendarBuilder.Build(y, m, provider.GetRequiredService<IBramerelCalendar>(),
             provider.GetRequiredService<BramerelMasters>());
         var result = provider.GetRequiredService<IBramerelCalendarPdfExporter>().Export(
-            new BramerelCalendarPdfRequest(content, Path.GetFullPath(path), Profile(provider)));
+            new BramerelCalendarPdfRequest(content, Path.GetFullPath(path), Profile(provider), IsTrial: IsTrial(provider)));
         return Written(result.OutputPath, result.Message);
     }
 
@@ -57,7 +59,7 @@ internal static class ProToolsCli
         var content = BramerelTakujitsuReportBuilder.Build(doc, start, d, provider.GetRequiredService<IBramerelCalendar>(),
             provider.GetRequiredService<BramerelMasters>());
         var result = provider.GetRequiredService<IBramerelTakujitsuReportPdfExporter>().Export(
-            new BramerelTakujitsuPdfRequest(content, Path.GetFullPath(path), Profile(provider)));
+            new BramerelTakujitsuPdfRequest(content, Path.GetFullPath(path), Profile(provider), IsTrial: IsTrial(provider)));
         return Written(result.OutputPath, result.Message);
     }
 
@@ -65,7 +67,7 @@ internal static class ProToolsCli
     public static bool ExportTecho(IServiceProvider provider, string path, string? year, string? name)
     {
         if (!TryYear(year, NowJst.Year, out var y)) return false;
-        return WriteTecho(provider, Path.GetFullPath(path), y, name?.Trim() ?? "", null);
+        return WriteTecho(provider, Path.GetFullPath(path), y, name?.Trim() ?? "", null, IsTrial(provider));
     }
 
     /// <summary>
@@ -84,24 +86,24 @@ internal static class ProToolsCli
             before = Compose(provider, after.Subject!.DisplayName, after.Chart.Purpose, priorMoment,
                 new CastRequest(CastMethod.Manual, ManualLines: lines, CastAt: new DateTimeOffset(priorMoment, JstOffset)));
         }
-        return WriteDiff(provider, Path.GetFullPath(path), after.Subject!.DisplayName, before, after, null);
+        return WriteDiff(provider, Path.GetFullPath(path), after.Subject!.DisplayName, before, after, null, IsTrial(provider));
     }
 
-    internal static bool WriteTecho(IServiceProvider provider, string directory, int year, string name, string? designThemeId)
+    internal static bool WriteTecho(IServiceProvider provider, string directory, int year, string name, string? designThemeId, bool isTrial)
     {
         var content = BramerelTechoBuilder.Build(year, name, provider.GetRequiredService<IBramerelCalendar>(),
             provider.GetRequiredService<BramerelMasters>());
         var result = provider.GetRequiredService<IBramerelTechoPdfExporter>().Export(
-            new BramerelTechoPdfRequest(content, directory, Profile(provider), DesignThemeId: designThemeId));
+            new BramerelTechoPdfRequest(content, directory, Profile(provider), IsTrial: isTrial, DesignThemeId: designThemeId));
         return Written(result.OutputPath, result.Message);
     }
 
     internal static bool WriteDiff(IServiceProvider provider, string directory, string name,
-        BramerelReadingDocument? before, BramerelReadingDocument after, string? designThemeId)
+        BramerelReadingDocument? before, BramerelReadingDocument after, string? designThemeId, bool isTrial)
     {
         var result = provider.GetRequiredService<IBramerelDiffReportPdfExporter>().Export(
             new BramerelDiffPdfRequest(BramerelDiffBuilder.Build(name, before, after), directory, Profile(provider),
-                DesignThemeId: designThemeId));
+                IsTrial: isTrial, DesignThemeId: designThemeId));
         return Written(result.OutputPath, result.Message);
     }
 
@@ -141,6 +143,10 @@ internal static class ProToolsCli
 
     internal static PractitionerProfile Profile(IServiceProvider provider)
         => provider.GetRequiredService<IPractitionerProfileStore>().Load();
+
+    /// <summary>ライセンス未認証（体験版）か。書き出し 1 回につき 1 度だけ読む。</summary>
+    internal static bool IsTrial(IServiceProvider provider)
+        => !provider.GetRequiredService<GetLicenseStatusUseCase>().Execute().IsActivated;
 
     /// <summary>書き出し先を 1 行で出して true。書けなかった（パスが空の）ときは理由をエラー出力へ出して false。</summary>
     internal static bool Written(string outputPath, string message)

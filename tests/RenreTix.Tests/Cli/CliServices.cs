@@ -5,9 +5,11 @@ using FortuneKit.Application.Practice;
 using FortuneKit.Data.Customers;
 using FortuneKit.Data.Practice;
 using FortuneKit.Data.Sqlite;
+using FortuneKit.Licensing;
 using FortuneKit.Presentation.Services;
 using Microsoft.Extensions.DependencyInjection;
 using RenreTix.Application.Compatibility;
+using RenreTix.Application.Licensing;
 using RenreTix.Application.Operations;
 using RenreTix.Application.Readings;
 using RenreTix.Core.Services;
@@ -21,7 +23,8 @@ namespace RenreTix.Tests.Cli;
 /// <summary>
 /// The container the command-line handlers receive, registered as App.ConfigureServices does, with
 /// the platform paths under a temporary folder and without the WPF services (dialogs, main window,
-/// SNS card renderer) and the licence, AI and backup services no handler resolves.
+/// SNS card renderer) and the AI and backup services no handler resolves. No licence token is
+/// stored, so the handlers run as an install that was never activated.
 /// </summary>
 public sealed class CliServices : IDisposable
 {
@@ -38,6 +41,10 @@ public sealed class CliServices : IDisposable
         PremiumReadingLibrary.Enabled = AppEdition.IsPremium;
         string P(string name) => Path.Combine(Folder, name);
         var services = new ServiceCollection();
+        services.AddSingleton<ILicenseService, LicenseService>();
+        services.AddSingleton<ILicenseManager>(sp => new LicenseManager(
+            sp.GetRequiredService<ILicenseService>(), BramerelLicensing.PublicKeyPem, P("license-token.txt")));
+        services.AddTransient<GetLicenseStatusUseCase>();
         services.AddSingleton(_ => BramerelMasters.Default);
         services.AddSingleton<IBramerelEngine>(sp => new BramerelEngine(
             Path.Combine(AppContext.BaseDirectory, "resources", "masters", "solar_terms_24_jst_1900_2100.csv"),
@@ -87,16 +94,13 @@ public sealed class CliServices : IDisposable
         Directory.Delete(Folder, true);
     }
 
-    /// <summary>The files written into Output, by extension.</summary>
-    public string[] Written(string extension)
-        => Directory.Exists(Output) ? Directory.GetFiles(Output, "*." + extension) : [];
+    /// <summary>The files written into Output (or a folder under it), by extension.</summary>
+    public string[] Written(string extension, string folder = "")
+        => Directory.Exists(Path.Combine(Output, folder)) ? Directory.GetFiles(Path.Combine(Output, folder), "*." + extension) : [];
 
-    /// <summary>The single file written into Output, read back as text (PDFs through pdftotext), without white space.</summary>
-    public string SingleText(string extension)
-    {
-        var path = Assert.Single(Written(extension));
-        return new string(Text(path).Where(c => !char.IsWhiteSpace(c)).ToArray());
-    }
+    /// <summary>The single file written there, read back as text (PDFs through pdftotext), without white space.</summary>
+    public string SingleText(string extension, string folder = "")
+        => new(Text(Assert.Single(Written(extension, folder))).Where(c => !char.IsWhiteSpace(c)).ToArray());
 
     public static string Text(string path)
     {

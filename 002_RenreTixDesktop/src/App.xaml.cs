@@ -398,7 +398,7 @@ public partial class App : System.Windows.Application
         var shell = _serviceProvider.GetRequiredService<ShellViewModel>();
         if (openScreenKey is not null)
         {
-            RenreTix.Desktop.Cli.VerificationCli.ApplyScreen(shell, openScreenKey, keepTrial: false);
+            RenreTix.Desktop.Cli.VerificationCli.ApplyScreen(shell, openScreenKey, keepTrial: true);
         }
 
         // The main window is shown before the update check starts, so that window is available to

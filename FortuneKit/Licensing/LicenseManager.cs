@@ -1,17 +1,7 @@
 namespace FortuneKit.Licensing;
 
-public enum LicenseState
-{
-    Trial,
-    Activated,
-}
-
-public sealed record LicenseStatus(LicenseState State, string Detail, string? Serial)
-{
-    public bool IsActivated => State == LicenseState.Activated;
-}
-
-public sealed record LicenseActivationResult(bool IsActivated, string Detail);
+/// <summary>認証の状態と認証の結果。Detail は画面に出す説明（認証できなければその理由）。</summary>
+public sealed record LicenseStatus(bool IsActivated, string Detail);
 
 public sealed record ManualActivationRequest(string RequestCode);
 
@@ -20,7 +10,7 @@ public interface ILicenseManager
     ManualActivationRequest CreateRequest(string productName, string computerName);
 
     /// <summary>トークン（ファイルパスまたは本文）を検証し、有効ならトークンの保存先へ書き込む。</summary>
-    LicenseActivationResult Activate(string tokenPathOrText);
+    LicenseStatus Activate(string tokenPathOrText);
 
     /// <summary>保存済みトークンを検証し直した状態。トークンがないか無効なら体験版。</summary>
     LicenseStatus GetStatus();
@@ -37,7 +27,7 @@ public sealed class LicenseManager(ILicenseService service, string publicKeyPem,
     public ManualActivationRequest CreateRequest(string productName, string computerName)
         => new(service.CreateRequestCode(productName, computerName));
 
-    public LicenseActivationResult Activate(string tokenPathOrText)
+    public LicenseStatus Activate(string tokenPathOrText)
     {
         var text = tokenPathOrText ?? "";
         try
@@ -50,17 +40,17 @@ public sealed class LicenseManager(ILicenseService service, string publicKeyPem,
         }
 
         var check = Check(text.Trim());
-        if (!check.IsActivated) return new(false, check.Detail);
+        if (!check.IsActivated) return check;
 
         var folder = Path.GetDirectoryName(Path.GetFullPath(tokenPath));
         if (!string.IsNullOrEmpty(folder)) Directory.CreateDirectory(folder);
         File.WriteAllText(tokenPath, text.Trim());
-        return new(true, check.Detail);
+        return check;
     }
 
     public LicenseStatus GetStatus()
     {
-        if (!File.Exists(tokenPath)) return new(LicenseState.Trial, "体験版（未認証）", null);
+        if (!File.Exists(tokenPath)) return new(false, "体験版（未認証）");
         var status = Check(File.ReadAllText(tokenPath).Trim());
         return status.IsActivated ? status : status with { Detail = "体験版（保存済みトークンが無効: " + status.Detail + "）" };
     }
@@ -68,12 +58,12 @@ public sealed class LicenseManager(ILicenseService service, string publicKeyPem,
     private LicenseStatus Check(string token)
     {
         var check = service.Verify(token, publicKeyPem);
-        if (check.Payload is not { } payload) return new(LicenseState.Trial, check.Detail, null);
+        if (check.Payload is not { } payload) return new(false, check.Detail);
 
         var separator = payload.RequestCode.LastIndexOf(':');
         var product = separator < 0 ? "" : payload.RequestCode[..separator];
         if (separator < 0 || service.CreateRequestCode(product, ThisComputerName) != payload.RequestCode)
-            return new(LicenseState.Trial, "このトークンは別の端末の認証要求に対して発行されたものです。", null);
-        return new(LicenseState.Activated, $"認証済み（シリアル {payload.Serial}）", payload.Serial);
+            return new(false, "このトークンは別の端末の認証要求に対して発行されたものです。");
+        return new(true, $"認証済み（シリアル {payload.Serial}）");
     }
 }

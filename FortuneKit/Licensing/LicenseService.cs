@@ -9,12 +9,11 @@ namespace FortuneKit.Licensing;
  * Offline activation.
  *
  * Request code: "<product>:" + 16 base32 characters in four groups of four, taken from
- * SHA-256("FortuneKit.Licensing.Request|<product>|<computer>"), e.g. "PRO-LICENSE:7K2Q-M4XA-91ZC-PQ3D".
+ * SHA-256("FortuneKit.Licensing.Request|<product>|<computer>"), e.g. "PRO-LICENSE:7K2Q-M4XA-9HZC-PQ3D".
  * The same product and computer name always give the same code.
  *
  * Token: base64url(payload) + "." + base64url(signature), without padding.
- *   payload   = UTF-8 JSON {"requestCode":"<request code>","serial":"<serial>","issued":"<ISO 8601>"}
- *               (requestCode and serial are required; issued is informative only).
+ *   payload   = UTF-8 JSON {"requestCode":"<request code>","serial":"<serial>"} (other fields are ignored).
  *   signature = ECDSA P-256 over SHA-256 of the ASCII text of the first part (the base64url payload),
  *               in IEEE P1363 form (r || s, 64 bytes): .NET ECDsa.SignData(bytes, SHA256) gives this.
  * A token is valid only when the signature verifies against the public key given to LicenseManager
@@ -30,13 +29,9 @@ public interface ILicenseService
 
 public sealed record LicenseTokenPayload(
     [property: JsonPropertyName("requestCode")] string RequestCode,
-    [property: JsonPropertyName("serial")] string Serial,
-    [property: JsonPropertyName("issued")] string? Issued);
+    [property: JsonPropertyName("serial")] string Serial);
 
-public sealed record LicenseTokenCheck(LicenseTokenPayload? Payload, string Detail)
-{
-    public bool IsValid => Payload is not null;
-}
+public sealed record LicenseTokenCheck(LicenseTokenPayload? Payload, string Detail);
 
 public sealed class LicenseService : ILicenseService
 {

@@ -8,7 +8,7 @@ public sealed class CreateManualActivationRequestUseCase(ILicenseManager manager
 
 public sealed class ActivateLicenseUseCase(ILicenseManager manager)
 {
-    public LicenseActivationResult Execute(string tokenPathOrText) => manager.Activate(tokenPathOrText);
+    public LicenseStatus Execute(string tokenPathOrText) => manager.Activate(tokenPathOrText);
 }
 
 public sealed class GetLicenseStatusUseCase(ILicenseManager manager)

@@ -15,7 +15,7 @@ public sealed partial class OfflineSocialPostComposer : ISocialPostGenerator
     public Task<SocialPostDraft> GenerateAsync(SocialPostRequest request, CancellationToken cancellationToken = default)
         => Task.FromResult(new SocialPostDraft(Compose(request), Mode));
 
-    public string Compose(SocialPostRequest request)
+    private static string Compose(SocialPostRequest request)
     {
         var topic = RemoveForbiddenTerms(request.TopicSummary, request.ForbiddenTerms);
         var text = new StringBuilder();
@@ -30,7 +30,7 @@ public sealed partial class OfflineSocialPostComposer : ISocialPostGenerator
     /// <summary>
     /// 禁止語をすべて取り除く。空白で区切られた語（姓・名など二文字以上）も一つずつ取り除く。
     /// </summary>
-    public static string RemoveForbiddenTerms(string text, IReadOnlyList<string>? forbiddenTerms)
+    internal static string RemoveForbiddenTerms(string text, IReadOnlyList<string>? forbiddenTerms)
     {
         var terms = (forbiddenTerms ?? [])
             .Where(t => !string.IsNullOrWhiteSpace(t))

@@ -14,7 +14,7 @@ public sealed partial class OfflineTextPolisher(string disclaimerSentence) : ILo
     public Task<PolishReadingTextResult> PolishAsync(string text, CancellationToken cancellationToken = default)
         => Task.FromResult(new PolishReadingTextResult(Polish(text), Mode));
 
-    public string Polish(string text)
+    private string Polish(string text)
     {
         var lines = text.Replace("\r\n", "\n").Replace('\r', '\n').Split('\n')
             .Select(line => Spaces().Replace(line, " ").TrimEnd());

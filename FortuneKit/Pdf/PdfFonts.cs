@@ -7,7 +7,7 @@ public static class PdfFonts
 
     /// <summary>
     /// fontDir にある files を family の名で登録する（太さはファイルから読む）。無いファイルは飛ばし、
-    /// その太さはシステムの IPAex 明朝・ゴシックで代用される。同じファイルは一度だけ読む。
+    /// 同じファイルは一度だけ読む。
     /// </summary>
     public static void EnsureRegistered(string family, string fontDir, string[] files)
     {

@@ -14,12 +14,7 @@ public static class ReportDesignThemes
         new PdfPalette("#1F2A44", "#B08D3C", "#8B2E2E", "#D9D3C4", "#F6F1E6", "#1A1A1A", "#5B5B5B"),
         "", "#FFFFFF");
 
-    public static ReportDesignTheme Sumi { get; } = new(
-        "sumi", "墨（モノクロ印刷向け）",
-        new PdfPalette("#222222", "#777777", "#444444", "#CCCCCC", "#F2F2F2", "#111111", "#555555"),
-        "", "#FFFFFF");
-
-    public static IReadOnlyList<ReportDesignTheme> All { get; } = [Classic, Sumi];
+    public static IReadOnlyList<ReportDesignTheme> All { get; } = [Classic];
 
     /// <summary>id（大文字小文字を問わない）のテーマ。null や未知の id は既定テーマ。</summary>
     public static ReportDesignTheme Resolve(string? id) =>

@@ -6,7 +6,7 @@ namespace FortuneKit.Security;
 /// <summary>バックアップファイルの形式。Magic はファイル先頭に置く識別文字列。</summary>
 public sealed record BackupFormat(string Magic);
 
-public sealed record BackupResult(string OutputPath, long BytesWritten);
+public sealed record BackupResult(string OutputPath);
 
 public interface IApplicationBackupService
 {
@@ -55,7 +55,7 @@ public sealed class EncryptedBackupService(string databasePath, BackupFormat for
             output.Write(tag);
             output.Write(cipher);
         }
-        return new BackupResult(outputPath, new FileInfo(outputPath).Length);
+        return new BackupResult(outputPath);
     }
 
     public void Restore(string backupPath)

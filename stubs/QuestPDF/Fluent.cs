@@ -60,7 +60,7 @@ public sealed class RowDescriptor
         return slot;
     }
 
-    public IContainer RelativeItem(float size = 1) => Add('r', size);
+    public IContainer RelativeItem() => Add('r', 1);
     public IContainer ConstantItem(float size) => Add('c', size);
     public IContainer AutoItem() => Add('a', 0);
 }

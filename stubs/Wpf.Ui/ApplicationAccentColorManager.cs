@@ -2,7 +2,7 @@
  * Stand-in for the WPF-UI package (Wpf.Ui.Appearance), which is not served here. It holds only what
  * the program calls: Apply puts the accent colour into the application's resources, under the
  * SystemAccentColor key and as a brush, so any control that names those keys takes the colour. The
- * theme is taken as the real call takes it; this stand-in has one accent for both.
+ * theme is taken as the real call takes it; the program asks only for Light.
  */
 using System.Windows;
 using System.Windows.Media;
@@ -13,7 +13,6 @@ namespace Wpf.Ui.Appearance;
 public enum ApplicationTheme
 {
     Light,
-    Dark,
 }
 
 public static class ApplicationAccentColorManager
@@ -22,7 +21,7 @@ public static class ApplicationAccentColorManager
     /// Sets the accent colour in Application.Current.Resources. With no running application there
     /// are no resources to set, and nothing happens.
     /// </summary>
-    public static void Apply(Color systemAccent, ApplicationTheme applicationTheme = ApplicationTheme.Light)
+    public static void Apply(Color systemAccent, ApplicationTheme applicationTheme)
     {
         var resources = System.Windows.Application.Current?.Resources;
         if (resources is null) return;

@@ -18,7 +18,7 @@ namespace RenreTix.Application.Compatibility;
 public sealed class BramerelCompatibilityComposer(IBramerelEngine engine, BramerelTextRepository text) : IBramerelCompatibilityComposer
 {
     /// <summary>
-    /// A fixed +09:00 offset, applied when MomentJst becomes a DateTimeOffset for a current-time
+    /// A fixed +09:00 offset, applied when MomentJst becomes a DateTimeOffset for a coin
     /// cast.
     /// </summary>
     static readonly TimeSpan JstOffset = TimeSpan.FromHours(9);
@@ -33,7 +33,7 @@ public sealed class BramerelCompatibilityComposer(IBramerelEngine engine, Bramer
 
     public BramerelCompatibilityDocument Compose(BramerelCompatibilityRequest request)
     {
-        // A supplied cast is used first, then a supplied cast request. Otherwise a current-time
+        // A supplied cast is used first, then a supplied cast request. Otherwise a coin
         // cast is made at MomentJst, with a blank question passed as null. The kind is reset to
         // Unspecified because DateTimeOffset rejects a Utc or Local value whose offset differs
         // from the one given.

@@ -2,7 +2,7 @@
  * Picks up to six recently registered distinct customers and builds a compatibility reading for
  * every unordered pair among them. SelectRecent drops blank names, orders customers newest first
  * and keeps one entry per customer ID. Build then makes a seed for each pair from the two sorted
- * IDs and the date. It passes that seed to the composer through a Meihua cast request. From the
+ * IDs and the date. It passes that seed to the composer through a Coin cast request. From the
  * resulting document it takes the family and total scores, the theme scores and a formatted
  * hexagram line.
  */

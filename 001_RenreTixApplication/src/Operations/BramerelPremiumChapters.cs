@@ -79,8 +79,8 @@ public static class BramerelPremiumChapters
             // この六親がどの占的で用いられるか
             var purposeUses = new List<string>();
             // Every purpose is checked against its use-god rule. For example, a
-            // Gender rule with male QiCai and female GuanGui lists that purpose under QiCai with
-            // （男性） and under GuanGui with （女性）.
+            // Gender rule with male Qicai and female Guangui lists that purpose under Qicai with
+            // （男性） and under Guangui with （女性）.
             foreach (var purpose in Enum.GetValues<Purpose>())
             {
                 var rule = m.YongShen.Rule(purpose);

@@ -61,7 +61,7 @@ public static class RationaleLabels
 
     /// <summary>
     /// Every key returned here must be one that ThemeLabel knows. Compatibility shares the love
-    /// key, and Personal, Realty and all weather purposes fall to "general".
+    /// key, and Fortune, Housing and all weather purposes fall to "general".
     /// </summary>
     public static string ThemeKey(Purpose purpose) => purpose switch
     {
@@ -166,7 +166,7 @@ public static class RationaleLabels
 
     /// <summary>
     /// A moving factor with a null SourcePos passes 0 to PosLabel and so reads as an unknown
-    /// position. ChangedRelation appends a colon and the change label only when Change has a value.
+    /// position. Change appends a colon and the change label only when Change has a value.
     /// For example, Change = JinShen gives the base text followed by "：進神".
     /// </summary>
     public static string FactorLabel(StrengthFactor factor) => factor.Kind switch
@@ -226,7 +226,7 @@ public static class RationaleLabels
     {
         // Day gives the day suffix, and every other unit gives the month suffix.
         string unitLabel = unit == TimingUnit.Day ? "日" : "月";
-        // ExitKong and ExitMonth ignore the unit. For example, Clash with Day gives "冲日".
+        // ChuXun and ChuYue ignore the unit. For example, Chong with Day gives "冲日".
         return kind switch
         {
             TimingKind.Zhi => "値" + unitLabel,

@@ -226,7 +226,7 @@ public sealed class BramerelMasters
             {
                 // The order of these tests matters: same element first, then month generates line,
                 // then line generates month, then line overcomes month. Every remaining pair falls
-                // to Killing.
+                // to Si.
                 WangShuai5 expect = sh == dh ? WangShuai5.Wang
                     : Wuxing.Generates(sh) == dh ? WangShuai5.Xiang
                     : Wuxing.Generates(dh) == sh ? WangShuai5.Xiu

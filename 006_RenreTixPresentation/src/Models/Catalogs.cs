@@ -14,7 +14,7 @@ namespace RenreTix.Presentation.Models;
 public static class PurposeCatalog
 {
     /// <summary>
-    /// Trial is filtered out, so the combo never offers it; the other values keep enum declaration
+    /// Compatibility is filtered out, so the combo never offers it; the other values keep enum declaration
     /// order.
     /// </summary>
     public static IReadOnlyList<Purpose> All { get; } =

@@ -105,7 +105,7 @@ public static class MasterCatalog
             var rule = masters.YongShen.Rule(p);
             string target;
             string gen = "", cons = "", cho = "";
-            // In TimeMonth mode the target is the 世 line itself, so the role columns hold fixed
+            // In Shi mode the target is the 世 line itself, so the role columns hold fixed
             // descriptive text instead of relatives looked up from the table.
             if (rule.Mode == YongMode.Shi) { target = "世爻"; gen = "世を生ずる爻"; cons = "世を剋する爻"; cho = "忌神を生ずる爻"; }
             else
@@ -116,7 +116,7 @@ public static class MasterCatalog
                 // With no female relative the female side falls back to the male one, so the two
                 // differ only when the rule names a distinct female relative.
                 var female = rule.RelativeFemale ?? male;
-                // The target names both relatives only in RelativeGendered mode with differing
+                // The target names both relatives only in Gender mode with differing
                 // relatives, and otherwise it shows just the male relative.
                 target = rule.Mode == YongMode.Gender && male != female
                     ? $"男性は{BramerelGlyphs.Kanji(male)}・女性は{BramerelGlyphs.Kanji(female)}"

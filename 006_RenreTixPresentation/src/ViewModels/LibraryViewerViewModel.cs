@@ -18,7 +18,6 @@ public sealed partial class LibraryViewerViewModel : ObservableObject
     [ObservableProperty] private string _selectedCategory = AllCategories;
     [ObservableProperty] private string _searchText = "";
     [ObservableProperty] private PremiumReadingEntry? _selectedEntry;
-    [ObservableProperty] private bool _hasChart;
 
     public LibraryViewerViewModel()
     {
@@ -33,7 +32,6 @@ public sealed partial class LibraryViewerViewModel : ObservableObject
     public void SetDocument(BramerelReadingDocument? document)
     {
         RelatedEntries.Clear();
-        HasChart = document is not null;
         if (document is null) return;
         foreach (var entry in BramerelDeepDive.RelatedEntries(document.Chart)) RelatedEntries.Add(entry);
     }

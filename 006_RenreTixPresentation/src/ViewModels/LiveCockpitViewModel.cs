@@ -20,14 +20,12 @@ public sealed partial class LiveCockpitViewModel : ObservableObject
     private string _customerId = "";
     private string _readingText = "";
 
-    [ObservableProperty] private bool _hasChart;
     [ObservableProperty] private string _subjectLine = "";
     [ObservableProperty] private string _hexagramLine = "";
     [ObservableProperty] private string _yongLine = "";
     [ObservableProperty] private string _strengthLine = "";
     [ObservableProperty] private string _calendarLine = "";
     [ObservableProperty] private string _selectedThemeLabel = BramerelCockpitThemes.Labels[0];
-    [ObservableProperty] private bool _isTimerRunning;
     [ObservableProperty] private string _elapsedLabel = "00:00";
     [ObservableProperty] private string _noteText = "";
     [ObservableProperty] private string _noteStatus = "";
@@ -49,7 +47,6 @@ public sealed partial class LiveCockpitViewModel : ObservableObject
 
         _customerId = customerId;
         _readingText = document is null ? "" : autoNarrative ?? "";
-        HasChart = document is not null;
         var snapshot = document is null ? null : BramerelCockpitSnapshotBuilder.Build(document);
         SubjectLine = snapshot?.SubjectLine ?? "";
         HexagramLine = snapshot?.HexagramLine ?? "";
@@ -102,7 +99,6 @@ public sealed partial class LiveCockpitViewModel : ObservableObject
     {
         if (_stopwatch.IsRunning) return;
         _stopwatch.Start();
-        IsTimerRunning = true;
         Tick();
     }
 
@@ -110,7 +106,6 @@ public sealed partial class LiveCockpitViewModel : ObservableObject
     private void StopTimer()
     {
         _stopwatch.Stop();
-        IsTimerRunning = false;
         Tick();
     }
 
@@ -118,7 +113,6 @@ public sealed partial class LiveCockpitViewModel : ObservableObject
     private void ResetTimer()
     {
         _stopwatch.Reset();
-        IsTimerRunning = false;
         ElapsedLabel = "00:00";
     }
 

@@ -48,9 +48,5 @@ public sealed record CreateReadingSessionRequest(
     string Advice,
     string Memo);
 
-public sealed record ReadingSessionDto(
-    string SessionId,
-    string CustomerId,
-    string RuleSetId,
-    string Theme,
-    DateTimeOffset CreatedAt);
+/// <summary>鑑定履歴の 1 件（流派・鑑定名・記録日時）。</summary>
+public sealed record ReadingSessionDto(string RuleSetId, string Theme, DateTimeOffset CreatedAt);

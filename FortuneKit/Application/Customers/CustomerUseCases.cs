@@ -49,7 +49,7 @@ public sealed class DeleteCustomerUseCase(ICustomerRepository repository)
 
 public sealed class CreateReadingSessionUseCase(ICustomerRepository repository)
 {
-    public Task<string> ExecuteAsync(CreateReadingSessionRequest request, CancellationToken cancellationToken = default)
+    public Task ExecuteAsync(CreateReadingSessionRequest request, CancellationToken cancellationToken = default)
     {
         ArgumentNullException.ThrowIfNull(request);
         if (string.IsNullOrWhiteSpace(request.CustomerId))

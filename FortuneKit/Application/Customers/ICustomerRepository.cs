@@ -9,7 +9,7 @@ public interface ICustomerRepository
     Task<bool> UpdateAsync(UpdateCustomerRequest request, CancellationToken cancellationToken = default);
     /// <summary>顧客とその鑑定履歴を削除する。</summary>
     Task<bool> DeleteAsync(string customerId, CancellationToken cancellationToken = default);
-    Task<string> AddReadingSessionAsync(CreateReadingSessionRequest request, CancellationToken cancellationToken = default);
+    Task AddReadingSessionAsync(CreateReadingSessionRequest request, CancellationToken cancellationToken = default);
     /// <summary>新しい順に最大 take 件。</summary>
     Task<IReadOnlyList<ReadingSessionDto>> ListReadingSessionsAsync(string customerId, int take, CancellationToken cancellationToken = default);
 }

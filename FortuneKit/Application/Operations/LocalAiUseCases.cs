@@ -9,15 +9,13 @@ public interface ILocalTextPolisher
     Task<PolishReadingTextResult> PolishAsync(string text, CancellationToken cancellationToken = default);
 }
 
-/// <summary>対話の一往復分の発言。IsUser が false ならアシスタントの発言。</summary>
+/// <summary>これまでの対話の一発言。IsUser が false ならアシスタントの発言。</summary>
 public sealed record LocalAiChatTurn(bool IsUser, string Text);
 
-/// <summary>アシスタントの回答。IsFromAi が false なら AI が使えず案内文を返したことを表す。</summary>
-public sealed record AiAssistantAnswer(string Text, bool IsFromAi);
-
+/// <summary>アシスタントに尋ね、回答を返す（AI が使えなければ案内文）。</summary>
 public interface ILocalAiChat
 {
-    Task<AiAssistantAnswer> AskAsync(string question, string systemPrompt, IReadOnlyList<LocalAiChatTurn>? history = null, CancellationToken cancellationToken = default);
+    Task<string> AskAsync(string question, string systemPrompt, IReadOnlyList<LocalAiChatTurn> history, CancellationToken cancellationToken = default);
 }
 
 /// <summary>SNS 投稿文の材料。ForbiddenTerms（氏名・占的の質問文など）は下書きに一切出さない。</summary>
@@ -39,7 +37,7 @@ public sealed class PolishReadingTextUseCase(ILocalTextPolisher polisher)
 
 public sealed class AskAiAssistantUseCase(ILocalAiChat chat)
 {
-    public Task<AiAssistantAnswer> ExecuteAsync(string question, string systemPrompt, IReadOnlyList<LocalAiChatTurn>? history = null, CancellationToken cancellationToken = default)
+    public Task<string> ExecuteAsync(string question, string systemPrompt, IReadOnlyList<LocalAiChatTurn> history, CancellationToken cancellationToken = default)
         => chat.AskAsync(question.Trim(), systemPrompt, history, cancellationToken);
 }
 

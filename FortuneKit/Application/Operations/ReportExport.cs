@@ -15,8 +15,8 @@ public sealed record ReportExportRequest(
     PractitionerProfile? Profile,
     IReadOnlyList<string> ChartSvgs,
     bool IsTrial,
-    string? DesignThemeId = null,
-    string? Gender = null);
+    string? DesignThemeId,
+    string? Gender);
 
 /// <summary>書き出した鑑定書の場所・大きさ・時刻と案内文。</summary>
 public sealed record ReportExportResultDto(string OutputPath, long BytesWritten, DateTimeOffset CreatedAt, string Message);
@@ -39,12 +39,8 @@ public interface IPractitionerProfileStore
 }
 
 /// <summary>鑑定書 PDF を書き出す。</summary>
-public sealed class ExportPdfReportUseCase
+public sealed class ExportPdfReportUseCase(IReadingReportExporter exporter)
 {
-    private readonly IReadingReportExporter _exporter;
-
-    public ExportPdfReportUseCase(IReadingReportExporter exporter) => _exporter = exporter;
-
     public Task<ReportExportResultDto> ExecuteAsync(ReportExportRequest request, CancellationToken cancellationToken = default)
-        => _exporter.ExportAsync(request, cancellationToken);
+        => exporter.ExportAsync(request, cancellationToken);
 }

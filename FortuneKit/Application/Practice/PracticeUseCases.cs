@@ -24,11 +24,11 @@ public sealed class ListAppointmentsUseCase(IPracticeRepository repository)
         => repository.ListAppointmentsAsync(take, cancellationToken);
 }
 
-public sealed class GetRevenueSummaryUseCase(IPracticeRepository repository, TimeProvider? clock = null)
+public sealed class GetRevenueSummaryUseCase(IPracticeRepository repository)
 {
     public async Task<RevenueSummaryDto> ExecuteAsync(CancellationToken cancellationToken = default)
     {
-        var now = (clock ?? TimeProvider.System).GetLocalNow();
+        var now = DateTimeOffset.Now;
         var monthStart = PracticeMonths.Start(now, 0);
         var month = await repository.SumAsync(monthStart, PracticeMonths.Start(now, 1), cancellationToken);
         var total = await repository.SumAsync(DateTimeOffset.MinValue, DateTimeOffset.MaxValue, cancellationToken);
@@ -37,12 +37,12 @@ public sealed class GetRevenueSummaryUseCase(IPracticeRepository repository, Tim
     }
 }
 
-public sealed class GetMonthlyRevenueUseCase(IPracticeRepository repository, TimeProvider? clock = null)
+public sealed class GetMonthlyRevenueUseCase(IPracticeRepository repository)
 {
     /// <summary>今月を含む直近 months か月分を古い順に返す（予約のない月も 0 件で並ぶ）。</summary>
     public async Task<IReadOnlyList<MonthlyRevenueDto>> ExecuteAsync(int months, CancellationToken cancellationToken = default)
     {
-        var now = (clock ?? TimeProvider.System).GetLocalNow();
+        var now = DateTimeOffset.Now;
         var rows = new List<MonthlyRevenueDto>();
         for (var i = 1 - months; i <= 0; i++)
         {

@@ -47,7 +47,7 @@ public abstract partial class FortuneShellViewModelBase : ObservableObject
         AskAiAssistantUseCase askAiAssistant,
         CreateBackupUseCase createBackup,
         IPractitionerProfileStore profileStore,
-        GenerateSocialPostUseCase? generateSocialPost = null)
+        GenerateSocialPostUseCase? generateSocialPost)
     {
         _runDiagnostics = runDiagnostics;
         _getStartupRoute = getStartupRoute;
@@ -198,7 +198,7 @@ public abstract partial class FortuneShellViewModelBase : ObservableObject
         }
 
         var answer = await _askAiAssistant.ExecuteAsync(question, BuildAssistantSystemPrompt(question), history);
-        ChatMessages.Add(new ChatBubble { Text = answer.Text });
+        ChatMessages.Add(new ChatBubble { Text = answer });
     }
 
     [RelayCommand]

@@ -19,12 +19,11 @@ public sealed class DataBackupTests : IDisposable
 
     public void Dispose() => Directory.Delete(_dir, true);
 
-    private sealed class FixedClock(DateTimeOffset now) : TimeProvider
-    {
-        public override DateTimeOffset GetUtcNow() => now;
-    }
+    /// <summary>This month moved by monthOffset, on day at hour (local time).</summary>
+    private static DateTimeOffset Local(int monthOffset, int day, int hour) =>
+        new(new DateTime(DateTime.Now.Year, DateTime.Now.Month, 1).AddMonths(monthOffset).AddDays(day - 1).AddHours(hour));
 
-    private static DateTimeOffset Local(int month, int day) => new(new DateTime(2026, month, day, 12, 0, 0));
+    private static string Month(int monthOffset) => Local(monthOffset, 1, 0).ToString("yyyy/MM", System.Globalization.CultureInfo.InvariantCulture);
 
     [Fact]
     public async Task Customers_CreateSearchRecordSessionsAndDelete()
@@ -59,17 +58,17 @@ public sealed class DataBackupTests : IDisposable
         var repo = new SqlitePracticeRepository(_connections);
         await new InitializePracticeStoreUseCase(repo).ExecuteAsync(default);
         var create = new CreateAppointmentUseCase(repo);
-        await create.ExecuteAsync(new("山田 花子", Local(4, 3), 8000, "仕事", "予約", ""), default);
-        await create.ExecuteAsync(new("佐藤 太郎", Local(5, 10), 5000, "恋愛", "予約", ""), default);
-        await create.ExecuteAsync(new("新規予約", Local(5, 20), 3000, "", "予約", ""), default);
-        await Assert.ThrowsAsync<ArgumentException>(() => create.ExecuteAsync(new("", Local(5, 1), 0, "", "予約", ""), default));
+        // Last month, the first moment of this month (already past), and next month (still to come).
+        await create.ExecuteAsync(new("山田 花子", Local(-1, 3, 12), 8000, "仕事", "予約", ""), default);
+        await create.ExecuteAsync(new("佐藤 太郎", Local(0, 1, 0), 5000, "恋愛", "予約", ""), default);
+        await create.ExecuteAsync(new("新規予約", Local(1, 10, 12), 3000, "", "予約", ""), default);
+        await Assert.ThrowsAsync<ArgumentException>(() => create.ExecuteAsync(new("", Local(0, 1, 0), 0, "", "予約", ""), default));
 
-        Assert.Equal([Local(5, 20), Local(5, 10), Local(4, 3)], (await new ListAppointmentsUseCase(repo).ExecuteAsync(50, default)).Select(a => a.ScheduledAt));
-        var clock = new FixedClock(Local(5, 15));
-        Assert.Equal(new RevenueSummaryDto(2, 8000, 3, 16000, 1), await new GetRevenueSummaryUseCase(repo, clock).ExecuteAsync(default));
+        Assert.Equal([Local(1, 10, 12), Local(0, 1, 0), Local(-1, 3, 12)], (await new ListAppointmentsUseCase(repo).ExecuteAsync(50, default)).Select(a => a.ScheduledAt));
+        Assert.Equal(new RevenueSummaryDto(1, 5000, 3, 16000, 1), await new GetRevenueSummaryUseCase(repo).ExecuteAsync(default));
         Assert.Equal(
-            [new MonthlyRevenueDto("2026/03", 0, 0), new("2026/04", 1, 8000), new("2026/05", 2, 8000)],
-            await new GetMonthlyRevenueUseCase(repo, clock).ExecuteAsync(3, default));
+            [new MonthlyRevenueDto(Month(-2), 0, 0), new(Month(-1), 1, 8000), new(Month(0), 1, 5000)],
+            await new GetMonthlyRevenueUseCase(repo).ExecuteAsync(3, default));
     }
 
     [Fact]

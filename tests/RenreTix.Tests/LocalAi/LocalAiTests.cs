@@ -42,8 +42,7 @@ public sealed class LocalAiTests : IDisposable
         Assert.Equal($"本卦は 天火同人。\n\n用神は旺相です、\n\n{Disclaimer}", polished.Text);
         Assert.Equal(OfflineTextPolisher.Mode, polished.Mode);
 
-        var answer = await ask.ExecuteAsync("用神って何？", "system");
-        Assert.Equal(new AiAssistantAnswer(Unavailable, false), answer);
+        Assert.Equal(Unavailable, await ask.ExecuteAsync("用神って何？", "system", []));
 
         var draft = await post.ExecuteAsync("断易 本卦 天火同人 占的 花子の転職の時期について", Seeds, Forbidden);
         Assert.Equal(OfflineSocialPostComposer.Mode, draft.Mode);
@@ -66,7 +65,7 @@ public sealed class LocalAiTests : IDisposable
         Assert.True(host.IsAvailable());
 
         var answer = await ask.ExecuteAsync("  旬空の見方は？ ", "system", [new LocalAiChatTurn(true, "前の質問"), new LocalAiChatTurn(false, "前の回答")]);
-        Assert.Equal(new AiAssistantAnswer("旬空の見方は？", true), answer);
+        Assert.Equal("旬空の見方は？", answer);
 
         // The stand-in echoes the prompt, names and question included; the generator scrubs them.
         var draft = await post.ExecuteAsync("断易 本卦 天火同人 サンプル 花子 転職の時期について", Seeds, Forbidden);

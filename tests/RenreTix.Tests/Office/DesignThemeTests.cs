@@ -12,7 +12,6 @@ public class DesignThemeTests
     {
         Assert.Same(BramerelPremiumDesignThemes.DokaKin, BramerelPremiumDesignThemes.Resolve(BramerelPremiumDesignThemeCatalog.DokaKinId));
         Assert.Same(BramerelPremiumDesignThemes.RokkoSumi, BramerelPremiumDesignThemes.Resolve(BramerelPremiumDesignThemeCatalog.RokkoSumiId));
-        Assert.Same(ReportDesignThemes.Sumi, BramerelPremiumDesignThemes.Resolve("sumi"));
         Assert.Same(ReportDesignThemes.Classic, BramerelPremiumDesignThemes.Resolve("no-such-theme"));
     }
 }

@@ -8,8 +8,8 @@
  * cockpit-note stores through the registered use cases and stores; a customer's last reading is
  * the newest snapshot, recomposed by ReadingSnapshotRestorer. DesignThemeId, set by App from
  * --design-theme before any of these runs, goes into every request that takes a theme. Until the
- * licence is activated, the PDFs carry the trial mark, and the text/RTF and iCalendar exports are
- * refused with the shell's trial texts, as the shell refuses them.
+ * licence is activated, the PDFs carry the trial mark, and the text/RTF, iCalendar and SNS card
+ * exports (which have no trial mark) are refused with their premium texts.
  */
 using FortuneKit.Application.Customers;
 using FortuneKit.Application.Practice;
@@ -158,6 +158,7 @@ internal static class PremiumOfficeCli
     public static bool ExportSns(IServiceProvider provider, string path, string? date, string? template, string? size,
         string? color, bool weekly)
     {
+        if (IsTrial(provider)) return Fail(BramerelBusinessMessages.SnsRefused);
         if (!TryDate(date, out var day, "日付（--date）")) return false;
         if (!TryChoice(template, "テンプレート（--template）", out var kind,
                 ("today-day", SnsCardTemplateKind.TodayDay), ("today-hexagram", SnsCardTemplateKind.TodayHexagram), ("today-yong", SnsCardTemplateKind.TodayYong))) return false;
@@ -183,7 +184,7 @@ internal static class PremiumOfficeCli
     public static bool ExportText(IServiceProvider provider, string path, string? format, string? name, string? purpose,
         string? castAt, string? seed)
     {
-        if (IsTrial(provider)) return Fail("テキスト/RTF書き出しはプロプレミアム版限定の機能です。プロプレミアム版でご利用いただけます。");
+        if (IsTrial(provider)) return Fail(BramerelBusinessMessages.TextRefused);
         if (!TryChoice(format, "形式（--format）", out var textFormat,
                 ("txt", TextReportFormat.Txt), ("text", TextReportFormat.Txt), ("rtf", TextReportFormat.Rtf))) return false;
         if (!TryReading(provider, name, purpose, castAt, seed, SampleMoment, out var doc)) return false;
@@ -197,7 +198,7 @@ internal static class PremiumOfficeCli
     /// <summary>予約を iCalendar（.ics）へ。from（既定は今日）から days 日（既定 30）。</summary>
     public static bool ExportIcs(IServiceProvider provider, string path, string? from, string? days)
     {
-        if (IsTrial(provider)) return Fail("予約のカレンダー書き出し（.ics）はプロプレミアム版限定の機能です。プロプレミアム版でご利用いただけます。");
+        if (IsTrial(provider)) return Fail(BramerelBusinessMessages.IcsRefused);
         if (!TryDate(from, out var start, "開始日（--from）")) return false;
         if (!TryInt(days, 30, "日数（--days）", 1, int.MaxValue, out var d)) return false;
         var result = provider.GetRequiredService<IIcsExporter>().Export(new IcsExportRequest(

@@ -148,10 +148,11 @@ public sealed class PremiumOfficeCliTests : IDisposable
     }
 
     [Fact]
-    public void TextAndIcs_AreRefusedUntilTheLicenceIsActivated()
+    public void TextIcsAndSns_AreRefusedUntilTheLicenceIsActivated()
     {
         Assert.False(PremiumOfficeCli.ExportText(_cli.Provider, _cli.Output, "rtf", null, null, null, null));
         Assert.False(PremiumOfficeCli.ExportIcs(_cli.Provider, _cli.Output, "2026/11/02", "1"));
+        Assert.False(PremiumOfficeCli.ExportSns(_cli.Provider, _cli.Output, null, null, null, null, weekly: false));
         Assert.False(Directory.Exists(_cli.Output));
     }
 

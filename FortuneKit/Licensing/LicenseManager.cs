@@ -18,7 +18,8 @@ public interface ILicenseManager
 
 /// <summary>
 /// 公開鍵と保存先を持つライセンス管理。この端末の識別名は「マシン名|ユーザー名」で、
-/// トークンの要求コードが同じ製品名とこの識別名から作る要求コードと一致するときだけ受け付ける。
+/// トークンの要求コードが同じ製品名とこの識別名から作る要求コードと一致するとき、
+/// または「製品名:シリアル」（一括発行のトークン）で自身のシリアルと一致するときだけ受け付ける。
 /// </summary>
 public sealed class LicenseManager(ILicenseService service, string publicKeyPem, string tokenPath) : ILicenseManager
 {
@@ -62,7 +63,8 @@ public sealed class LicenseManager(ILicenseService service, string publicKeyPem,
 
         var separator = payload.RequestCode.LastIndexOf(':');
         var product = separator < 0 ? "" : payload.RequestCode[..separator];
-        if (separator < 0 || service.CreateRequestCode(product, ThisComputerName) != payload.RequestCode)
+        if (separator < 0 || service.CreateRequestCode(product, ThisComputerName) != payload.RequestCode
+            && product + ":" + payload.Serial != payload.RequestCode)
             return new(false, "このトークンは別の端末の認証要求に対して発行されたものです。");
         return new(true, $"認証済み（シリアル {payload.Serial}）");
     }

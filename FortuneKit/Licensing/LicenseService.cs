@@ -17,7 +17,8 @@ namespace FortuneKit.Licensing;
  *   signature = ECDSA P-256 over SHA-256 of the ASCII text of the first part (the base64url payload),
  *               in IEEE P1363 form (r || s, 64 bytes): .NET ECDsa.SignData(bytes, SHA256) gives this.
  * A token is valid only when the signature verifies against the public key given to LicenseManager
- * and its request code is the one this machine produces for the same product.
+ * and its request code is the one this machine produces for the same product, or is "<product>:<serial>"
+ * with the token's own serial (a batch token, bound to no machine).
  */
 public interface ILicenseService
 {

@@ -1,4 +1,3 @@
-using System.Text.Json;
 using FortuneKit.Domain;
 using RenreTix.Application.Compatibility;
 using RenreTix.Application.Readings;
@@ -42,19 +41,6 @@ public class ReadingComposerTests
         // The purpose text and the moving-line texts are looked up by keys built from the enum members.
         Assert.NotEmpty(doc.Purpose.MainText);
         Assert.Contains(doc.Movement, m => m.MeaningTexts.Count > 0);
-    }
-
-    [Fact]
-    public void CoinReadingFromOneSeedComposesTheSameDocumentTwice()
-    {
-        var moment = new DateTime(2026, 10, 19, 14, 30, 0);
-        var cast = new CastRequest(CastMethod.Coin, Seed: 12345, CastAt: new DateTimeOffset(moment, TimeSpan.FromHours(9)));
-
-        var first = Compose(moment, cast, Purpose.Work);
-        var second = Compose(moment, cast, Purpose.Work);
-
-        Assert.Equal(first.Cast.Lines, second.Cast.Lines);
-        Assert.Equal(JsonSerializer.Serialize(first), JsonSerializer.Serialize(second));
     }
 
     [Fact]

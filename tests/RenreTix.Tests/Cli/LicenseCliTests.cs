@@ -1,3 +1,4 @@
+using System.Buffers.Text;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
@@ -59,13 +60,39 @@ public sealed class LicenseCliTests : IDisposable
             Assert.StartsWith("TST-", r[0]);
             Assert.Equal(r[0], Verified(publicKey, r[1]).GetProperty("serial").GetString());
         });
+
+        // A purchaser's batch token activates any machine whose manager holds the signing key; one whose
+        // serial is not the serial of its request code is refused.
+        var purchaser = new LicenseManager(new LicenseService(), File.ReadAllText(P("issuer.pub.pem")), P("batch.token"));
+        Assert.True(purchaser.Activate(rows[0][1]).IsActivated);
+        using var privateKey = ECDsa.Create();
+        privateKey.ImportFromPem(File.ReadAllText(P("issuer.pem")));
+        var head = Base64Url.EncodeToString(JsonSerializer.SerializeToUtf8Bytes(new { requestCode = "PRO-LICENSE:" + rows[0][0], serial = rows[1][0] }));
+        var mismatched = head + "." + Base64Url.EncodeToString(privateKey.SignData(Encoding.ASCII.GetBytes(head), HashAlgorithmName.SHA256));
+        Assert.False(purchaser.Activate(mismatched).IsActivated);
     }
 
     [Fact]
-    public void IssueToken_WithoutARequestFile_WritesNoToken()
+    public void IssueToken_WithoutARequestFile_OrWithThePublicKey_WritesNoToken()
     {
         LicenseCli.GenerateKeys(P("issuer.pem"));
         LicenseCli.IssueToken(P("issuer.pem"), P("missing-request.txt"), "purchase", P("token.txt"));
+        Assert.False(File.Exists(P("token.txt")));
+
+        // The public key written beside the private one cannot sign: the program says so instead of throwing.
+        File.WriteAllText(P("request.txt"), "PRO-LICENSE:AAAA-BBBB-CCCC-DDDD");
+        var error = new StringWriter();
+        var standardError = Console.Error;
+        Console.SetError(error);
+        try
+        {
+            LicenseCli.IssueToken(P("issuer.pub.pem"), P("request.txt"), "purchase", P("token.txt"));
+        }
+        finally
+        {
+            Console.SetError(standardError);
+        }
+        Assert.Contains("秘密鍵を読めませんでした", error.ToString());
         Assert.False(File.Exists(P("token.txt")));
     }
 }

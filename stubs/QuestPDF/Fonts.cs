@@ -1,7 +1,8 @@
 // QuestPDF stand-in (not QuestPDF): font registration and the PDFsharp font resolver behind it.
 // Families registered here resolve to their files by weight; any other family (or a weight with no file)
-// falls back to the IPAex Mincho / Gothic TrueType fonts of the system (Debian: fonts-ipaexfont-*),
-// with bold simulated where the weight asks for it.
+// falls back to the IPAmj Mincho / VL Gothic TrueType fonts of the system (Debian: fonts-ipamj-mincho,
+// fonts-vlgothic), which hold every character the reports print (IPAex lacks 螣), with bold simulated
+// where the weight asks for it.
 using PdfSharp.Fonts;
 
 namespace QuestPDF
@@ -32,7 +33,7 @@ namespace QuestPDF.Rendering
         internal static void EnsureInstalled() { }
 
         /// <summary>The name under which MigraDoc and XFont ask for a family at a weight.</summary>
-        internal static string Key(string? family, int weight) => $"{family ?? "IPAexMincho"}#{weight}";
+        internal static string Key(string? family, int weight) => $"{family ?? "IPAmjMincho"}#{weight}";
 
         internal static void Add(string family, byte[] data)
         {
@@ -62,7 +63,7 @@ namespace QuestPDF.Rendering
                 }
             }
             var gothic = family.Contains("Gothic", StringComparison.OrdinalIgnoreCase) || family.Contains("Sans", StringComparison.OrdinalIgnoreCase);
-            return new FontResolverInfo(gothic ? "ipaexg" : "ipaexm", weight >= 600, isItalic);
+            return new FontResolverInfo(gothic ? "VL-Gothic-Regular" : "ipamjm", weight >= 600, isItalic);
         }
 
         public byte[]? GetFont(string faceName)
@@ -71,7 +72,7 @@ namespace QuestPDF.Rendering
             {
                 if (Faces.TryGetValue(faceName, out var data)) return data;
                 var path = FindSystemFont(faceName + ".ttf")
-                    ?? throw new FileNotFoundException($"No Japanese font {faceName}.ttf found (install fonts-ipaexfont-gothic and fonts-ipaexfont-mincho).");
+                    ?? throw new FileNotFoundException($"No Japanese font {faceName}.ttf found (install fonts-ipamj-mincho and fonts-vlgothic).");
                 return Faces[faceName] = File.ReadAllBytes(path);
             }
         }

@@ -88,6 +88,8 @@ public class ReadingReportTests : IDisposable
         Assert.All(names, n => Assert.Contains(n, text));
         Assert.Contains(hexagram, text);
         Assert.Contains(heading, text);
+        // Every chart's six beasts include 螣蛇, which the board and the line table print.
+        if (kind == "standard") Assert.Contains("螣蛇", text);
     }
 
     [Fact]

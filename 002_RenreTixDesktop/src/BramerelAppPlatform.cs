@@ -45,13 +45,7 @@ public static class BramerelAppPlatform
         Port: 8089);
 
     /// <summary>The branding used until the practitioner saves their own.</summary>
-    public static PractitionerProfile DefaultProfile { get; } = new(
-        Brand: "断易プロ鑑定",
-        ContactLine: "",
-        LicenseLine: "",
-        AccentColorHex: "#1F2A30",
-        SealText: "断",
-        Disclaimer: "本鑑定は伝統技法に基づく参考情報であり、医療・法律・投資等の専門判断の代替ではありません。");
+    public static PractitionerProfile DefaultProfile => RenreTix.Pdf.BramerelToolPdf.DefaultProfile;
 
     public static BackupFormat BackupFormat { get; } = new("BRAMEREL_BACKUP_V1");
 

@@ -9,7 +9,7 @@ public static class BramerelSeed
 {
     public static long Stable(string text)
     {
-        long h = unchecked((long)1469598103934665603);
+        long h = unchecked((long)14695981039346656037UL);
         foreach (var c in text)
         {
             unchecked { h = (h ^ c) * 1099511628211L; }

@@ -150,7 +150,7 @@ public sealed class JsonReadingSnapshotStore : IReadingSnapshotStore
 
     private void WriteAll(Dictionary<string, List<ReadingSnapshot>> map)
     {
-        Directory.CreateDirectory(Path.GetDirectoryName(path)
+        Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(path))
             ?? throw new InvalidOperationException("立卦記録の保存先が不正です。"));
         // Text goes to a sibling temp file first and then replaces the target, so a failed write
         // leaves the previous file in place.

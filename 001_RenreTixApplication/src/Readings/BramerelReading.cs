@@ -289,8 +289,7 @@ public sealed class BramerelReadingComposer
     }
 
     /// <summary>
-    /// Both "po" and "ruo", and any unrecognized level key such as one from FortuneLevel, fall
-    /// through to 弱.
+    /// Both "po" and "ruo", and any unrecognized level key, fall through to 弱.
     /// </summary>
     private static string LevelLabel(string level) => level switch
     {

@@ -19,7 +19,7 @@ public sealed partial class SelectableMember : ObservableObject
 
     public CustomerListItem Customer { get; }
     public string DisplayName => Customer.DisplayName;
-    public string BirthLabel => Customer.GenderLabel;
+    public string BirthLabel => $"{Customer.BirthDate:yyyy年M月d日}" + (Customer.BirthTime is { } t ? $" {t:HH:mm}" : "");
 
     /// <summary>
     /// The toolkit generates the public IsSelected property from this field.

@@ -162,7 +162,7 @@ public static class BramerelChartSvgBuilder
             sb.Append(T(770, 310, 13, Sub, "静卦のため変卦はありません", anchor: "middle"));
         }
 
-        var y = noteTop;
+        var y = noteTop + 18;
         foreach (var line in notes)
         {
             // The fixed legend line is recognised by its prefix and drawn in Ink; the wrapped

@@ -488,8 +488,9 @@ public partial class ShellViewModel : FortuneShellViewModelBase
                 GroupMembers.Add(new SelectableMember(item));
             }
         }
-        catch
+        catch (Exception ex)
         {
+            StatusMessage = "顧客一覧を読み込めませんでした: " + ex.Message;
         }
     }
 

@@ -287,8 +287,9 @@ public partial class ShellViewModel : FortuneShellViewModelBase
     {
         try
         {
-            // Initialization must finish before listing. Any exception ends the load silently,
-            // keeping whatever appointments were added before it.
+            // Initialization must finish before listing. Any exception ends the load, keeping
+            // whatever appointments were added before it, and is reported unless a status (such as
+            // the customer list's failure on the same database) is already shown.
             _initializePractice.ExecuteAsync(default).GetAwaiter().GetResult();
             Appointments.Clear();
             foreach (var appointment in _listAppointments.ExecuteAsync(50, default).GetAwaiter().GetResult())
@@ -298,8 +299,9 @@ public partial class ShellViewModel : FortuneShellViewModelBase
 
             RefreshRevenue();
         }
-        catch
+        catch (Exception ex)
         {
+            StatusMessage ??= "予約一覧を読み込めませんでした: " + ex.Message;
         }
     }
 

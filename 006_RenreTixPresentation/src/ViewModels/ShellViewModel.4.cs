@@ -321,7 +321,7 @@ public partial class ShellViewModel : FortuneShellViewModelBase
             _currentCast = document.Cast; // 計算量削減: 以後のリビルドで装卦を再利用する
             ApplyDocument(document, request);
             RecordReadingSnapshot(document, request);
-            try { SaveReadingSessionAsync(request).GetAwaiter().GetResult(); } catch { /* 永続化失敗でも鑑定表示は成功 */ }
+            try { _ = SaveReadingSessionAsync(request); } catch { /* 永続化失敗でも鑑定表示は成功 */ }
             StatusMessage = "鑑定を実行しました。";
             // The chart screen is shown only after a successful reading.
             SelectedScreen = Navigation.AppScreen.Chart;

@@ -24,8 +24,8 @@ public partial class ShellViewModel : FortuneShellViewModelBase
     [RelayCommand]
     private async Task RefreshPreviewAsync(string? kind = null)
     {
-        // A call made while a render is running returns here without doing anything, including the
-        // call from OnDesignThemeChanged.
+        // A call made while a render is running returns here without doing anything; a theme
+        // chosen meanwhile is rendered once the running render ends (see the end of this method).
         if (IsPreviewBusy) return;
         // A null or blank kind keeps the last kind, so a theme-triggered refresh re-renders the
         // same report; for example, after a "compat" preview, a null argument still renders
@@ -45,6 +45,7 @@ public partial class ShellViewModel : FortuneShellViewModelBase
         // clears it even when rendering throws.
         IsPreviewBusy = true;
         PreviewStatus = "プレビューを生成中…";
+        var theme = SelectedDesignThemeId;
         try
         {
             // 出力と同じ実ページをオフスクリーン描画
@@ -65,6 +66,7 @@ public partial class ShellViewModel : FortuneShellViewModelBase
         {
             IsPreviewBusy = false;
         }
+        if (theme != SelectedDesignThemeId) await RefreshPreviewAsync(_previewKind);
     }
 
     // -------------------------------------------------------- PDF 出力

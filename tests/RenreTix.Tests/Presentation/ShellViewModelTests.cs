@@ -172,6 +172,14 @@ public sealed class ShellViewModelTests : IDisposable
     }
 
     [Fact]
+    public void MasterScreen_YongTableShowsTheShiLineForShiModePurposes()
+    {
+        // 自分の運勢 takes the 世 line (mode SHI); 金運・商売 takes 妻財 with the roles looked up for it.
+        Assert.Contains(_shell.YongTableRows, r => r is { Purpose: "自分の運勢", Yong: "世爻", Yuan: "世を生ずる爻" });
+        Assert.Contains(_shell.YongTableRows, r => r is { Purpose: "金運・商売", Yong: "妻財", Yuan: "子孫" });
+    }
+
+    [Fact]
     public async Task PdfCommand_ExportsIntoTheChosenFolder()
     {
         _shell.IsActivated = true;

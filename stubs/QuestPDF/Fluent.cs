@@ -1,4 +1,4 @@
-// QuestPDF stand-in (not QuestPDF): the fluent members that RenreTix (004_RenreTixPdf) and FortuneKit.Pdf call,
+// QuestPDF stand-in (not QuestPDF): the fluent members that RenreTixPdf and FortuneKit.Pdf call,
 // written from those callers. The calls only build a layout tree (Slot and the nodes below); Rendering.cs lays
 // it out with PDFsharp-MigraDoc when GeneratePdf or GenerateImages runs.
 using QuestPDF.Infrastructure;

@@ -451,7 +451,7 @@ public partial class App : System.Windows.Application
             sp.GetRequiredService<IBramerelEngine>(),
             sp.GetRequiredService<BramerelTextRepository>()));
         // The profile store is created with the user profile path from BramerelAppPlatform.
-        services.AddSingleton(_ => new RenreTixfileStore(BramerelAppPlatform.UserProfilePath));
+        services.AddSingleton(_ => new RulesetProfileStore(BramerelAppPlatform.UserProfilePath));
 
         services.AddSingleton<IReportLayoutStore>(_ => new JsonReportLayoutStore(BramerelAppPlatform.ReportLayoutPath));
         services.AddSingleton<ReportStudioViewModel>();

@@ -18,7 +18,7 @@ public static class BramerelAppPlatform
     public static string LocalAppDataRoot { get; } =
         Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "RenreTix");
 
-    /// <summary>The user-defined rule set (RenreTixfileStore).</summary>
+    /// <summary>The user-defined rule set (RulesetProfileStore).</summary>
     public static string UserProfilePath => Path.Combine(LocalAppDataRoot, "user-ruleset.json");
     public static string ReportLayoutPath => Path.Combine(LocalAppDataRoot, "report-layout.json");
     public static string CockpitNoteStorePath => Path.Combine(LocalAppDataRoot, "cockpit-notes.json");

@@ -36,7 +36,7 @@ internal static class BramerelPdfSamples
         // path.
         var outputDir = outputDirectory ?? Path.Combine(Path.GetTempPath(), "RenreTixSamplePdf");
         var designOptions = new List<string> { "銅貨金（断易・プレミアム限定）", "六爻墨（断易・プレミアム限定）", "軍配檀（断易・プレミアム限定）", "四九九系（断易・プレミアム限定）" };
-        var profile = RenreTixfilePresets.SeishuZosan;
+        var profile = RulesetProfilePresets.SeishuZosan;
         // FindSolarTermCsv runs before any branch, so a missing CSV throws even for kinds that
         // would not use every result.
         var engine = new BramerelEngine(FindSolarTermCsv());

@@ -11,7 +11,7 @@ namespace RenreTix.Application.Compatibility;
 /// Question defaults to an empty string and Cast and CastRequest default to null, so callers may
 /// pass only the two people, the moment and the profile.
 /// </summary>
-public sealed record BramerelCompatibilityRequest(BramerelCompatibilityPerson PersonA, BramerelCompatibilityPerson PersonB, DateTime MomentJst, RenreTix.Rulesets.RenreTixfile Profile, string Question = "", RenreTix.Core.Domain.CastResult? Cast = null, RenreTix.Core.Domain.CastRequest? CastRequest = null);
+public sealed record BramerelCompatibilityRequest(BramerelCompatibilityPerson PersonA, BramerelCompatibilityPerson PersonB, DateTime MomentJst, RenreTix.Rulesets.RulesetProfile Profile, string Question = "", RenreTix.Core.Domain.CastResult? Cast = null, RenreTix.Core.Domain.CastRequest? CastRequest = null);
 
 /// <summary>
 /// Every member is required, so an object initializer that leaves one out does not compile; Score

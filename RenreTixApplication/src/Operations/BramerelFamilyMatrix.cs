@@ -72,7 +72,7 @@ public static class BramerelFamilyMatrixBuilder
     public static BramerelFamilyMatrixContent Build(
         IReadOnlyList<BramerelFamilyMember> members,
         DateTime moment,
-        RenreTixfile profile,
+        RulesetProfile profile,
         IBramerelCompatibilityComposer composer)
     {
         var pairs = new List<BramerelFamilyPair>();

@@ -39,7 +39,7 @@ public sealed record BramerelRulesetComparisonContent(
 public static class BramerelRulesetComparisonBuilder
 {
     /// <summary>差分軸の見本の組み立て。先頭は標準、あとは軸を1つずつ変えたもの。</summary>
-    public static IReadOnlyList<(string Label, RenreTixfile Profile, string NoteWhenSame)> Variants()
+    public static IReadOnlyList<(string Label, RulesetProfile Profile, string NoteWhenSame)> Variants()
     {
         // Order matters because Build treats the first entry as the baseline. Every later entry
         // except the last changes exactly one axis from it. The last changes four axes and keeps
@@ -47,29 +47,29 @@ public static class BramerelRulesetComparisonBuilder
         return new[]
         {
             ("標準（日界23時・旺衰3段表示・本卦の宮・進退神8組）",
-                RenreTixfilePresets.SeishuZosan, ""),
-            ("日界＝0時で切替", RenreTixfilePresets.UserDefined(
+                RulesetProfilePresets.SeishuZosan, ""),
+            ("日界＝0時で切替", RulesetProfilePresets.UserDefined(
                 DayBoundaryMode.Midnight, WangShuaiLevels.Three,
                 ChangedLinePalace.Primary, KakushinMode.Off,
                 JinshinPairs.S1Eight),
                 "この立卦時刻では日界の差は出ません（23時台に立卦したときに日辰が変わります。末尾の例を参照）。"),
-            ("旺衰の表示＝旺相休囚死の5段", RenreTixfilePresets.UserDefined(
+            ("旺衰の表示＝旺相休囚死の5段", RulesetProfilePresets.UserDefined(
                 DayBoundaryMode.LateZiNextDay, WangShuaiLevels.Five,
                 ChangedLinePalace.Primary, KakushinMode.Off,
                 JinshinPairs.S1Eight),
                 "表示段階だけの違いで、計算結果は標準と同じです。"),
-            ("変爻の六親＝変卦の宮を基準にする", RenreTixfilePresets.UserDefined(
+            ("変爻の六親＝変卦の宮を基準にする", RulesetProfilePresets.UserDefined(
                 DayBoundaryMode.LateZiNextDay, WangShuaiLevels.Three,
                 ChangedLinePalace.Changed, KakushinMode.Off,
                 JinshinPairs.S1Eight),
                 "この卦では変爻の六親が標準と同じです。"),
-            ("進退神＝7組（戌丑組を除く）", RenreTixfilePresets.UserDefined(
+            ("進退神＝7組（戌丑組を除く）", RulesetProfilePresets.UserDefined(
                 DayBoundaryMode.LateZiNextDay, WangShuaiLevels.Three,
                 ChangedLinePalace.Primary, KakushinMode.Off,
                 JinshinPairs.S2Seven),
                 "この卦には戌丑組の進退神が無く、標準と同じ結果です。"),
             ("全ての軸を変えた流派（0時・5段・変卦の宮・7組）",
-                RenreTixfilePresets.UserDefined(
+                RulesetProfilePresets.UserDefined(
                     DayBoundaryMode.Midnight, WangShuaiLevels.Five,
                     ChangedLinePalace.Changed, KakushinMode.Off,
                     JinshinPairs.S2Seven),
@@ -106,8 +106,8 @@ public static class BramerelRulesetComparisonBuilder
             // same calendar date.
             var late = subject.MomentJst.Date.AddHours(23);
             var post = late.AddMinutes(30.0);
-            var atLateNight = Compose(RenreTixfilePresets.SeishuZosan, post, composer, baseDoc, subject);
-            var postLate = Compose(RenreTixfilePresets.UserDefined(
+            var atLateNight = Compose(RulesetProfilePresets.SeishuZosan, post, composer, baseDoc, subject);
+            var postLate = Compose(RulesetProfilePresets.UserDefined(
                 DayBoundaryMode.Midnight, WangShuaiLevels.Three,
                 ChangedLinePalace.Primary, KakushinMode.Off,
                 JinshinPairs.S1Eight), post, composer, baseDoc, subject);
@@ -169,7 +169,7 @@ public static class BramerelRulesetComparisonBuilder
 
     /// <summary>同じ入力から、指定の流派と立卦時刻（省略時は元の時刻）で完成文書を作る。</summary>
     public static BramerelReadingDocument Compose(
-        RenreTixfile profile, DateTime? at, BramerelReadingComposer composer,
+        RulesetProfile profile, DateTime? at, BramerelReadingComposer composer,
         BramerelReadingDocument baseDoc, BramerelReadingSubject subject)
     {
         // Falls back to the subject's own moment when at is null. Purpose and cast are taken from

@@ -83,7 +83,7 @@ public static class BramerelSnsContentBuilder {
         var seed = BramerelSeed.Stable( $"sns|{date:yyyyMMdd}" );
         var cast = new CastRequest( CastMethod.Coin, null, null, seed, null, new DateTimeOffset( noon, JstOffset ) );
         return composer.Compose( new Readings.BramerelReadingRequest(
-            "SNS", null, FortuneKit.Domain.Gender.Unknown, "", purpose, noon, RenreTixfilePresets.SeishuZosan, null, cast ) );
+            "SNS", null, FortuneKit.Domain.Gender.Unknown, "", purpose, noon, RulesetProfilePresets.SeishuZosan, null, cast ) );
     }
 
     public static SnsCardContent BuildTodayHexagram( DateOnly date, Readings.BramerelReadingComposer composer ) {

@@ -63,14 +63,14 @@ public static class ReadingSnapshotRestorer
         BramerelReadingComposer composer,
         string displayName,
         string customerId,
-        RenreTixfile fallbackProfile)
+        RulesetProfile fallbackProfile)
     {
         var lines = snapshot.LineValues.Select(v => (LineValue)v).ToArray();
         // If a stored id no longer parses, the out value stays at the enum's default.
         Enum.TryParse(snapshot.PurposeId, out Purpose purpose);
         Enum.TryParse(snapshot.GenderId, out FortuneKit.Domain.Gender gender);
         // An unknown profile id, or the user-defined one, falls back to the caller's profile.
-        var profile = RenreTixfilePresets.ById(snapshot.ProfileId) is { } p && p.Id != "USER_DEFINED"
+        var profile = RulesetProfilePresets.ById(snapshot.ProfileId) is { } p && p.Id != "USER_DEFINED"
             ? p
             : fallbackProfile;
         // Question may be null after deserialization, and an empty question reaches the cast as

@@ -38,7 +38,7 @@ internal static class BramerelDocumentParts
     /// Pillars are rendered through their own ToString, while single branches go through
     /// BramerelGlyphs; the void branches are flattened with PillarsText.
     /// </summary>
-    public static BramerelHeaderSection BuildHeader(BramerelChart chart, CastResult cast, string question, RenreTixfile profile, Gender gender)
+    public static BramerelHeaderSection BuildHeader(BramerelChart chart, CastResult cast, string question, RulesetProfile profile, Gender gender)
     {
         var h = chart.Header;
         return new BramerelHeaderSection

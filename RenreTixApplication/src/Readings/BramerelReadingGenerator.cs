@@ -22,7 +22,7 @@ public sealed record BramerelReadingRequest(
     string? Question,
     Purpose Purpose,
     DateTime MomentJst,
-    RenreTixfile Profile,
+    RulesetProfile Profile,
     CastResult? Cast = null,
     CastRequest? CastRequest = null);
 

@@ -257,6 +257,6 @@ public static class RationaleLabels
     /// Each setting is shown as one of two choices. Any value other than the one tested shows the
     /// second wording; for example, every level setting except Five shows "3段".
     /// </summary>
-    public static string ProfileSummary(Rulesets.RenreTixfile profile) =>
+    public static string ProfileSummary(Rulesets.RulesetProfile profile) =>
         $"{profile.DisplayName}（日界：{DayBoundaryLabel(profile.DayBoundary)}／旺衰表示：{(profile.WangShuaiLevels == Rulesets.WangShuaiLevels.Five ? "5段" : "3段")}／変爻の六親：{(profile.ChangedLinePalace == Rulesets.ChangedLinePalace.Primary ? "本卦の宮基準" : "変卦の宮基準")}／卦身：{(profile.Kakushin == Rulesets.KakushinMode.Show ? "表示" : "非表示")}／進退神：{(profile.JinshinPairs == Rulesets.JinshinPairs.S1Eight ? "8組" : "7組")}）";
 }

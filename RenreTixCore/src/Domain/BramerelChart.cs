@@ -13,7 +13,7 @@ namespace RenreTix.Core.Domain;
 public sealed record BramerelChart(
     CastSignature CastSignature,
     CalendarHeader Header,
-    RenreTixfile Profile,
+    RulesetProfile Profile,
     string RulesetId,               // その盤に適用された id（証跡）
     Purpose Purpose,
     Gender Gender,

@@ -40,10 +40,10 @@ public sealed class BramerelEngine : IBramerelEngine
     public CastResult Cast(CastRequest request) =>
         _providers.First(p => p.CanHandle(request.Method)).Cast(request);
 
-    public BramerelChart Build(CastResult cast, DateTime momentJst, Purpose purpose, FortuneKit.Domain.Gender gender, RenreTixfile profile) =>
+    public BramerelChart Build(CastResult cast, DateTime momentJst, Purpose purpose, FortuneKit.Domain.Gender gender, RulesetProfile profile) =>
         _builder.Build(cast, momentJst, purpose, gender, profile);
 
-    public BramerelChart CastAndBuild(CastRequest request, DateTime momentJst, Purpose purpose, FortuneKit.Domain.Gender gender, RenreTixfile profile) =>
+    public BramerelChart CastAndBuild(CastRequest request, DateTime momentJst, Purpose purpose, FortuneKit.Domain.Gender gender, RulesetProfile profile) =>
         Build(Cast(request), momentJst, purpose, gender, profile);
 
     /// <summary>Compatibility (相性・尅応), a 5-level overlay built by the engine,

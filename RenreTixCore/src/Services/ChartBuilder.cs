@@ -32,7 +32,7 @@ public sealed class ChartBuilder : IChartBuilder
         _timing = timing ?? new TimingResolver(calendar, masters);
     }
 
-    public BramerelChart Build(CastResult cast, DateTime momentJst, Purpose purpose, Gender gender, RenreTixfile profile)
+    public BramerelChart Build(CastResult cast, DateTime momentJst, Purpose purpose, Gender gender, RulesetProfile profile)
     {
         var header = _calendar.Header(momentJst, profile.DayBoundary);
         var palaces = _masters.Palaces;

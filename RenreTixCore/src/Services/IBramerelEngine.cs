@@ -11,10 +11,10 @@ public interface IBramerelEngine
     CastResult Cast(CastRequest request);
 
     /// <summary>卦・時刻・目的・性別から盤面を作る。</summary>
-    BramerelChart Build(CastResult cast, DateTime momentJst, Purpose purpose, Gender gender, RenreTixfile profile);
+    BramerelChart Build(CastResult cast, DateTime momentJst, Purpose purpose, Gender gender, RulesetProfile profile);
 
     /// <summary>卦を出して盤面まで作る。</summary>
-    BramerelChart CastAndBuild(CastRequest request, DateTime momentJst, Purpose purpose, Gender gender, RenreTixfile profile);
+    BramerelChart CastAndBuild(CastRequest request, DateTime momentJst, Purpose purpose, Gender gender, RulesetProfile profile);
 
     /// <summary>盤面から相性を分析する。</summary>
     BramerelCompatibility AnalyzeCompatibility(BramerelChart chart);

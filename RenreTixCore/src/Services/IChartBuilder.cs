@@ -13,5 +13,5 @@ namespace RenreTix.Core.Services;
 /// </summary>
 public interface IChartBuilder
 {
-    BramerelChart Build(CastResult cast, DateTime momentJst, Purpose purpose, Gender gender, RenreTixfile profile);
+    BramerelChart Build(CastResult cast, DateTime momentJst, Purpose purpose, Gender gender, RulesetProfile profile);
 }

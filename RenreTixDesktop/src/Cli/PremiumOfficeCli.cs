@@ -50,7 +50,7 @@ internal static class PremiumOfficeCli
             Customers(provider).Select(c => (c.CustomerId, c.DisplayName, c.Gender, c.CreatedAt.ToOffset(TimeSpan.FromHours(9)))), count);
         if (members.Count < BramerelFamilySelector.MinCount)
             return Fail($"家族相性マトリクスには顧客が{BramerelFamilySelector.MinCount}人以上必要です（いま {members.Count} 人）。");
-        var content = BramerelFamilyMatrixBuilder.Build(members, NowJst, RenreTixfilePresets.SeishuZosan,
+        var content = BramerelFamilyMatrixBuilder.Build(members, NowJst, RulesetProfilePresets.SeishuZosan,
             provider.GetRequiredService<IBramerelCompatibilityComposer>());
         var result = provider.GetRequiredService<IBramerelFamilyMatrixPdfExporter>().Export(
             new BramerelFamilyPdfRequest(content, Path.GetFullPath(path), Profile(provider), IsTrial: IsTrial(provider), DesignThemeId: DesignThemeId));
@@ -295,8 +295,8 @@ internal static class PremiumOfficeCli
             : null;
 
     /// <summary>ユーザー定義流派で記録した鑑定は、保存済みのユーザー定義流派で組み直す（なければ標準）。</summary>
-    private static RenreTixfile FallbackProfile(IServiceProvider provider)
-        => provider.GetRequiredService<RenreTixfileStore>().Load() ?? RenreTixfilePresets.SeishuZosan;
+    private static RulesetProfile FallbackProfile(IServiceProvider provider)
+        => provider.GetRequiredService<RulesetProfileStore>().Load() ?? RulesetProfilePresets.SeishuZosan;
 
     private static IEnumerable<string> Split(string? list)
         => (list ?? "").Split([',', ';', ' ', '、'], StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);

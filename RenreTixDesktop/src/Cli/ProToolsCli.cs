@@ -139,7 +139,7 @@ internal static class ProToolsCli
 
     private static BramerelReadingDocument Compose(IServiceProvider provider, string name, Purpose purpose, DateTime moment, CastRequest cast)
         => provider.GetRequiredService<BramerelReadingComposer>().Compose(new BramerelReadingRequest(
-            name, null, Gender.Female, "", purpose, moment, RenreTixfilePresets.SeishuZosan, null, cast));
+            name, null, Gender.Female, "", purpose, moment, RulesetProfilePresets.SeishuZosan, null, cast));
 
     internal static PractitionerProfile Profile(IServiceProvider provider)
         => provider.GetRequiredService<IPractitionerProfileStore>().Load();

@@ -179,7 +179,7 @@ internal static class VerificationCli
 
         // Builds a manual-cast request and composes it directly, bypassing the shell; the profile
         // defaults to SeishuZosan, and only the G5a day-boundary check passes a different one.
-        BramerelReadingDocument Compose(DateTime moment, int[] cast, Purpose purpose, RenreTixfile? profile = null)
+        BramerelReadingDocument Compose(DateTime moment, int[] cast, Purpose purpose, RulesetProfile? profile = null)
         {
             // Each integer is cast to LineValue as it stands, with no range check, so a golden
             // Cast array must hold only values that LineValue defines.
@@ -188,7 +188,7 @@ internal static class VerificationCli
             // time zone; e.g. a 20:00 moment becomes 20:00+09:00.
             return composer.Compose(new BramerelReadingRequest(
                 "ゴールデン検証", null, default(Gender), "", purpose, moment,
-                profile ?? RenreTixfilePresets.SeishuZosan, null,
+                profile ?? RulesetProfilePresets.SeishuZosan, null,
                 new CastRequest(CastMethod.Manual, null, null, null, lines, new DateTimeOffset(moment, TimeSpan.FromHours(9)))));
         }
 
@@ -247,7 +247,7 @@ internal static class VerificationCli
         // Same 23:30 moment as golden G5a, but with MidnightVariant: under the default profile the
         // golden expects day pillar 辛亥, while this profile must give 庚戌, the day G5b gets at
         // 22:30.
-        var g5a = Compose(Goldens[3].Moment, Goldens[3].Cast, Purpose.Fortune, RenreTixfilePresets.MidnightVariant);
+        var g5a = Compose(Goldens[3].Moment, Goldens[3].Cast, Purpose.Fortune, RulesetProfilePresets.MidnightVariant);
         Assert(checks, "G5a 日界0時モードでは 23:30 でも庚戌日", "庚戌", g5a.Header.DayPillar);
         var g5b = Compose(Goldens[4].Moment, Goldens[4].Cast, Purpose.Fortune);
         // By the same indexing, Lines[2] is the third line.

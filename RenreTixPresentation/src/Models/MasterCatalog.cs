@@ -173,7 +173,7 @@ public static class MasterCatalog
     }
 
     /// <summary>採用流派とマスタの概要</summary>
-    public static IReadOnlyList<MasterRow> BuildMasterRows(RenreTixfile profile, BramerelMasters masters)
+    public static IReadOnlyList<MasterRow> BuildMasterRows(RulesetProfile profile, BramerelMasters masters)
     {
         // Validation runs once per call, and its result feeds only the last row: 合格 with an empty
         // note, or 要確認 with all errors joined by " / ".

@@ -161,7 +161,7 @@ public sealed class ChartPresenter
     /// <summary>卦画の変爻の段（上爻から下爻への順／ADR-044 C-11 改訂）。</summary>
     public IReadOnlyList<BramerelChangedLineRow> BoardChangedLines => Document.ChangedLines.OrderByDescending(l => l.Pos).ToList();
 
-    private static string BuildRulesetLine(RenreTixfile profile, string dayBoundaryLabel)
+    private static string BuildRulesetLine(RulesetProfile profile, string dayBoundaryLabel)
     {
         // The parsed string is fixed, so the parse succeeds and the line shows Major.Minor:
         // "1.0.0" becomes "1.0". The raw string is only the fallback branch.

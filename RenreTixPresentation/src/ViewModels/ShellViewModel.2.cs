@@ -142,11 +142,11 @@ public partial class ShellViewModel : FortuneShellViewModelBase
 
         // 流派: 製品版は全選択肢（ユーザー定義を含む）、体験版は卜筮正宗のみ。
         var available = trial
-            ? new List<RenreTixfile> { RenreTixfilePresets.SeishuZosan }
-            : new List<RenreTixfile>
+            ? new List<RulesetProfile> { RulesetProfilePresets.SeishuZosan }
+            : new List<RulesetProfile>
             {
-                RenreTixfilePresets.SeishuZosan,
-                RenreTixfilePresets.MidnightVariant,
+                RulesetProfilePresets.SeishuZosan,
+                RulesetProfilePresets.MidnightVariant,
                 _userProfile
             };
 
@@ -198,7 +198,7 @@ public partial class ShellViewModel : FortuneShellViewModelBase
         OnPropertyChanged(nameof(TrialNotice));
     }
 
-    private static string RuleSetDescription(RenreTixfile profile)
+    private static string RuleSetDescription(RulesetProfile profile)
     {
         // Only the two preset ids get their own text. Every other id, USER_DEFINED included, gets
         // the editable-settings description.
@@ -215,18 +215,18 @@ public partial class ShellViewModel : FortuneShellViewModelBase
     /// when Load throws, so callers always receive a non-null profile. The fallback arguments
     /// appear twice and must be changed together.
     /// </summary>
-    private RenreTixfile SafeUserProfile()
+    private RulesetProfile SafeUserProfile()
     {
         try
         {
             return _userProfileStore?.Load()
-                   ?? RenreTixfilePresets.UserDefined(
+                   ?? RulesetProfilePresets.UserDefined(
                        DayBoundaryMode.LateZiNextDay, WangShuaiLevels.Three,
                        ChangedLinePalace.Primary, KakushinMode.Off, JinshinPairs.S1Eight);
         }
         catch
         {
-            return RenreTixfilePresets.UserDefined(
+            return RulesetProfilePresets.UserDefined(
                 DayBoundaryMode.LateZiNextDay, WangShuaiLevels.Three,
                 ChangedLinePalace.Primary, KakushinMode.Off, JinshinPairs.S1Eight);
         }
@@ -236,10 +236,10 @@ public partial class ShellViewModel : FortuneShellViewModelBase
     /// Any id other than the two preset ids maps to _userProfile, so an unrecognised id behaves as
     /// the user-defined set.
     /// </summary>
-    private RenreTixfile CurrentSelectedProfile() => SelectedRuleSetId switch
+    private RulesetProfile CurrentSelectedProfile() => SelectedRuleSetId switch
     {
-        "SEISHU_ZOSAN" => RenreTixfilePresets.SeishuZosan,
-        "MIDNIGHT_VARIANT" => RenreTixfilePresets.MidnightVariant,
+        "SEISHU_ZOSAN" => RulesetProfilePresets.SeishuZosan,
+        "MIDNIGHT_VARIANT" => RulesetProfilePresets.MidnightVariant,
         _ => _userProfile
     };
 
@@ -249,7 +249,7 @@ public partial class ShellViewModel : FortuneShellViewModelBase
     /// Turns each of the five axes of the profile into its display label for the editing fields.
     /// SaveUserRuleSet does the reverse with RuleSetAxisLabels.Parse over the same axes.
     /// </summary>
-    private void LoadUserRuleSetFields(RenreTixfile p)
+    private void LoadUserRuleSetFields(RulesetProfile p)
     {
         UserDay = RuleSetAxisLabels.LabelOf(RuleSetAxisLabels.Day, p.DayBoundary);
         UserWangShuai = RuleSetAxisLabels.LabelOf(RuleSetAxisLabels.WangShuai, p.WangShuaiLevels);
@@ -263,7 +263,7 @@ public partial class ShellViewModel : FortuneShellViewModelBase
     {
         // The in-memory profile is replaced before the save is attempted. If the save fails, the
         // new profile still stays in effect for this session, as the failure message says.
-        _userProfile = RenreTixfilePresets.UserDefined(
+        _userProfile = RulesetProfilePresets.UserDefined(
             RuleSetAxisLabels.Parse(RuleSetAxisLabels.Day, UserDay),
             RuleSetAxisLabels.Parse(RuleSetAxisLabels.WangShuai, UserWangShuai),
             RuleSetAxisLabels.Parse(RuleSetAxisLabels.ChangedPalace, UserChangedPalace),

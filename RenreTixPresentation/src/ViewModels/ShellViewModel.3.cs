@@ -453,28 +453,28 @@ public partial class ShellViewModel : FortuneShellViewModelBase
         }
 
         var subject = baseDoc.Subject;
-        var standard = RenreTixfilePresets.SeishuZosan;
+        var standard = RulesetProfilePresets.SeishuZosan;
         // The standard profile must stay first, because the first successfully composed row
         // becomes the baseline that every later row is compared against. Each variant changes one
         // setting from the standard. NoteWhenSame is the explanation shown when that change makes
         // no visible difference.
-        var variants = new List<(string Name, RenreTixfile Profile, string NoteWhenSame)>
+        var variants = new List<(string Name, RulesetProfile Profile, string NoteWhenSame)>
         {
             ("標準（日界23時・旺衰3段表示・本卦の宮・卦身なし・進退神8組）", standard, null),
             ("日界＝0時で切替",
-                RenreTixfilePresets.UserDefined(DayBoundaryMode.Midnight, WangShuaiLevels.Three, ChangedLinePalace.Primary, KakushinMode.Off, JinshinPairs.S1Eight),
+                RulesetProfilePresets.UserDefined(DayBoundaryMode.Midnight, WangShuaiLevels.Three, ChangedLinePalace.Primary, KakushinMode.Off, JinshinPairs.S1Eight),
                 "この立卦時刻では日界の差は出ません（23時台に立卦したときに日辰が変わります。下の例を参照）。"),
             ("旺衰の表示＝旺相休囚死の5段",
-                RenreTixfilePresets.UserDefined(DayBoundaryMode.LateZiNextDay, WangShuaiLevels.Five, ChangedLinePalace.Primary, KakushinMode.Off, JinshinPairs.S1Eight),
+                RulesetProfilePresets.UserDefined(DayBoundaryMode.LateZiNextDay, WangShuaiLevels.Five, ChangedLinePalace.Primary, KakushinMode.Off, JinshinPairs.S1Eight),
                 "表示段階だけの違いで、計算結果は標準と同じです。"),
             ("進退神＝7組（戌丑組を除く）",
-                RenreTixfilePresets.UserDefined(DayBoundaryMode.LateZiNextDay, WangShuaiLevels.Three, ChangedLinePalace.Primary, KakushinMode.Off, JinshinPairs.S2Seven),
+                RulesetProfilePresets.UserDefined(DayBoundaryMode.LateZiNextDay, WangShuaiLevels.Three, ChangedLinePalace.Primary, KakushinMode.Off, JinshinPairs.S2Seven),
                 "この卦には戌丑組の進退神が無く、標準と同じ結果です。"),
             ("変爻の六親＝変卦の宮を基準にする",
-                RenreTixfilePresets.UserDefined(DayBoundaryMode.LateZiNextDay, WangShuaiLevels.Three, ChangedLinePalace.Changed, KakushinMode.Off, JinshinPairs.S1Eight),
+                RulesetProfilePresets.UserDefined(DayBoundaryMode.LateZiNextDay, WangShuaiLevels.Three, ChangedLinePalace.Changed, KakushinMode.Off, JinshinPairs.S1Eight),
                 "この卦では変爻の六親が標準と同じです。"),
             ("卦身＝参考表示する",
-                RenreTixfilePresets.UserDefined(DayBoundaryMode.LateZiNextDay, WangShuaiLevels.Three, ChangedLinePalace.Primary, KakushinMode.Show, JinshinPairs.S1Eight),
+                RulesetProfilePresets.UserDefined(DayBoundaryMode.LateZiNextDay, WangShuaiLevels.Three, ChangedLinePalace.Primary, KakushinMode.Show, JinshinPairs.S1Eight),
                 "卦身は参考表示のため、計算結果は標準と同じです。"),
         };
 
@@ -517,7 +517,7 @@ public partial class ShellViewModel : FortuneShellViewModelBase
             var standardLate = ComposeForComparison(baseDoc, standard, lateNight);
             var midnightLate = ComposeForComparison(
                 baseDoc,
-                RenreTixfilePresets.UserDefined(DayBoundaryMode.Midnight, WangShuaiLevels.Three, ChangedLinePalace.Primary, KakushinMode.Off, JinshinPairs.S1Eight),
+                RulesetProfilePresets.UserDefined(DayBoundaryMode.Midnight, WangShuaiLevels.Three, ChangedLinePalace.Primary, KakushinMode.Off, JinshinPairs.S1Eight),
                 lateNight);
             RuleSetComparisonRows.Add(ToCompareRow("［例］同日23時30分に立卦・日界23時", standardLate, null, null, true));
             RuleSetComparisonRows.Add(ToCompareRow("［例］同日23時30分に立卦・日界0時", midnightLate, standardLate, "同じ結果", false));
@@ -528,7 +528,7 @@ public partial class ShellViewModel : FortuneShellViewModelBase
     }
 
     /// <summary>同じ入力を、指定の流派と立卦時刻（null なら元の時刻）で組み直す。</summary>
-    private BramerelReadingDocument ComposeForComparison(BramerelReadingDocument baseDoc, RenreTixfile profile, DateTime? at)
+    private BramerelReadingDocument ComposeForComparison(BramerelReadingDocument baseDoc, RulesetProfile profile, DateTime? at)
         => RenreTix.Application.Operations.BramerelRulesetComparisonBuilder.Compose(profile, at, _readingComposer, baseDoc, baseDoc.Subject);
 
     private static SchoolCompareRow ToCompareRow(string name, BramerelReadingDocument doc, BramerelReadingDocument baseline, string noteWhenSame, bool isBaseline)

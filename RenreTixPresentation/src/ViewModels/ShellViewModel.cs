@@ -52,7 +52,7 @@ public partial class ShellViewModel : FortuneShellViewModelBase
     /// This field is nullable because its constructor parameter defaults to null, so code that
     /// writes the user profile has to cope with having no store.
     /// </summary>
-    readonly RenreTixfileStore? _userProfileStore;
+    readonly RulesetProfileStore? _userProfileStore;
     readonly ExportPdfReportUseCase _exportPdf;
     readonly IReadingReportPreviewer _previewer;
     readonly DeleteCustomerUseCase _deleteCustomer;
@@ -72,7 +72,7 @@ public partial class ShellViewModel : FortuneShellViewModelBase
     /// The constructor fills this from SafeUserProfile and then passes it straight to
     /// LoadUserRuleSetFields, before any other setup step.
     /// </summary>
-    RenreTixfile _userProfile;
+    RulesetProfile _userProfile;
     /// <summary>
     /// The constructor sets this true at the start and clears it just before ComposeInitialSample.
     /// Handlers that check it can therefore tell bulk setup assignments apart from later edits.
@@ -317,7 +317,7 @@ public partial class ShellViewModel : FortuneShellViewModelBase
         ListAppointmentsUseCase listAppointments,
         GetRevenueSummaryUseCase getRevenue,
         GetMonthlyRevenueUseCase getMonthlyRevenue,
-        RenreTixfileStore? userProfileStore = null,
+        RulesetProfileStore? userProfileStore = null,
         GenerateSocialPostUseCase? generateSocialPost = null,
         ReportStudioViewModel? reportStudio = null,
         LiveCockpitViewModel? liveCockpit = null,

@@ -22,7 +22,7 @@ public class ReadingComposerTests
 
     private static BramerelReadingDocument Compose(DateTime moment, CastRequest cast, Purpose purpose = Purpose.Fortune) =>
         Composer.Compose(new BramerelReadingRequest("検証 花子", null, Gender.Female, "転職の時期", purpose, moment,
-            RenreTixfilePresets.SeishuZosan, null, cast));
+            RulesetProfilePresets.SeishuZosan, null, cast));
 
     [Fact]
     public void GoldenG1aComposesLinesAndNarrative()
@@ -51,7 +51,7 @@ public class ReadingComposerTests
         var doc = composer.Compose(new BramerelCompatibilityRequest(
             new BramerelCompatibilityPerson("山田 太郎", "C1", Gender.Male),
             new BramerelCompatibilityPerson("佐藤 花子", "C2", Gender.Female),
-            moment, RenreTixfilePresets.SeishuZosan,
+            moment, RulesetProfilePresets.SeishuZosan,
             CastRequest: new CastRequest(CastMethod.Coin, Seed: 7, CastAt: new DateTimeOffset(moment, TimeSpan.FromHours(9)))));
 
         Assert.Equal(["total", "love", "work", "friend", "family"], doc.Scores.Select(s => s.ThemeKey));

@@ -54,7 +54,7 @@ public sealed class CliServices : IDisposable
             sp.GetRequiredService<IBramerelEngine>(), sp.GetRequiredService<BramerelTextRepository>(), sp.GetRequiredService<BramerelMasters>()));
         services.AddSingleton<IBramerelCompatibilityComposer>(sp => new BramerelCompatibilityComposer(
             sp.GetRequiredService<IBramerelEngine>(), sp.GetRequiredService<BramerelTextRepository>()));
-        services.AddSingleton(_ => new RenreTixfileStore(P("user-ruleset.json")));
+        services.AddSingleton(_ => new RulesetProfileStore(P("user-ruleset.json")));
         services.AddSingleton<ICockpitNoteStore>(_ => new JsonCockpitNoteStore(P("cockpit-notes.json")));
         services.AddSingleton<IReadingSnapshotStore>(_ => new JsonReadingSnapshotStore(P("reading-snapshots.json")));
         services.AddSingleton<IBramerelCalendar>(sp => ((BramerelEngine)sp.GetRequiredService<IBramerelEngine>()).Calendar);

@@ -40,7 +40,7 @@ public sealed class PremiumOfficeCliTests : IDisposable
         var snapshots = p.GetRequiredService<IReadingSnapshotStore>();
         void Reading(string id, string name, DateTime moment, long seed, int daysAgo) => snapshots.Append(id, ReadingSnapshotFactory.From(
             p.GetRequiredService<BramerelReadingComposer>().Compose(new BramerelReadingRequest(name, id, Gender.Female, "", Purpose.Work, moment,
-                RenreTixfilePresets.SeishuZosan, null, new CastRequest(CastMethod.Coin, Seed: seed, CastAt: new DateTimeOffset(moment, TimeSpan.FromHours(9))))),
+                RulesetProfilePresets.SeishuZosan, null, new CastRequest(CastMethod.Coin, Seed: seed, CastAt: new DateTimeOffset(moment, TimeSpan.FromHours(9))))),
             DateTimeOffset.Now.AddDays(-daysAgo)));
         Reading(_aoki, "青木 花子", new DateTime(2026, 1, 20, 10, 0, 0), 7, 200);
         Reading(_aoki, "青木 花子", new DateTime(2026, 6, 1, 15, 0, 0), 8, 100);

@@ -37,7 +37,7 @@ public sealed class ProToolsCliTests : IDisposable
         // The reading PrepareShell's defaults give: a woman, the standard rule set, a coin cast from seed 12345 at 2026/10/19 14:30.
         var moment = new DateTime(2026, 10, 19, 14, 30, 0);
         var doc = _cli.Provider.GetRequiredService<BramerelReadingComposer>().Compose(new BramerelReadingRequest(
-            "検証 花子", null, Gender.Female, "", Purpose.Work, moment, RenreTixfilePresets.SeishuZosan, null,
+            "検証 花子", null, Gender.Female, "", Purpose.Work, moment, RulesetProfilePresets.SeishuZosan, null,
             new CastRequest(CastMethod.Coin, Seed: 12345, CastAt: new DateTimeOffset(moment, TimeSpan.FromHours(9)))));
         var candidates = BramerelTakujitsuReportBuilder.Build(doc, new DateOnly(2026, 10, 19), 30,
             _cli.Provider.GetRequiredService<IBramerelCalendar>()).DayCandidates;

@@ -24,7 +24,7 @@ public class ChartGoldenTests
         { "G5b", "2025-06-10 22:30", "777777", "乙巳 壬午 庚戌 丁亥/寅卯", 1, "乾本宮 6/3", Qian, "", "なし" },
     };
 
-    private static BramerelChart Build(string moment, string cast, RenreTixfile profile, Purpose purpose = Purpose.Fortune)
+    private static BramerelChart Build(string moment, string cast, RulesetProfile profile, Purpose purpose = Purpose.Fortune)
     {
         var at = DateTime.Parse(moment);
         var lines = cast.Select(c => (LineValue)(c - '0')).ToArray();
@@ -36,7 +36,7 @@ public class ChartGoldenTests
     [MemberData(nameof(Goldens))]
     public void GoldenChart(string id, string moment, string cast, string pillarsKong, int no, string palaceShiYing, string topDown, string moving, string changedNo)
     {
-        var chart = Build(moment, cast, RenreTixfilePresets.SeishuZosan, id == "G2" ? Purpose.LostItem : Purpose.Fortune);
+        var chart = Build(moment, cast, RulesetProfilePresets.SeishuZosan, id == "G2" ? Purpose.LostItem : Purpose.Fortune);
         var h = chart.Header;
         var hex = chart.PrimaryHexagram;
 
@@ -52,8 +52,8 @@ public class ChartGoldenTests
     [Fact]
     public void DayBoundaryAt2330FollowsPreset()
     {
-        Assert.Equal("辛亥", Build("2025-06-10 23:30", "777777", RenreTixfilePresets.SeishuZosan).Header.Day.ToString());
-        Assert.Equal("庚戌", Build("2025-06-10 23:30", "777777", RenreTixfilePresets.MidnightVariant).Header.Day.ToString());
+        Assert.Equal("辛亥", Build("2025-06-10 23:30", "777777", RulesetProfilePresets.SeishuZosan).Header.Day.ToString());
+        Assert.Equal("庚戌", Build("2025-06-10 23:30", "777777", RulesetProfilePresets.MidnightVariant).Header.Day.ToString());
     }
 
     [Fact]

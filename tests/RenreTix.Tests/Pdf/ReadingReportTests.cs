@@ -40,12 +40,12 @@ public class ReadingReportTests : IDisposable
         {
             var pair = new BramerelCompatibilityComposer(Engine, Text).Compose(new BramerelCompatibilityRequest(
                 new BramerelCompatibilityPerson("山田 太郎", "C1", Gender.Male), new BramerelCompatibilityPerson("佐藤 花子", "C2", Gender.Female),
-                Moment, RenreTixfilePresets.SeishuZosan, CastRequest: Cast(7)));
+                Moment, RulesetProfilePresets.SeishuZosan, CastRequest: Cast(7)));
             (names, hexagram) = (["山田太郎", "佐藤花子"], pair.Hexagram.PrimaryName);
             return BramerelPdfRequestFactory.FromCompatibility(pair, pair.Subject.SubjectKey, _dir, [], trial);
         }
         var doc = Composer.Compose(new BramerelReadingRequest("検証 花子", "C9", Gender.Female, "転職の時期", Purpose.Work, Moment,
-            RenreTixfilePresets.SeishuZosan, null, Cast(12345)));
+            RulesetProfilePresets.SeishuZosan, null, Cast(12345)));
         (names, hexagram) = (["検証花子"], doc.Hexagram.PrimaryName);
         var request = kind == "complete"
             ? BramerelPdfRequestFactory.FromReadingComplete(doc, doc.Subject.SubjectKey, Text, _dir, [], Composer.ComposeFortune(doc), trial)

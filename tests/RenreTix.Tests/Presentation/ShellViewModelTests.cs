@@ -73,7 +73,7 @@ public sealed class ShellViewModelTests : IDisposable
             new CreateReadingSessionUseCase(customers), new ListReadingSessionsUseCase(customers),
             new InitializePracticeStoreUseCase(practice), new CreateAppointmentUseCase(practice), new ListAppointmentsUseCase(practice),
             new GetRevenueSummaryUseCase(practice), new GetMonthlyRevenueUseCase(practice),
-            new RenreTixfileStore(P("user-ruleset.json")),
+            new RulesetProfileStore(P("user-ruleset.json")),
             new GenerateSocialPostUseCase(new LlamaServerSocialPostGenerator(_host, new OfflineSocialPostComposer())),
             new ReportStudioViewModel(layout),
             new LiveCockpitViewModel(new JsonCockpitNoteStore(P("cockpit-notes.json"))),

@@ -29,7 +29,7 @@ public class TextRepositoryTests
     {
         var at = new DateTime(2024, 2, 4, 20, 0, 0);
         var chart = Engine.CastAndBuild(new CastRequest(CastMethod.Manual, ManualLines: [.. "886777".Select(c => (LineValue)(c - '0'))],
-            CastAt: new DateTimeOffset(at, TimeSpan.FromHours(9))), at, Purpose.Work, Gender.Male, RenreTixfilePresets.SeishuZosan);
+            CastAt: new DateTimeOffset(at, TimeSpan.FromHours(9))), at, Purpose.Work, Gender.Male, RulesetProfilePresets.SeishuZosan);
         var text = new BramerelTextRepository();
         var hex = chart.PrimaryHexagram;
         var (shi, yong, moving) = (chart.Shi, chart.YongShen.Primary!, chart.Primary.Single(l => l.IsMoving));

@@ -8,7 +8,7 @@ using RenreTix.Core.Domain;
 namespace RenreTix.Rulesets;
 
 /// <summary>流派（ルールセット）の設定一式。</summary>
-public sealed record RenreTixfile(
+public sealed record RulesetProfile(
     string Id,
     string DisplayName,
     DayBoundaryMode DayBoundary,
@@ -18,20 +18,20 @@ public sealed record RenreTixfile(
     JinshinPairs JinshinPairs);
 
 /// <summary>既定の流派と、ユーザー定義流派の生成。</summary>
-public static class RenreTixfilePresets
+public static class RulesetProfilePresets
 {
-    public static RenreTixfile SeishuZosan { get; } = new("SEISHU_ZOSAN", "卜筮正宗＋増刪卜易（標準）",
+    public static RulesetProfile SeishuZosan { get; } = new("SEISHU_ZOSAN", "卜筮正宗＋増刪卜易（標準）",
         DayBoundaryMode.LateZiNextDay, WangShuaiLevels.Three, ChangedLinePalace.Primary, KakushinMode.Off, JinshinPairs.S1Eight);
 
     /// <summary>標準と同じで、日の切替だけを0時にした変形。</summary>
-    public static RenreTixfile MidnightVariant { get; } = SeishuZosan with { Id = "MIDNIGHT_VARIANT", DisplayName = "卜筮正宗＋増刪卜易（日界0時）", DayBoundary = DayBoundaryMode.Midnight };
+    public static RulesetProfile MidnightVariant { get; } = SeishuZosan with { Id = "MIDNIGHT_VARIANT", DisplayName = "卜筮正宗＋増刪卜易（日界0時）", DayBoundary = DayBoundaryMode.Midnight };
 
-    public static RenreTixfile UserDefined(DayBoundaryMode dayBoundary, WangShuaiLevels wangShuaiLevels,
+    public static RulesetProfile UserDefined(DayBoundaryMode dayBoundary, WangShuaiLevels wangShuaiLevels,
         ChangedLinePalace changedLinePalace, KakushinMode kakushin, JinshinPairs jinshinPairs) =>
         new("USER_DEFINED", "ユーザー定義", dayBoundary, wangShuaiLevels, changedLinePalace, kakushin, jinshinPairs);
 
     /// <summary>既定2流派は id で引く。USER_DEFINED は標準の軸で返す（呼び出し側が保存値で置き換える）。</summary>
-    public static RenreTixfile? ById(string id) => id switch
+    public static RulesetProfile? ById(string id) => id switch
     {
         "SEISHU_ZOSAN" => SeishuZosan,
         "MIDNIGHT_VARIANT" => MidnightVariant,
@@ -43,6 +43,6 @@ public static class RenreTixfilePresets
 /// <summary>盤に適用した流派の証跡 id（流派 id と5軸）。</summary>
 public static class BramerelRulesetId
 {
-    public static string For(RenreTixfile profile) =>
+    public static string For(RulesetProfile profile) =>
         $"{profile.Id}:{profile.DayBoundary}/{profile.WangShuaiLevels}/{profile.ChangedLinePalace}/{profile.Kakushin}/{profile.JinshinPairs}";
 }

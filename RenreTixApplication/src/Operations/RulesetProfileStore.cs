@@ -8,18 +8,18 @@ using RenreTix.Rulesets;
 namespace RenreTix.Application.Operations;
 
 /// <summary>ユーザー定義流派の保存先（JSON 1ファイル）。</summary>
-public sealed class RenreTixfileStore
+public sealed class RulesetProfileStore
 {
     private static readonly JsonSerializerOptions Options = new(JsonSerializerDefaults.Web) { WriteIndented = true };
 
     private readonly string _path;
 
-    public RenreTixfileStore(string path) => _path = path;
+    public RulesetProfileStore(string path) => _path = path;
 
-    public RenreTixfile? Load()
-        => File.Exists(_path) ? JsonSerializer.Deserialize<RenreTixfile>(File.ReadAllText(_path), Options) : null;
+    public RulesetProfile? Load()
+        => File.Exists(_path) ? JsonSerializer.Deserialize<RulesetProfile>(File.ReadAllText(_path), Options) : null;
 
-    public void Save(RenreTixfile profile)
+    public void Save(RulesetProfile profile)
     {
         Directory.CreateDirectory(Path.GetDirectoryName(_path)!);
         File.WriteAllText(_path, JsonSerializer.Serialize(profile, Options));

@@ -12,8 +12,8 @@ namespace RenreTix.Application.Operations;
 
 /// <summary>
 /// 過去記録の再解析 ⇔ 初回記録の差分。
-/// 「過去記録 ⇔ 再計算結果」。摘要＝月日＋本卦・宮・世応（①）。
-/// 行＝{ 項目 | 初回記録側 | 再解析側 }（②）。出力＝{ 卦, 用神, 旺衰 }の各項目と爻ごとの比較（③）。
+/// 「過去記録 ⇔ 再計算結果」。摘要＝月日＋本卦・宮・世応。
+/// 行＝{ 項目 | 初回記録側 | 再解析側 }。出力＝{ 卦, 用神, 旺衰 }の各項目と爻ごとの比較。
 /// </summary>
 public static class BramerelDiffBuilder
 {
@@ -83,7 +83,7 @@ public static class BramerelDiffBuilder
             after.Header.ProfileDisplayName, changes, unchanged, lines);
     }
 
-    /// <summary>摘要＝月日＋本卦・宮・世応（①）。</summary>
+    /// <summary>摘要＝月日＋本卦・宮・世応。</summary>
     private static string Summarize(BramerelReadingDocument d)
     {
         var h = d.Hexagram;

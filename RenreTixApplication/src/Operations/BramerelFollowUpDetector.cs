@@ -12,7 +12,7 @@ using RenreTix.Core.Services;
 
 namespace RenreTix.Application.Operations;
 
-/// <summary>追客候補（BRAMEREL_STAGE3_PROGRAM.md §4.3）の種別。いじるときは <see cref="All"/> も改める。</summary>
+/// <summary>追客候補の種別。いじるときは <see cref="All"/> も改める。</summary>
 public static class BramerelFollowUpKinds
 {
     public const string MonthBranchChange = "月建の切替わり";
@@ -31,7 +31,7 @@ public sealed record BramerelFollowUpEvent(
     string Detail);
 
 /// <summary>
-/// 追客候補の検知（BRAMEREL_STAGE3_PROGRAM.md §4.3）。
+/// 追客候補の検知。
 /// 入力は前回の立卦と顧客の基本情報だけ。
 /// </summary>
 public static class BramerelFollowUpDetector

@@ -28,7 +28,7 @@ public static class BramerelPrepSheetContentBuilder
         return trimmed.Length <= maxLength ? trimmed : string.Concat(trimmed.AsSpan(0, maxLength), "…");
     }
 
-    /// <param name="isAmbiguousMatch">同姓同名の顧客が複数引っかかったか（§4.1.1）。顧客なしのシートでその旨を明記する。</param>
+    /// <param name="isAmbiguousMatch">同姓同名の顧客が複数引っかかったか。顧客なしのシートでその旨を明記する。</param>
     public static PrepSheetAppointmentInput Build(AppointmentDto appointment, CustomerLookup? customer,
         BramerelReadingDocument? lastDocument, DateOnly targetDate, ReadingSessionDto? lastSession, CockpitNoteEntry? lastNote,
         IBramerelEngine engine, IBramerelCalendar calendar, RenreTix.Core.Services.BramerelMasters masters,
@@ -53,7 +53,7 @@ public static class BramerelPrepSheetContentBuilder
 
         if (customer is null)
         {
-            // 既存顧客と突き合わない動線（§4.1.3）＝前回の立卦・履歴・メモ・追客のない新規扱いのシートを出す。
+            // 既存顧客と突き合わない動線＝前回の立卦・履歴・メモ・追客のない新規扱いのシートを出す。
             return new PrepSheetAppointmentInput(appointment.CustomerName, appointment.ScheduledAt, appointment.Theme,
                 appointment.Status, appointment.Memo,
                 CalendarLine: dayAnchor,

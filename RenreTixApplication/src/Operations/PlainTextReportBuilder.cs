@@ -9,7 +9,7 @@ using System.Text;
 namespace RenreTix.Application.Operations;
 
 /// <summary>
-/// テキスト出力（仕様書等5）のプレーンテキストビルダー。
+/// テキスト出力のプレーンテキストビルダー。
 /// </summary>
 public static class PlainTextReportBuilder
 {

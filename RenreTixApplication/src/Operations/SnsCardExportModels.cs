@@ -22,7 +22,7 @@ public sealed record SnsCardExportResult(
     long FileSizeBytes,
     string Message);
 
-/// <summary>SNSカード画像の出力ファイル名（仕様書等4 / <c>sns_{種別}_{yyyyMMdd}_{サイズ}_{カラー}.png</c>）。</summary>
+/// <summary>SNSカード画像の出力ファイル名（<c>sns_{種別}_{yyyyMMdd}_{サイズ}_{カラー}.png</c>）。</summary>
 public static class SnsCardFileNaming
 {
     public static string BuildFileName(

@@ -10,7 +10,7 @@ using FortuneKit.Application.Operations;
 namespace RenreTix.Application.Operations;
 
 /// <summary>
-/// テキスト出力（仕様書等5）の節見出し・固定文言と、要約表に載せるグループ。
+/// テキスト出力の節見出し・固定文言と、要約表に載せるグループ。
 /// </summary>
 public static class TextReportSections
 {

@@ -115,11 +115,11 @@ public sealed class BramerelCompatibilityComposer(IBramerelEngine engine, Bramer
         bool generates = affecting.Any(l => l.Element == shiElement || Wuxing.Generates(l.Element) == shiElement);
         bool overcomes = affecting.Any(l => Wuxing.Overcomes(l.Element) == shiElement);
         // When the lines both help and overcome, the two effects cancel to 0.
-        int delta2 = generates && !overcomes ? 5 : (overcomes && !generates ? -5 : 0);
-        if (delta2 != 0)
+        int movingDelta = generates && !overcomes ? 5 : (overcomes && !generates ? -5 : 0);
+        if (movingDelta != 0)
         {
-            score += delta2;
-            adjustments.Add($"動爻の生剋 {Signed(delta2)}（{themeLabel}に関わる動爻が世爻を{(delta2 > 0 ? "助ける" : "剋する")}）");
+            score += movingDelta;
+            adjustments.Add($"動爻の生剋 {Signed(movingDelta)}（{themeLabel}に関わる動爻が世爻を{(movingDelta > 0 ? "助ける" : "剋する")}）");
         }
         // The shown steps range from 20 (40−10−5−5) to 105 (85+10+5+5), so in practice only the
         // upper bound of 100 takes effect.

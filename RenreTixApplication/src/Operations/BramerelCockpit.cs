@@ -48,8 +48,8 @@ public static class BramerelCockpitSnapshotBuilder
         // When Strengths is empty the join yields an empty string, the length pattern fails, and
         // the fixed explanation is used instead.
         var strengthLine = string.Join("　",
-                doc.Strengths.Select(s => $"{s.RoleLabel}：{s.Level3Label}（月令：{s.Level5Label}）")) is { Length: > 0 } s2
-            ? s2
+                doc.Strengths.Select(s => $"{s.RoleLabel}：{s.Level3Label}（月令：{s.Level5Label}）")) is { Length: > 0 } joined
+            ? joined
             : "用神の旺衰は、用神が現れないため表示できません。";
 
         var calendarLine =

@@ -73,13 +73,13 @@ public static class BramerelCompleteReport
             // A null relations list counts as empty, so a moving line with no change relations
             // shows only its mark.
             var move = l.IsMoving ? "動（" + l.MovingMark + "）" + string.Join("・", (relations ?? []).Select(RationaleLabels.ChangeRelationLabel)) : (l.IsAnDong ? "静（暗動）" : "静");
-            var relLPart = l.PosLabel + (l.ShiYingMark.Length > 0 ? "（" + l.ShiYingMark + "）" : "");
+            var lineLabel = l.PosLabel + (l.ShiYingMark.Length > 0 ? "（" + l.ShiYingMark + "）" : "");
             var flags = string.IsNullOrWhiteSpace(l.FlagsText) ? "なし" : l.FlagsText;
             var note = general.Length == 0 ? stateLabel : stateLabel + "。" + general;
             // The value packs six '|'-separated fields, matching LineReadingFieldCount: the
             // relative, the stem-branch with its element, the level-3 strength, the level-5
             // strength, the movement and the flags.
-            rows.Add(new ReadingLineDto(GroupLineReading, relLPart, string.Join(sep, [l.Relative, l.GanZhi + " " + l.BranchElement, RationaleLabels.Level3(strength.Level3), RationaleLabels.Level5(strength.Level5), move, flags]), note));
+            rows.Add(new ReadingLineDto(GroupLineReading, lineLabel, string.Join(sep, [l.Relative, l.GanZhi + " " + l.BranchElement, RationaleLabels.Level3(strength.Level3), RationaleLabels.Level5(strength.Level5), move, flags]), note));
         }
 
         AddDeepDiveRows(rows, doc);

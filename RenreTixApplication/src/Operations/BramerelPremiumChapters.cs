@@ -69,7 +69,7 @@ public static class BramerelPremiumChapters
         var rows = new List<BramerelPremiumChapterRow>();
 
         // ---- 六親完全ガイド ----
-        foreach (var (rel, son, nature) in RelativeDefinitions)
+        foreach (var (rel, definition, nature) in RelativeDefinitions)
         {
             var kanji = BramerelGlyphs.Kanji(rel);
             // The label shows which element this relative takes, derived by
@@ -127,7 +127,7 @@ public static class BramerelPremiumChapters
             var answer = $"象意：{nature}。\n" +
                          $"用神になる占的：{(purposeUses.Count == 0 ? "なし（世爻を用神とする占的でも、原神・忌神・仇神として読みます）" : string.Join("・", purposeUses))}。\n" +
                          $"この卦の位置：{here}";
-            rows.Add(new BramerelPremiumChapterRow(GroupRelativeGuide, kanji, $"{son}（この卦の宮では{BramerelGlyphs.Kanji(palaceEl)}）", answer));
+            rows.Add(new BramerelPremiumChapterRow(GroupRelativeGuide, kanji, $"{definition}（この卦の宮では{BramerelGlyphs.Kanji(palaceEl)}）", answer));
         }
 
         // ---- 六獣完全ガイド ----

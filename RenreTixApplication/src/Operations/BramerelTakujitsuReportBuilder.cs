@@ -58,11 +58,11 @@ public static class BramerelTakujitsuReportBuilder
             var day = BramerelToolLabels.DayOf(date, calendar, m);
             // A candidate is matched only by its start date, so one spanning several days appears
             // only on its first day.
-            var of = dayTimings.Where(t => DateOnly.FromDateTime(t.Start.Date) == date).ToList();
+            var startingToday = dayTimings.Where(t => DateOnly.FromDateTime(t.Start.Date) == date).ToList();
             // Each kind label shows its source in full-width brackets, in the same order as the
             // candidates in the timing list.
-            var kinds = of.Select(t => t.KindLabel + "（" + t.SourceLabel + "）").ToList();
-            foreach (var t in of)
+            var kinds = startingToday.Select(t => t.KindLabel + "（" + t.SourceLabel + "）").ToList();
+            foreach (var t in startingToday)
                 candidates.Add(new($"{date.Year}年{date.Month}月{date.Day}日（{t.Pillar}日）", t.KindLabel, t.SourceLabel, t.BasisText));
             // The horizon flag is true only for dates between headerDate and horizonEnd, both
             // inclusive.

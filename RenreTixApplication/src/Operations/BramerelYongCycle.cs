@@ -76,12 +76,12 @@ public static class BramerelYongCycle
         // The roles are checked in a fixed order, so if two roles name the same relation, the
         // earlier one wins. An empty result marks a relation with no role, which sends it down the
         // primary-line branch and later prints as なし.
-        string RoleOf(Relative a)
+        string RoleOf(Relative relative)
         {
-            if (a == roles.Yong) return "用神";
-            if (a == roles.Yuan) return "原神";
-            if (a == roles.Ji) return "忌神";
-            if (a == roles.Chou) return "仇神";
+            if (relative == roles.Yong) return "用神";
+            if (relative == roles.Yuan) return "原神";
+            if (relative == roles.Ji) return "忌神";
+            if (relative == roles.Chou) return "仇神";
             return "";
         }
 
@@ -139,12 +139,12 @@ public static class BramerelYongCycle
 
         // This check runs in the same order as RoleOf, so a relation's role label and its refs
         // always agree. As a local function it can be called by the loop above its declaration.
-        IReadOnlyList<YongRef> RefsOf(Relative by)
+        IReadOnlyList<YongRef> RefsOf(Relative relative)
         {
-            if (by == roles.Yong) return yong.Yong;
-            if (by == roles.Yuan) return yong.Yuan;
-            if (by == roles.Ji) return yong.Ji;
-            if (by == roles.Chou) return yong.Chou;
+            if (relative == roles.Yong) return yong.Yong;
+            if (relative == roles.Yuan) return yong.Yuan;
+            if (relative == roles.Ji) return yong.Ji;
+            if (relative == roles.Chou) return yong.Chou;
             return Array.Empty<YongRef>();
         }
 

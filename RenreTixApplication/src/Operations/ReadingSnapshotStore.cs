@@ -77,11 +77,11 @@ public static class ReadingSnapshotRestorer
         // null.
         var question = snapshot.Question ?? "";
         // 保存されたJSTの壁時計時刻に、JSTのオフセットを付けて渡す。
-        var momentRemoteEpoch = new DateTimeOffset(
+        var castAt = new DateTimeOffset(
             DateTime.SpecifyKind(snapshot.MomentJst, DateTimeKind.Unspecified), JstOffset);
 
         // The stored line values go into the cast request, and the JST moment is passed both as
-        // the header time and as the offset-bearing remote moment.
+        // the header time and as the offset-bearing cast moment.
         return composer.Compose(new BramerelReadingRequest(
             displayName,
             customerId,
@@ -97,7 +97,7 @@ public static class ReadingSnapshotRestorer
                 null,
                 null,
                 lines,
-                momentRemoteEpoch)));
+                castAt)));
     }
 }
 
@@ -121,7 +121,7 @@ public sealed class JsonReadingSnapshotStore : IReadingSnapshotStore
         var all = ReadAll();
         // The stored list is copied before adding, and a duplicate id returns without writing the
         // file.
-        var list = all.TryGetValue(customerId, out var ex) ? new List<ReadingSnapshot>(ex) : new List<ReadingSnapshot>();
+        var list = all.TryGetValue(customerId, out var existing) ? new List<ReadingSnapshot>(existing) : new List<ReadingSnapshot>();
         if (list.Any(x => x.SnapshotId == snapshot.SnapshotId)) { return; }
         list.Add(snapshot);
         all[customerId] = list;

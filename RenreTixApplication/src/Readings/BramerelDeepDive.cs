@@ -178,9 +178,9 @@ public static class BramerelDeepDive
         AddBeast(items, chart);
         AddMovement(items, chart);
         AddShape(items, chart, SectionShape, "");
-        AddBackHalf(items, SectionYongSystem, YongSystemEntries(chart));
-        AddBackHalf(items, SectionShiYing, ShiYingEntries(chart));
-        AddBackHalf(items, SectionTiming, TimingEntries(chart));
+        AddEntries(items, SectionYongSystem, YongSystemEntries(chart));
+        AddEntries(items, SectionShiYing, ShiYingEntries(chart));
+        AddEntries(items, SectionTiming, TimingEntries(chart));
         return items;
     }
 
@@ -197,7 +197,7 @@ public static class BramerelDeepDive
         var items = new List<BramerelDeepDiveItem>();
         AddHexagram(items, chart, SectionCompat, "相性の卦：");
         AddShape(items, chart, SectionCompat, "相性の見立て：");
-        AddBackHalf(items, SectionCompatShiYing, CompatShiYingEntries(chart));
+        AddEntries(items, SectionCompatShiYing, CompatShiYingEntries(chart));
         return items;
     }
 
@@ -246,11 +246,11 @@ public static class BramerelDeepDive
             return Array.Empty<BramerelDeepDiveItem>();
         }
         // Adds three sections that BuildReading does not produce. Each is built from an entry list
-        // by AddBackHalf.
+        // by AddEntries.
         var items = new List<BramerelDeepDiveItem>();
-        AddBackHalf(items, SectionLinePos, LinePositionEntries(chart));
-        AddBackHalf(items, SectionSchool, SchoolEntries(chart));
-        AddBackHalf(items, SectionBranch, BranchEntries(chart));
+        AddEntries(items, SectionLinePos, LinePositionEntries(chart));
+        AddEntries(items, SectionSchool, SchoolEntries(chart));
+        AddEntries(items, SectionBranch, BranchEntries(chart));
         return items;
     }
 
@@ -507,7 +507,7 @@ public static class BramerelDeepDive
         // looked up after all the yong, yuan and ji lines.
         Lookup(chart.Header.DayBranch, "日辰", "日辰");
         Lookup(chart.Header.MonthBranch, "月建", "月建");
-        // Flattens each group into the shared (entry, subtitle) shape that AddBackHalf expects,
+        // Flattens each group into the shared (entry, subtitle) shape that AddEntries expects,
         // joining context labels with "・".
         return groups.Select(g => (g.Entry, string.Join("・", g.Context))).ToList();
     }
@@ -516,7 +516,7 @@ public static class BramerelDeepDive
     /// Builds each title as the entry title alone when the subtitle is empty, and as
     /// "subtitle：title" otherwise. The body is always the entry body unchanged.
     /// </summary>
-    private static void AddBackHalf(List<BramerelDeepDiveItem> items, string section, IReadOnlyList<(PremiumReadingEntry Entry, string Subtitle)> entries)
+    private static void AddEntries(List<BramerelDeepDiveItem> items, string section, IReadOnlyList<(PremiumReadingEntry Entry, string Subtitle)> entries)
     {
         foreach (var (entry, subtitle) in entries)
         {

@@ -25,7 +25,7 @@ public static class BramerelTechoBuilder
     {
         // Only years 1901 through 2099 inclusive are accepted; any other year throws before the
         // calendar is queried.
-        if (year is < 1901 or > 2099)
+        if (year is < BramerelCalendarBuilder.MinYear or > BramerelCalendarBuilder.MaxYear)
             throw new ArgumentOutOfRangeException(nameof(year));
         var m = masters ?? BramerelMasters.Default;
         var months = Enumerable.Range(1, 12).Select(mo => BuildMonth(year, mo, calendar, m)).ToList();

@@ -332,16 +332,16 @@ internal static class BramerelDocumentParts
         }
 
         var h = chart.PrimaryHexagram;
-        if (h.IsLiuHe) { AddMaster("LIU_HE"); }
-        if (h.IsLiuChong) { AddMaster("LIU_CHONG"); }
-        if (h.Generation == Generation.YouHun) { AddMaster("YOU_HUN"); }
-        if (h.Generation == Generation.GuiHun) { AddMaster("GUI_HUN"); }
+        if (h.IsLiuHe) { AddMaster(BramerelTextKeys.Shape.LiuHe); }
+        if (h.IsLiuChong) { AddMaster(BramerelTextKeys.Shape.LiuChong); }
+        if (h.Generation == Generation.YouHun) { AddMaster(BramerelTextKeys.Shape.YouHun); }
+        if (h.Generation == Generation.GuiHun) { AddMaster(BramerelTextKeys.Shape.GuiHun); }
 
         var shape = chart.Shape;
-        if (shape.FanYinGua) { AddMaster("FAN_YIN"); }
-        if (shape.FuYinGua) { AddMaster("FU_YIN"); }
-        if (shape.Transform == GuaTransform.ChongToHe) { AddMaster("CHONG_TO_HE"); }
-        if (shape.Transform == GuaTransform.HeToChong) { AddMaster("HE_TO_CHONG"); }
+        if (shape.FanYinGua) { AddMaster(BramerelTextKeys.Shape.FanYin); }
+        if (shape.FuYinGua) { AddMaster(BramerelTextKeys.Shape.FuYin); }
+        if (shape.Transform == GuaTransform.ChongToHe) { AddMaster(BramerelTextKeys.Shape.ChongToHe); }
+        if (shape.Transform == GuaTransform.HeToChong) { AddMaster(BramerelTextKeys.Shape.HeToChong); }
 
         // The single-moving note needs both the flag and a position; a set flag with a null
         // position adds nothing.

@@ -35,7 +35,6 @@ public static class BramerelCompleteReport
         var chart = doc.Chart;
         var header = doc.Header;
         var hexagram = doc.Hexagram;
-        char sep = '|';
 
         D("宮と卦次", hexagram.PalaceName + "・" + hexagram.GenerationLabel, "宮の五行は" + BramerelGlyphs.Kanji(chart.PrimaryHexagram.PalaceElement) + "です。六親は、この五行に対する各爻の地支五行の生剋比和で決まります。");
         D("世と応", "世＝" + RationaleLabels.PosLabel(hexagram.ShiPos) + "　応＝" + RationaleLabels.PosLabel(hexagram.YingPos), hexagram.IsLiuHe ? "六合卦です。" : hexagram.IsLiuChong ? "六冲卦です。" : "六合卦・六冲卦のどちらでもありません。");
@@ -79,7 +78,7 @@ public static class BramerelCompleteReport
             // The value packs six '|'-separated fields, matching LineReadingFieldCount: the
             // relative, the stem-branch with its element, the level-3 strength, the level-5
             // strength, the movement and the flags.
-            rows.Add(new ReadingLineDto(GroupLineReading, lineLabel, string.Join(sep, [l.Relative, l.GanZhi + " " + l.BranchElement, RationaleLabels.Level3(strength.Level3), RationaleLabels.Level5(strength.Level5), move, flags]), note));
+            rows.Add(new ReadingLineDto(GroupLineReading, lineLabel, string.Join('|', [l.Relative, l.GanZhi + " " + l.BranchElement, RationaleLabels.Level3(strength.Level3), RationaleLabels.Level5(strength.Level5), move, flags]), note));
         }
 
         AddDeepDiveRows(rows, doc);

@@ -206,7 +206,7 @@ public static class RationaleLabels
         {
             return item.Text;
         }
-        string fallback = item.Code switch
+        return item.Code switch
         {
             "PURPOSE" => "占的に応じて用神を選びます",
             "YONG_SHI" => "世爻を用神とします",
@@ -219,7 +219,6 @@ public static class RationaleLabels
             "YONG_ABSENT" => "用神が卦にも伏神にも見つかりません",
             _ => "用神の選定根拠",
         };
-        return fallback;
     }
 
     public static string TimingKindLabel(TimingKind kind, TimingUnit unit)

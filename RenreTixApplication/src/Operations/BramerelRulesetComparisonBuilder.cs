@@ -105,18 +105,18 @@ public static class BramerelRulesetComparisonBuilder
             // Date drops the time of day, so a moment of 10:15 gives 23:00 and then 23:30 on the
             // same calendar date.
             var late = subject.MomentJst.Date.AddHours(23);
-            var post = late.AddMinutes(30.0);
-            var atLateNight = Compose(RulesetProfilePresets.SeishuZosan, post, composer, baseDoc, subject);
-            var postLate = Compose(RulesetProfilePresets.UserDefined(
+            var castAt = late.AddMinutes(30.0);
+            var lateZiDoc = Compose(RulesetProfilePresets.SeishuZosan, castAt, composer, baseDoc, subject);
+            var midnightDoc = Compose(RulesetProfilePresets.UserDefined(
                 DayBoundaryMode.Midnight, WangShuaiLevels.Three,
                 ChangedLinePalace.Primary, KakushinMode.Off,
-                JinshinPairs.S1Eight), post, composer, baseDoc, subject);
+                JinshinPairs.S1Eight), castAt, composer, baseDoc, subject);
             // The 23:00-boundary document is treated as the standard within this pair.
-            lateNight.Add(ToColumn("［例］同日23時30分に立卦・日界23時", atLateNight, null, "",
+            lateNight.Add(ToColumn("［例］同日23時30分に立卦・日界23時", lateZiDoc, null, "",
                                    isStandard: true));
             // Compared against the 23:00-boundary document of the pair, not against the main
             // standard column.
-            lateNight.Add(ToColumn("［例］同日23時30分に立卦・日界0時", postLate, atLateNight,
+            lateNight.Add(ToColumn("［例］同日23時30分に立卦・日界0時", midnightDoc, lateZiDoc,
                                    "同じ結果", isStandard: false));
         }
         catch { /* 例の組み立てに失敗したときは比較行を増やさない */ }

@@ -26,7 +26,7 @@ using Microsoft.Extensions.DependencyInjection;
 namespace RenreTix.Desktop.Cli;
 
 /// <summary>
-/// 検証モード（`--verify`）。
+/// 検証モード（`--self-test`）。
 ///
 /// ゴールデンケースと画面経路の検査を、起動したアプリ自身に走らせて JSON 1 つへ書き出す。
 /// 画面には何も出ず、結果ファイルだけを作る。期待値はここに埋め込んでいる。

@@ -47,7 +47,7 @@ internal static class PremiumOfficeCli
         if (!TryInt(familyCount, BramerelFamilySelector.DefaultCount, "人数（--family-count）",
                 BramerelFamilySelector.MinCount, BramerelFamilySelector.MaxCount, out var count)) return false;
         var members = BramerelFamilySelector.SelectRecent(
-            Customers(provider).Select(c => (c.CustomerId, c.DisplayName, c.Gender, c.CreatedAt.ToOffset(TimeSpan.FromHours(9)))), count);
+            Customers(provider).Select(c => (c.CustomerId, c.DisplayName, c.Gender, c.CreatedAt.ToOffset(JstOffset))), count);
         if (members.Count < BramerelFamilySelector.MinCount)
             return Fail($"家族相性マトリクスには顧客が{BramerelFamilySelector.MinCount}人以上必要です（いま {members.Count} 人）。");
         var content = BramerelFamilyMatrixBuilder.Build(members, NowJst, RulesetProfilePresets.SeishuZosan,

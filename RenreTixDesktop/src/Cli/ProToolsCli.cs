@@ -30,7 +30,7 @@ internal static class ProToolsCli
     internal const long SampleSeed = 12345;
     internal static readonly DateTime SampleMoment = new(2026, 10, 19, 14, 30, 0);
 
-    private static readonly TimeSpan JstOffset = TimeSpan.FromHours(9);
+    internal static readonly TimeSpan JstOffset = TimeSpan.FromHours(9);
 
     /// <summary>今の日本時間（画面の NowJst と同じく、端末のタイムゾーンによらない）。</summary>
     internal static DateTime NowJst => DateTimeOffset.UtcNow.ToOffset(JstOffset).DateTime;

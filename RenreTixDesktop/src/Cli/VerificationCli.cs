@@ -189,7 +189,7 @@ internal static class VerificationCli
             return composer.Compose(new BramerelReadingRequest(
                 "ゴールデン検証", null, default(Gender), "", purpose, moment,
                 profile ?? RulesetProfilePresets.SeishuZosan, null,
-                new CastRequest(CastMethod.Manual, null, null, null, lines, new DateTimeOffset(moment, TimeSpan.FromHours(9)))));
+                new CastRequest(CastMethod.Manual, null, null, null, lines, new DateTimeOffset(moment, ProToolsCli.JstOffset))));
         }
 
         // Builds the label compared with PrimaryTopDown: 朱雀 + 兄弟 + 戊子 + a BranchElement ending in

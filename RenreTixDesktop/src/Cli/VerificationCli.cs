@@ -48,10 +48,10 @@ internal static class VerificationCli
     /// Expected top-down line labels shared by goldens G1a and G1b, in the shape LineLabel builds:
     /// Beast, Relative, GanZhi, then the last character of BranchElement.
     /// </summary>
-    private static readonly string[] Pair = new[] { "朱雀兄弟戊子水", "青龍官鬼戊戌土", "玄武父母戊申金", "白虎兄弟己亥水", "螣蛇官鬼己丑土", "勾陳子孫己卯木" };
+    private static readonly string[] JiJi = new[] { "朱雀兄弟戊子水", "青龍官鬼戊戌土", "玄武父母戊申金", "白虎兄弟己亥水", "螣蛇官鬼己丑土", "勾陳子孫己卯木" };
 
     /// <summary>
-    /// Expected top-down labels shared by G5a and G5b, whose casts are identical; like Pair, it is
+    /// Expected top-down labels shared by G5a and G5b, whose casts are identical; like JiJi, it is
     /// only read, never written.
     /// </summary>
     private static readonly string[] Qian = new[] { "螣蛇父母壬戌土", "勾陳兄弟壬申金", "朱雀官鬼壬午火", "青龍父母甲辰土", "玄武妻財甲寅木", "白虎子孫甲子水" };
@@ -70,7 +70,7 @@ internal static class VerificationCli
             Gen: Generation.Shi3,
             Shi: 3,
             Ying: 6,
-            PrimaryTopDown: Pair,
+            PrimaryTopDown: JiJi,
             Moving: new[] { 3, 6 },
             ChangedNo: 42),
         new(
@@ -84,7 +84,7 @@ internal static class VerificationCli
             Gen: Generation.Shi3,
             Shi: 3,
             Ying: 6,
-            PrimaryTopDown: Pair,
+            PrimaryTopDown: JiJi,
             Moving: new[] { 3, 6 },
             ChangedNo: 42),
         new(

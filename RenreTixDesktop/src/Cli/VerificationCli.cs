@@ -57,7 +57,7 @@ internal static class VerificationCli
     private static readonly string[] Qian = new[] { "螣蛇父母壬戌土", "勾陳兄弟壬申金", "朱雀官鬼壬午火", "青龍父母甲辰土", "玄武妻財甲寅木", "白虎子孫甲子水" };
 
     // ゴールデンケース（期待値をここに埋め込む）
-    private static readonly VerificationCli.Golden[] Goldens = new VerificationCli.Golden[5]
+    private static readonly Golden[] Goldens = new Golden[]
     {
         new(
             Id: "G1a",

@@ -73,9 +73,9 @@ public static class SnsCardElementBuilder
         for (var i = 0; i < content.Rows.Count; i++)
         {
             grid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
-            var (Label, Value) = content.Rows[i];
-            var label = Text(Label, width * 0.036, muted, TextAlignment.Left, margin: new Thickness(0, height * 0.008, 0, height * 0.008));
-            var value = Text(Value, width * 0.040, fg, TextAlignment.Right, bold: true, wrap: true, margin: new Thickness(0, height * 0.008, 0, height * 0.008));
+            var (labelText, valueText) = content.Rows[i];
+            var label = Text(labelText, width * 0.036, muted, TextAlignment.Left, margin: new Thickness(0, height * 0.008, 0, height * 0.008));
+            var value = Text(valueText, width * 0.040, fg, TextAlignment.Right, bold: true, wrap: true, margin: new Thickness(0, height * 0.008, 0, height * 0.008));
             Grid.SetRow(label, i); Grid.SetColumn(label, 0);
             Grid.SetRow(value, i); Grid.SetColumn(value, 1);
             grid.Children.Add(label); grid.Children.Add(value);

@@ -51,7 +51,7 @@ public partial class App : System.Windows.Application
     {
         // This runs before any service is built or any argument is parsed, so later date handling
         // in this process sees the calendar it sets.
-        FortuneKit.Application.Startup.AppCulture.EnsureGregorianCalendar();
+        AppCulture.EnsureGregorianCalendar();
         base.OnStartup(e);
         // 通常の配布版ではプレミアムの読み物ライブラリを有効にしない。
         RenreTix.Text.Library.PremiumReadingLibrary.Enabled = RenreTix.Presentation.Navigation.AppEdition.IsPremium;
@@ -390,7 +390,7 @@ public partial class App : System.Windows.Application
         }
 
         // ローカルAIモデルが無ければ、入手を案内する。
-        FortuneKit.Wpf.ModelDownloadDialog.EnsureModel(BramerelAppPlatform.LocalAi);
+        ModelDownloadDialog.EnsureModel(BramerelAppPlatform.LocalAi);
 
         // ShellViewModel is a singleton, so the screen applied here lives on the same instance
         // that every later resolution of ShellViewModel returns. Trial mode is left unchanged.
@@ -406,7 +406,7 @@ public partial class App : System.Windows.Application
         var main = _serviceProvider.GetRequiredService<MainWindow>();
         main.Show();
         // 新しい版があるかをバックグラウンドで確認する。
-        FortuneKit.Wpf.UpdatePrompt.StartBackgroundCheck(main, "renretix", showIfLatest: true);
+        UpdatePrompt.StartBackgroundCheck(main, "renretix", showIfLatest: true);
     }
 
     /// <summary>
@@ -473,10 +473,10 @@ public partial class App : System.Windows.Application
         services.AddSingleton<IFollowUpCenterPdfExporter, BramerelFollowUpCenterPdfExporter>();
         services.AddSingleton<IPrepSheetPdfExporter, BramerelPrepSheetPdfExporter>();
         services.AddSingleton<IBramerelMonthlyDeepPdfExporter, BramerelMonthlyDeepPdfExporter>();
-        services.AddSingleton<RenreTix.Application.Operations.ITextReportExporter, BramerelTextReportExporter>();
-        services.AddSingleton<RenreTix.Application.Operations.IIcsExporter, BramerelIcsExporter>();
-        services.AddSingleton<RenreTix.Application.Operations.ISnsCardImageExporter, RenreTix.Desktop.Rendering.SnsCardImageExporter>();
-        services.AddSingleton<RenreTix.Application.Operations.IMailTemplateStore>(_ => new JsonMailTemplateStore(BramerelAppPlatform.MailTemplatesPath));
+        services.AddSingleton<ITextReportExporter, BramerelTextReportExporter>();
+        services.AddSingleton<IIcsExporter, BramerelIcsExporter>();
+        services.AddSingleton<ISnsCardImageExporter, RenreTix.Desktop.Rendering.SnsCardImageExporter>();
+        services.AddSingleton<IMailTemplateStore>(_ => new JsonMailTemplateStore(BramerelAppPlatform.MailTemplatesPath));
         services.AddSingleton<MailReadingPackViewModel>();
 
         // The class is registered once and both interfaces forward to it. Export and preview
@@ -498,9 +498,9 @@ public partial class App : System.Windows.Application
         services.AddSingleton<ILocalTextPolisher>(sp => new LlamaServerTextPolisher(
             sp.GetRequiredService<LlamaServerHost>(),
             "あなたは断易（五行易・六爻）の鑑定文を整える日本語の編集者です。渡された鑑定文を、意味・事実・占いの判断を一切変えずに、より自然で読みやすい敬体の日本語へ整えてください。本卦・変卦・世爻・応爻・用神・原神・忌神・仇神・六親（父母・兄弟・子孫・妻財・官鬼）・六獣・月建・日辰・旬空・月破・日破・暗動・回頭生・回頭剋・進神・退神・伏神・応期などの専門用語と、干支・五行・爻位（初爻〜上爻）・卦名・日付は、意味を解釈し直さず、そのままの表記で残すこと。用神の旺衰の判定や応期の候補を変えたり、新しい主張・断定・運勢の予言・誇張は決して追加しないこと。同じ内容を繰り返さないこと。セクション見出し【...】と文章の構成はそのまま保つこと。出力は整えた鑑定文の本文のみとし、説明や前置き・箇条書き化は行わないこと。",
-            new FortuneKit.LocalAi.OfflineTextPolisher("本鑑定は断易の古典技法に基づく参考情報としてお読みください。")));
+            new OfflineTextPolisher("本鑑定は断易の古典技法に基づく参考情報としてお読みください。")));
         // 常駐アシスタント。軽量AIが使えないときは案内文を返す。
-        services.AddSingleton<FortuneKit.Application.Operations.ILocalAiChat>(sp => new LocalAiChatService(
+        services.AddSingleton<ILocalAiChat>(sp => new LocalAiChatService(
             sp.GetRequiredService<LlamaServerHost>(),
             unavailableReply: "このPCでは軽量AIが利用できないため、AIによる回答はできません。操作方法は「お読みください」ガイド、断易の用語は「用語辞典・用神表」画面をご覧ください。"));
         services.AddTransient<AskAiAssistantUseCase>();

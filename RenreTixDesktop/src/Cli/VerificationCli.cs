@@ -604,7 +604,7 @@ internal static class VerificationCli
         var existing = Directory.EnumerateFiles(directory, "*.pdf").ToHashSet();
 
         // PDF 書き出しは別スレッドで走らせて完了を待つ
-        System.Threading.Tasks.Task.Run(() => shell.ExportPdfReportCommand.ExecuteAsync(kind)).GetAwaiter().GetResult();
+        Task.Run(() => shell.ExportPdfReportCommand.ExecuteAsync(kind)).GetAwaiter().GetResult();
 
         // The export command ran on a thread-pool thread, which has no synchronization context,
         // and was waited on synchronously; its continuations therefore did not need the blocked
@@ -706,7 +706,7 @@ internal static class VerificationCli
         // preparation above is excluded.
         var sw = Stopwatch.StartNew();
         // 別スレッドで走らせて完了を待つ
-        System.Threading.Tasks.Task.Run(async () =>
+        Task.Run(async () =>
         {
             // The input is set inside the task before the command runs, so the command reads this
             // question.
@@ -741,7 +741,7 @@ internal static class VerificationCli
         // Full mode with a job-change question, which DraftContainsQuestion looks for below.
         PrepareShell(shell, trial: false, name: null, question: "転職の時期について", purpose: null, castAt: null, seed: null, ruleset: null);
         var sw = Stopwatch.StartNew();
-        System.Threading.Tasks.Task.Run(async () =>
+        Task.Run(async () =>
         {
             await shell.GenerateSocialPostCommand.ExecuteAsync(null);
         }).GetAwaiter().GetResult();
@@ -805,7 +805,7 @@ internal static class VerificationCli
         // The pdf screen key is lower-cased, so "PDF" also gets its standard preview built first,
         // waited on from a thread-pool task, and only in full mode.
         if (screenKey == "pdf" && !trial)
-            System.Threading.Tasks.Task.Run(() => shell.RefreshPreviewCommand.ExecuteAsync("standard")).GetAwaiter().GetResult();
+            Task.Run(() => shell.RefreshPreviewCommand.ExecuteAsync("standard")).GetAwaiter().GetResult();
 
         // keepTrial follows trial, so in trial mode the screen changes without activating.
         ApplyScreen(shell, screen, trial);

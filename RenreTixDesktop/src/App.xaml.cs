@@ -450,8 +450,8 @@ public partial class App : System.Windows.Application
         services.AddSingleton<IBramerelCompatibilityComposer>(sp => new BramerelCompatibilityComposer(
             sp.GetRequiredService<IBramerelEngine>(),
             sp.GetRequiredService<BramerelTextRepository>()));
-        // The profile store is created with the user profile path from BramerelAppPlatform.
-        services.AddSingleton(_ => new RulesetProfileStore(BramerelAppPlatform.UserProfilePath));
+        // The profile store is created with the user rule-set path from BramerelAppPlatform.
+        services.AddSingleton(_ => new RulesetProfileStore(BramerelAppPlatform.UserRulesetPath));
 
         services.AddSingleton<IReportLayoutStore>(_ => new JsonReportLayoutStore(BramerelAppPlatform.ReportLayoutPath));
         services.AddSingleton<ReportStudioViewModel>();

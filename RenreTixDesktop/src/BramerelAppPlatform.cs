@@ -19,7 +19,7 @@ public static class BramerelAppPlatform
         Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "RenreTix");
 
     /// <summary>The user-defined rule set (RulesetProfileStore).</summary>
-    public static string UserProfilePath => Path.Combine(LocalAppDataRoot, "user-ruleset.json");
+    public static string UserRulesetPath => Path.Combine(LocalAppDataRoot, "user-ruleset.json");
     public static string ReportLayoutPath => Path.Combine(LocalAppDataRoot, "report-layout.json");
     public static string CockpitNoteStorePath => Path.Combine(LocalAppDataRoot, "cockpit-notes.json");
     public static string ReadingSnapshotStorePath => Path.Combine(LocalAppDataRoot, "reading-snapshots.json");

@@ -36,19 +36,19 @@ internal static class ShapeAnalyzer
 			.Select(l => l.Pos)
 			.ToList() ?? [];
 
-		bool isYaoFan = false, isJing = false;
+		bool fanYinGua = false, fuYinGua = false;
 		var transform = GuaTransform.None;
 		// With no changed hexagram, both trigram flags stay false and transform stays None.
 		if (changed is not null)
 		{
-			bool loweringDiffers = primary.Lower != changed.Lower;
-			bool upperingDiffers = primary.Upper != changed.Upper;
+			bool lowerDiffers = primary.Lower != changed.Lower;
+			bool upperDiffers = primary.Upper != changed.Upper;
 
 			// && binds tighter than ||, so each half is tested on its own and either half is
 			// enough.
-			isYaoFan = loweringDiffers && IsOpposite(primary.Lower, changed.Lower) || upperingDiffers && IsOpposite(primary.Upper, changed.Upper);
-			isJing = loweringDiffers && SameBranches(najia, primary.Lower, changed.Lower, 1) ||
-				upperingDiffers && SameBranches(najia, primary.Upper, changed.Upper, 4);
+			fanYinGua = lowerDiffers && IsOpposite(primary.Lower, changed.Lower) || upperDiffers && IsOpposite(primary.Upper, changed.Upper);
+			fuYinGua = lowerDiffers && SameBranches(najia, primary.Lower, changed.Lower, 1) ||
+				upperDiffers && SameBranches(najia, primary.Upper, changed.Upper, 4);
 
 			bool priIsChong = primary.IsLiuChong, priIsHe = primary.IsLiuHe;
 			bool chgIsChong = changed.IsLiuChong, chgIsHe = changed.IsLiuHe;
@@ -65,7 +65,7 @@ internal static class ShapeAnalyzer
 		}
 
 		return new GuaShape(
-			isYaoFan, isJing,
+			fanYinGua, fuYinGua,
 			movingHuaChong, movingFuYin,
 			DuFa: moving.Count == 1, DuFaPos: moving.Count == 1 ? moving[0].Pos : null,
 			DuJing: moving.Count == 5, DuJingPos: moving.Count == 5 ? lines.Single(l => !l.IsMoving).Pos : null,

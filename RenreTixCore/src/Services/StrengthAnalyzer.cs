@@ -85,7 +85,7 @@ public sealed class StrengthAnalyzer : IStrengthAnalyzer
                 factors.Add(new StrengthFactor(FactorKind.Change, FactorSource.ChangedLine, pos, rel));
 
         bool yueBreak = Wuxing.Chong(monthB) == branch;
-        bool dayBreak = Wuxing.Chong(dayB) == branch;
+        bool dayChong = Wuxing.Chong(dayB) == branch;
         bool selfYue = branch == monthB;
         bool selfRi = branch == dayB;
         bool month5WeakOrBreak = IsWeak(level5) || yueBreak;
@@ -93,8 +93,8 @@ public sealed class StrengthAnalyzer : IStrengthAnalyzer
         // For a static line clashed by the day, exactly one of these flags is true. The clash is
         // suppressed when the month grade is weak or the month breaks, and available otherwise.
         // Both flags are false for a moving line or when there is no day clash.
-        bool chongRiSuppressed = !isMoving && dayBreak && month5WeakOrBreak;
-        bool chongRiAvailable = !isMoving && dayBreak && !yueBreak && !IsWeak(level5);
+        bool chongRiSuppressed = !isMoving && dayChong && month5WeakOrBreak;
+        bool chongRiAvailable = !isMoving && dayChong && !yueBreak && !IsWeak(level5);
 
         bool isXunKong = header.XunKong.Contains(branch);
         KongStrength? kongStrength = null;
@@ -103,12 +103,12 @@ public sealed class StrengthAnalyzer : IStrengthAnalyzer
             // Strong void needs all five conditions: static, weak or broken in the month, not
             // clashed by the day, and equal to neither the day branch nor the month branch.
             // Failing any one makes it Weak.
-            kongStrength = !isMoving && month5WeakOrBreak && !dayBreak && !selfRi && !selfYue
+            kongStrength = !isMoving && month5WeakOrBreak && !dayChong && !selfRi && !selfYue
                 ? KongStrength.Strong
                 : KongStrength.Weak;
 
             factors.Add(new StrengthFactor(FactorKind.XunKong, FactorSource.Xun));
-            if (dayBreak)
+            if (dayChong)
                 factors.Add(new StrengthFactor(FactorKind.ChongKong, FactorSource.Day));
             // When the line equals both the day and month branches, a single TianShi factor is
             // added with the Day source.
@@ -125,12 +125,12 @@ public sealed class StrengthAnalyzer : IStrengthAnalyzer
         var kong = new KongInfo(
             isXunKong,
             kongStrength,
-            isXunKong && dayBreak,
+            isXunKong && dayChong,
             isXunKong && (selfRi || selfYue));
 
         return new Strength(pos, branch, element, level5, level3, factors,
             isMoving, yueBreak, chongRiSuppressed, chongRiAvailable,
-            dayBreak, selfYue, selfRi, kong);
+            dayChong, selfYue, selfRi, kong);
     }
 
     /// <summary>

@@ -67,36 +67,36 @@ public sealed class BramerelEngine : IBramerelEngine
             : Wuxing.Generates(ying.Element) == shi.Element ? ShiYingRelation.YingGeneratesShi
             : Wuxing.Overcomes(shi.Element) == ying.Element ? ShiYingRelation.ShiOvercomesYing
             : ShiYingRelation.YingOvercomesShi;
-        var benHe = Wuxing.He(shi.Branch) == ying.Branch;
+        var branchHe = Wuxing.He(shi.Branch) == ying.Branch;
         var chong = Wuxing.Chong(shi.Branch) == ying.Branch;
         // Null when the chart has no primary 用神, in which case the 浦数 score adds nothing for it.
-        var youWang = chart.YongShen.Primary?.Strength.Level3;
+        var yongLevel = chart.YongShen.Primary?.Strength.Level3;
 
         // ① 相性六等 (relation + 本卦 + 継承 - 冲)
-        var soh = 50 + (rel switch { ShiYingRelation.BiHe => 15, ShiYingRelation.ShiGeneratesYing => 10,
+        var harmony = 50 + (rel switch { ShiYingRelation.BiHe => 15, ShiYingRelation.ShiGeneratesYing => 10,
             ShiYingRelation.YingGeneratesShi => 20, ShiYingRelation.ShiOvercomesYing => -5, _ => -15 })
-            + (benHe ? 15 : 0) - (chong ? 20 : 0);
+            + (branchHe ? 15 : 0) - (chong ? 20 : 0);
 
         // ② 尅応六等 (応の旺相強下の五行 + 本卦 - 冲 - 動爻数)
-        var oh = 50 + (benHe ? 10 : 0) - (chong ? 25 : 0) - chart.Shape.MovingCount * 5
+        var stability = 50 + (branchHe ? 10 : 0) - (chong ? 25 : 0) - chart.Shape.MovingCount * 5
             + Lv(shiS.Level3) / 2 + Lv(yingS.Level3) / 2;
 
         // ③ 浦数四等 (体旺率 + 用旺相)
-        var us = 50 + Lv(shiS.Level3) + (youWang == null ? 0 : Lv(youWang.Value));
+        var growth = 50 + Lv(shiS.Level3) + (yongLevel == null ? 0 : Lv(yongLevel.Value));
 
         // ④ 生休六等 (応が体を生さば吉)
-        var ss = 50 + (rel == ShiYingRelation.YingGeneratesShi ? 25 : 0) + Lv(yingS.Level3);
+        var support = 50 + (rel == ShiYingRelation.YingGeneratesShi ? 25 : 0) + Lv(yingS.Level3);
 
         // ⑤ 宿命四等 (空亡 + 月破 + 本卦に負く)
-        var sh = 50 - (shi.IsKong ? 15 : 0) - (ying.IsKong ? 10 : 0)
-            - (shi.IsYueBreak ? 15 : 0) - (ying.IsYueBreak ? 10 : 0) + (benHe ? 10 : 0);
+        var smoothness = 50 - (shi.IsKong ? 15 : 0) - (ying.IsKong ? 10 : 0)
+            - (shi.IsYueBreak ? 15 : 0) - (ying.IsYueBreak ? 10 : 0) + (branchHe ? 10 : 0);
 
         // Each raw score starts at 50 before clamping. For example, 応 generating 世 with a 合 pair
         // and no 冲 gives a 相性 score of 50 + 20 + 15 = 85. In 尅応, the halved levels use integer
         // division, so Wang adds 7 and a weak line subtracts 5.
-        return new BramerelCompatibility(shi.Pos, ying.Pos, rel, benHe, chong,
-            shiS.Level3, yingS.Level3, youWang,
-            Clamp(soh), Clamp(oh), Clamp(us), Clamp(ss), Clamp(sh));
+        return new BramerelCompatibility(shi.Pos, ying.Pos, rel, branchHe, chong,
+            shiS.Level3, yingS.Level3, yongLevel,
+            Clamp(harmony), Clamp(stability), Clamp(growth), Clamp(support), Clamp(smoothness));
     }
 
     /// <summary>Monthly strength (月別旺衰) — each of the next <paramref name="count"/>

@@ -221,18 +221,18 @@ public sealed class BramerelMasters
     {
         if (WangShuai.Count != 25)
             errors.Add($"wangshuai.csv は25行必要です（実際 {WangShuai.Count}）。");
-        foreach (Element sh in Enum.GetValues<Element>())
-            foreach (Element dh in Enum.GetValues<Element>())
+        foreach (Element monthElement in Enum.GetValues<Element>())
+            foreach (Element lineElement in Enum.GetValues<Element>())
             {
                 // The order of these tests matters: same element first, then month generates line,
                 // then line generates month, then line overcomes month. Every remaining pair falls
                 // to Si.
-                WangShuai5 expect = sh == dh ? WangShuai5.Wang
-                    : Wuxing.Generates(sh) == dh ? WangShuai5.Xiang
-                    : Wuxing.Generates(dh) == sh ? WangShuai5.Xiu
-                    : Wuxing.Overcomes(dh) == sh ? WangShuai5.Qiu : WangShuai5.Si;
-                if (WangShuai.Get(sh, dh) != expect)
-                    errors.Add($"wangshuai.csv: 月令{sh}×爻{dh} が生剋規則と不一致です。");
+                WangShuai5 expect = monthElement == lineElement ? WangShuai5.Wang
+                    : Wuxing.Generates(monthElement) == lineElement ? WangShuai5.Xiang
+                    : Wuxing.Generates(lineElement) == monthElement ? WangShuai5.Xiu
+                    : Wuxing.Overcomes(lineElement) == monthElement ? WangShuai5.Qiu : WangShuai5.Si;
+                if (WangShuai.Get(monthElement, lineElement) != expect)
+                    errors.Add($"wangshuai.csv: 月令{monthElement}×爻{lineElement} が生剋規則と不一致です。");
             }
     }
 
@@ -260,7 +260,7 @@ public sealed class BramerelMasters
             if (Wuxing.OfBranch(from) != Wuxing.OfBranch(to))
                 errors.Add($"jinshin.csv: {BramerelGlyphs.Kanji(from)}→{BramerelGlyphs.Kanji(to)} が同五行ではありません。");
             // 逆向きの組（to→from）が別の種別で存在することを検証
-            if (!Jinshin.Rows.Any(r => r.Item1 == to && r.Item2 == from && r.Item3 != kind))
+            if (!Jinshin.Rows.Any(r => r.From == to && r.To == from && r.Kind != kind))
                 errors.Add($"jinshin.csv: {BramerelGlyphs.Kanji(from)}→{BramerelGlyphs.Kanji(to)} の逆組がありません。");
         }
     }

@@ -43,9 +43,8 @@ public sealed class ChongHeTable
     public static string Normalize(string pair)
     {
         if (pair.Length != 2) throw new FormatException($"支の組が不正です: '{pair}'");
-        const string order = "子丑寅卯辰巳午未申酉戌亥";
-        var a = order.IndexOf(pair[0]);
-        var b = order.IndexOf(pair[1]);
+        var a = BramerelGlyphs.BranchChars.IndexOf(pair[0]);
+        var b = BramerelGlyphs.BranchChars.IndexOf(pair[1]);
         // Orders the pair by position in the branch sequence. For example 午子 has indexes 6 and 0
         // and becomes 子午, while equal indexes return the input as given.
         return a <= b ? pair : new string([pair[1], pair[0]]);

@@ -10,7 +10,7 @@ using RenreTix.Core.Domain;
 
 namespace RenreTix.Core.Services;
 
-/// <summary>断易マスタの集約とロード時の整合検証（Core_仕様.md §2.8 の整合項目）。</summary>
+/// <summary>断易マスタの集約とロード時の整合検証。</summary>
 public sealed class BramerelMasters
 {
     public static BramerelMasters Default => DefaultLazy.Value;

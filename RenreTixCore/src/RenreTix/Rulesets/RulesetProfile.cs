@@ -1,6 +1,6 @@
 /*
  * A rule-set profile: an id and display name plus one choice on each of five axes, the day
- * boundary and the four switches declared in RulesetProfiles.cs. The presets are the standard
+ * boundary and the four switches declared in RulesetSwitches.cs. The presets are the standard
  * (23:00 day boundary) and its midnight variant; any other combination is the user-defined profile.
  */
 using RenreTix.Core.Domain;

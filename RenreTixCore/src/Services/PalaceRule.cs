@@ -56,15 +56,15 @@ public static class PalaceRule
         var result = new List<(string, Trigram, Generation)>();
         foreach (var palace in Enum.GetValues<Trigram>())
         {
-            var o = TrigramBits(palace);
-            var pure = o + o; // 純卦（世代BenGong）
+            var palaceBits = TrigramBits(palace);
+            var pure = palaceBits + palaceBits; // 純卦（世代BenGong）
 
             result.Add((pure, palace, Generation.BenGong));
             for (var n = 1; n <= 5; n++) result.Add((Flip(pure, 1, n), palace, (Generation)n));
 
-            var you = Flip(Flip(pure, 1, 5), 4, 4); // 五世卦の四爻を戻す
-            result.Add((you, palace, Generation.YouHun));
-            result.Add((o + you[3..], palace, Generation.GuiHun));
+            var youHun = Flip(Flip(pure, 1, 5), 4, 4); // 五世卦の四爻を戻す
+            result.Add((youHun, palace, Generation.YouHun));
+            result.Add((palaceBits + youHun[3..], palace, Generation.GuiHun));
         }
         return result;
     }

@@ -127,11 +127,11 @@ public sealed class BramerelTakujitsuReportPdfExporter : IBramerelTakujitsuRepor
                     PdfReportComponents.AddKeyValueRow(
                         table, ctx, "対象期間", $"{Ymd(content.From)}〜{Ymd(content.To)}（{content.Days}日間）");
                     // The calculation range (HorizonFrom to HorizonTo) is shown apart from the
-                    // report range because they can differ. The 60 is a literal written into the
-                    // text, not read from the content.
+                    // report range because they can differ. The day count is
+                    // BramerelTakujitsuReportBuilder.HorizonDays, not read from the content.
                     PdfReportComponents.AddKeyValueRow(
                         table, ctx, "応期候補の算出範囲",
-                        $"{Ymd(content.HorizonFrom)}〜{Ymd(content.HorizonTo)}（立卦日から{60}日間の日の候補）");
+                        $"{Ymd(content.HorizonFrom)}〜{Ymd(content.HorizonTo)}（立卦日から{BramerelTakujitsuReportBuilder.HorizonDays}日間の日の候補）");
                     PdfReportComponents.AddKeyValueRow(table, ctx, "使用流派", content.ProfileName);
                     // The creation date is read from the local clock while the page is composed.
                     PdfReportComponents.AddKeyValueRow(table, ctx, "作成日", DateTime.Now.ToString("yyyy年M月d日"));
@@ -197,7 +197,7 @@ public sealed class BramerelTakujitsuReportPdfExporter : IBramerelTakujitsuRepor
                         box.Item().PaddingTop(6).Text(
                             "応期は、用神や動爻が力を得る日・月の候補です。" +
                             "日別一覧では、各日にかかる候補を（種別・根拠爻）で示します。" +
-                            $"応期候補は立卦日から{60}日間を対象に算出するため、それより先の日は" +
+                            $"応期候補は立卦日から{BramerelTakujitsuReportBuilder.HorizonDays}日間を対象に算出するため、それより先の日は" +
                             "「対象外」と表示します（候補がないという意味ではありません）。")
                             .FontSize(9.6f).LineHeight(1.6f);
                     });

@@ -270,7 +270,7 @@ public sealed class BramerelPdfReportExporter : IReadingReportExporter, IReading
                     col.Item().PaddingTop(6).Element(e => FactTable(e, c, Rows(r, BramerelPdfContract.GroupHexagram)));
                 })),
             new ChapterDescriptor("board", doc => Page(doc, c, name, "六爻盤", "本卦と変卦の六爻の配置",
-                col => FigureBlock(col, r, c, 0, "六爻盤", 440))),
+                col => FigureBlock(col, r, c, BramerelPdfContract.ChartSixLines, "六爻盤", 440))),
             new ChapterDescriptor("lines", doc => Page(doc, c, name, "六爻表", "爻位・陰陽・動変・納甲干支・六親・世応・六獣・伏神と空破暗動",
                 col => LinesTables(col, r, c))),
             new ChapterDescriptor("yong", doc => Page(doc, c, name, "用神体系", "用神・原神・忌神・仇神と選定の根拠",
@@ -281,7 +281,7 @@ public sealed class BramerelPdfReportExporter : IReadingReportExporter, IReading
                     // One table row per strength summary line. Gauge chart index 1 follows the
                     // table inside the same column.
                     col.Item().PaddingTop(10).Element(e => GridTable(e, c, StrengthCols, StrengthRows(r), 8.5f));
-                    FigureBlock(col, r, c, 1, "用神の旺衰ゲージ", 400);
+                    FigureBlock(col, r, c, BramerelPdfContract.ChartGauge, "用神の旺衰ゲージ", 400);
                 })),
             // 六親生剋サイクルは「用神の力」と「動変」の間に専用ページとして入れる。
             new ChapterDescriptor("yong-cycle", doc => CyclePage(doc, r, c, name)),
@@ -324,7 +324,7 @@ public sealed class BramerelPdfReportExporter : IReadingReportExporter, IReading
                     col.Item().PaddingTop(8).Text(SectionBody(reading, "応期の見方")).FontSize(9.5f).FontColor(c.Palette.SubInk);
                     col.Item().PaddingTop(6).Element(e => GridTable(e, c, TimingCols, TimingRows(r), 8.5f));
                     // Chart index 2 is the 60-day timing calendar.
-                    FigureBlock(col, r, c, 2, "応期カレンダー（60日）", 440);
+                    FigureBlock(col, r, c, BramerelPdfContract.ChartTiming, "応期カレンダー（60日）", 440);
                 })),
             new ChapterDescriptor("purpose", doc => Narrative(doc, c, name, reading, "占的別の鑑定", "お尋ねの内容に合わせた鑑定文", "占的別の鑑定")),
             new ChapterDescriptor("deep-dive", doc => DeepDiveNarrative(doc, c, name, reading, "深読み解説", "プレミアム解説文庫による、お卦の深い読み筋")),
@@ -381,7 +381,7 @@ public sealed class BramerelPdfReportExporter : IReadingReportExporter, IReading
                 {
                     // The board here is 400 wide. The line tables and the branch deep dive follow
                     // on the same flowing page set.
-                    FigureBlock(col, r, c, 0, "六爻盤", 400);
+                    FigureBlock(col, r, c, BramerelPdfContract.ChartSixLines, "六爻盤", 400);
                     LinesTables(col, r, c);
                     DeepDiveGroups(col, r, c, "十二支の深読み");
                 })),
@@ -415,7 +415,7 @@ public sealed class BramerelPdfReportExporter : IReadingReportExporter, IReading
                     YongBlock(col, r, c);
                     Sub(col, c, "用神の力");
                     col.Item().PaddingTop(6).Element(e => GridTable(e, c, StrengthCols, StrengthRows(r), 8.5f));
-                    FigureBlock(col, r, c, 1, "用神の旺衰ゲージ", 400);
+                    FigureBlock(col, r, c, BramerelPdfContract.ChartGauge, "用神の旺衰ゲージ", 400);
                     // Three groups are tried in this order. Any that are empty are skipped.
                     DeepDiveGroups(col, r, c, "用神と世爻の深読み", "用神体系の深読み", "六獣の深読み");
                 })),
@@ -443,7 +443,7 @@ public sealed class BramerelPdfReportExporter : IReadingReportExporter, IReading
                 {
                     col.Item().PaddingTop(8).Text(SectionBody(reading, "応期の見方")).FontSize(9.5f).FontColor(c.Palette.SubInk);
                     col.Item().PaddingTop(6).Element(e => GridTable(e, c, TimingCols, TimingRows(r), 8.5f));
-                    FigureBlock(col, r, c, 2, "応期カレンダー（60日）", 440);
+                    FigureBlock(col, r, c, BramerelPdfContract.ChartTiming, "応期カレンダー（60日）", 440);
                     DeepDiveGroups(col, r, c, "応期の深読み");
                 })),
             new ChapterDescriptor("year-fortune", doc => Page(doc, c, name, "年筮（12か月）", "月建が世爻・用神に及ぼす旺衰（本ソフト独自の目安）", col =>
@@ -504,7 +504,7 @@ public sealed class BramerelPdfReportExporter : IReadingReportExporter, IReading
                     col.Item().PaddingTop(8).Element(e => FactTable(e, c, Rows(r, BramerelPdfContract.GroupHexagram)));
                     // The board is drawn smaller here, at 330, so it fits on the page under the
                     // fact table.
-                    FigureBlock(col, r, c, 0, "六爻盤", 330);
+                    FigureBlock(col, r, c, BramerelPdfContract.ChartSixLines, "六爻盤", 330);
                 });
             Page(doc, c, name, "用神と占的別の鑑定", "用神の力と要点",
                 col =>
@@ -558,7 +558,7 @@ public sealed class BramerelPdfReportExporter : IReadingReportExporter, IReading
                 col =>
                 {
                     col.Item().PaddingTop(10).Element(e => GridTable(e, c, StrengthCols, StrengthRows(r), 8.5f));
-                    FigureBlock(col, r, c, 1, "用神の旺衰ゲージ", 400);
+                    FigureBlock(col, r, c, BramerelPdfContract.ChartGauge, "用神の旺衰ゲージ", 400);
                 });
             Page(doc, c, name, "動変の詳細", "動爻の変化と、卦の形・六獣",
                 col =>
@@ -574,7 +574,7 @@ public sealed class BramerelPdfReportExporter : IReadingReportExporter, IReading
                 col =>
                 {
                     col.Item().PaddingTop(8).Element(e => GridTable(e, c, TimingCols, TimingRows(r), 8.5f));
-                    FigureBlock(col, r, c, 2, "応期カレンダー（60日）", 440);
+                    FigureBlock(col, r, c, BramerelPdfContract.ChartTiming, "応期カレンダー（60日）", 440);
                 });
             FortunePages(doc, r, c, name);
             Closing(doc, c, name, reading, "総合所見");
@@ -597,7 +597,7 @@ public sealed class BramerelPdfReportExporter : IReadingReportExporter, IReading
             Page(doc, c, name, "相性図と世応の関係", "世爻（ご自身）と応爻（お相手）の関係",
                 col =>
                 {
-                    FigureBlock(col, r, c, 3, "相性図", 420);
+                    FigureBlock(col, r, c, BramerelPdfContract.ChartCompatibility, "相性図", 420);
                     Sub(col, c, "世応の関係");
                     col.Item().PaddingTop(6).Element(e => FactTable(e, c, Rows(r, BramerelPdfContract.GroupCompatRelation)));
                 });
@@ -622,7 +622,7 @@ public sealed class BramerelPdfReportExporter : IReadingReportExporter, IReading
         // Split on the pipe character; missing trailing fields become empty strings, and fields
         // beyond n are dropped. Example: "a|b" with n = 4 gives ["a", "b", "", ""]; "a|b|c" with n
         // = 2 gives ["a", "b"].
-        var p = l.Value.Split('|');
+        var p = l.Value.Split(BramerelPdfContract.FieldSeparator);
         var r = new string[n];
         for (var i = 0; i < n; i++) r[i] = i < p.Length ? p[i] : "";
         return r;
@@ -633,7 +633,7 @@ public sealed class BramerelPdfReportExporter : IReadingReportExporter, IReading
     /// </summary>
     private static IEnumerable<string[]> LineRows(ReportExportRequest r) => Rows(r, "六爻表").Select(l =>
     {
-        var f = Fields(l, 9);
+        var f = Fields(l, BramerelPdfContract.LinesFieldCount);
         return new[] { l.Label, f[0], f[1], f[2], f[3], f[4], f[5], f[6], f[7], f[8] };
     });
 
@@ -642,7 +642,7 @@ public sealed class BramerelPdfReportExporter : IReadingReportExporter, IReading
     /// </summary>
     private static IEnumerable<string[]> ChangedRows(ReportExportRequest r) => Rows(r, "変卦表").Select(l =>
     {
-        var f = Fields(l, 7);
+        var f = Fields(l, BramerelPdfContract.ChangedFieldCount);
         return new[] { l.Label, f[0], f[1], f[2], f[3], f[4], f[5], f[6] };
     });
 
@@ -652,7 +652,7 @@ public sealed class BramerelPdfReportExporter : IReadingReportExporter, IReading
     /// </summary>
     private static IEnumerable<string[]> StrengthRows(ReportExportRequest r) => Rows(r, "用神の力").Select(l =>
     {
-        var f = Fields(l, 4);
+        var f = Fields(l, BramerelPdfContract.StrengthFieldCount);
         return new[] { l.Label, f[0], f[1], f[2], f[3], l.Note };
     });
 
@@ -662,7 +662,7 @@ public sealed class BramerelPdfReportExporter : IReadingReportExporter, IReading
     /// </summary>
     private static IEnumerable<string[]> TimingRows(ReportExportRequest r) => Rows(r, "応期候補").Select(l =>
     {
-        var f = Fields(l, 4);
+        var f = Fields(l, BramerelPdfContract.TimingFieldCount);
         return new[] { l.Label, f[0], f[2], f[3], l.Note };
     });
 
@@ -910,7 +910,7 @@ public sealed class BramerelPdfReportExporter : IReadingReportExporter, IReading
     /// </summary>
     internal static string[] DayRow(ReadingLineDto l)
     {
-        var f = Fields(l, 5);
+        var f = Fields(l, BramerelPdfContract.FortuneMonthFieldCount);
         return new[] { l.Label, f[1], f[2], f[3], f[4] };
     }
 
@@ -1011,11 +1011,11 @@ public sealed class BramerelPdfReportExporter : IReadingReportExporter, IReading
         var rows = Rows(r, "六親生剋サイクル").Where(x => x.Label != "__header__").ToList();
         // The page appears if there is either table data or a cycle chart at index 4. With the
         // chart but no rows, the table shows its empty-data text.
-        if (rows.Count == 0 && !TryGetSvg(r, 4, out _)) return;
+        if (rows.Count == 0 && !TryGetSvg(r, BramerelPdfContract.ChartCycle, out _)) return;
         Page(doc, c, name, "六親生剋サイクル図", "五行環に用神・原神・忌神・仇神を配し、相生・相剋の矢印と旺衰を重ねた図",
             col =>
             {
-                FigureBlock(col, r, c, 4, "六親生剋サイクル図", 430);
+                FigureBlock(col, r, c, BramerelPdfContract.ChartCycle, "六親生剋サイクル図", 430);
                 Sub(col, c, "六親ごとの役割と旺衰");
                 col.Item().PaddingTop(6).Element(e => GridTable(e, c, CycleCols,
                     rows.Select(l =>
@@ -1044,7 +1044,7 @@ public sealed class BramerelPdfReportExporter : IReadingReportExporter, IReading
         var header = matrix.FirstOrDefault(l => l.Label == "__header__");
         var domains = header == null
             ? BramerelPremiumChapters.Domains.Select(d => d.Item1).ToArray()
-            : header.Value.Split('|');
+            : header.Value.Split(BramerelPdfContract.FieldSeparator);
         var cols = new List<Col>
         {
             new("六爻位", 0)

@@ -30,7 +30,7 @@ public static class BramerelPdfRequestFactory
     /// Separator that joins several fields into one Value cell; a strength row with labels A, B and
     /// C and no flags becomes "A|B|C|なし".
     /// </summary>
-    private const char S = '|';
+    private const char FieldSeparator = BramerelPdfContract.FieldSeparator;
     /// <summary>断易の鑑定書。主体計算結果とその段落から組み立てる。</summary>
     public static ReportExportRequest FromReading(
         BramerelReadingDocument doc,
@@ -96,7 +96,7 @@ public static class BramerelPdfRequestFactory
 
         // 用神の旺衰
         foreach (var st in doc.Strengths)
-            L("用神の力", st.RoleLabel, string.Join(S, st.SubjectLabel, st.Level3Label, st.Level5Label, st.Flags.Count == 0 ? "なし" : string.Join("・", st.Flags)), string.Join("／", st.FactorLabels));
+            L("用神の力", st.RoleLabel, string.Join(FieldSeparator, st.SubjectLabel, st.Level3Label, st.Level5Label, st.Flags.Count == 0 ? "なし" : string.Join("・", st.Flags)), string.Join("／", st.FactorLabels));
 
         // 動変
         foreach (var m in doc.Movement)
@@ -112,7 +112,7 @@ public static class BramerelPdfRequestFactory
 
         // 応期候補
         foreach (var t in doc.Timing)
-            L("応期候補", t.DateLabel, string.Join(S, t.UnitLabel, t.Pillar, t.KindLabel, t.SourceLabel), t.BasisText);
+            L("応期候補", t.DateLabel, string.Join(FieldSeparator, t.UnitLabel, t.Pillar, t.KindLabel, t.SourceLabel), t.BasisText);
 
         // 伏神（六爻表の行から拾う）
         foreach (var r in doc.Lines.Where(x => !string.IsNullOrWhiteSpace(x.HiddenText)))
@@ -209,7 +209,7 @@ public static class BramerelPdfRequestFactory
         // Normalize guarantees five slots, so index 4 exists. The cycle chart overwrites whatever
         // the fifth slot held, and a null cycleSvg becomes an empty string.
         var chartSvgs = Normalize(request.ChartSvgs);
-        chartSvgs[4] = cycleSvg ?? "";
+        chartSvgs[BramerelPdfContract.ChartCycle] = cycleSvg ?? "";
         return request with { SummaryLines = lines, ChartSvgs = chartSvgs };
     }
 
@@ -335,16 +335,16 @@ public static class BramerelPdfRequestFactory
     private static void AddLineRows(Action<string, string, string, string> L, IReadOnlyList<BramerelLineRow> primary, IReadOnlyList<BramerelChangedLineRow> changed)
     {
         // Rows go in descending Pos order, so positions 1 to 6 are listed starting from 6. Nine
-        // fields are joined with S, with a missing hidden text written as an empty field.
+        // fields are joined with FieldSeparator, with a missing hidden text written as an empty field.
         foreach (var r in primary.OrderByDescending(x => x.Pos))
-            L("六爻表", r.PosLabel, string.Join(S, r.YinYangLabel, r.MovingMark, r.GanZhi, r.BranchElement, r.Relative, r.ShiYingMark, r.Beast, r.HiddenText ?? "", r.FlagsText), "");
+            L("六爻表", r.PosLabel, string.Join(FieldSeparator, r.YinYangLabel, r.MovingMark, r.GanZhi, r.BranchElement, r.Relative, r.ShiYingMark, r.Beast, r.HiddenText ?? "", r.FlagsText), "");
         foreach (var r in changed.OrderByDescending(x => x.Pos))
         {
             // With both flags set the marks read "旬空・月破"; with neither set they are empty.
             var marks = string.Join("・", new[] { Mark(r.IsKong, "旬空"), Mark(r.IsYueBreak, "月破") }.Where(x => x.Length > 0));
             // A non-moving line writes an empty field rather than omitting it, so every row keeps
             // seven fields.
-            L("変卦表", r.PosLabel, string.Join(S, r.YinYangLabel, r.IsMoving ? "動" : "", r.GanZhi, r.BranchElement, r.Relative, r.RelationsText, marks), "");
+            L("変卦表", r.PosLabel, string.Join(FieldSeparator, r.YinYangLabel, r.IsMoving ? "動" : "", r.GanZhi, r.BranchElement, r.Relative, r.RelationsText, marks), "");
         }
     }
 
@@ -358,7 +358,7 @@ public static class BramerelPdfRequestFactory
             var yongV = m.YongLevelLabel is null ? "—" : m.YongLevelLabel + (m.YongBroken ? "（月破）" : "");
             // The value joins period, shi and yong levels; the note adds the yong text after a
             // wide space only when it is present.
-            L("年筮", m.MonthLabel, string.Join(S, m.PeriodLabel, shiV, yongV), m.ShiText + (string.IsNullOrWhiteSpace(m.YongText) ? "" : "　" + m.YongText));
+            L("年筮", m.MonthLabel, string.Join(FieldSeparator, m.PeriodLabel, shiV, yongV), m.ShiText + (string.IsNullOrWhiteSpace(m.YongText) ? "" : "　" + m.YongText));
         }
         // Month rows carry only ShiText in the note, while the day row below also appends
         // YongText.
@@ -372,14 +372,14 @@ public static class BramerelPdfRequestFactory
     /// Always five fields; a missing yong effect or level shows "—", and a void level gets "（空）".
     /// </summary>
     private static string DayValue(BramerelFortuneDayRow d)
-        => string.Join(S, d.Pillar, d.ShiEffectLabel, d.ShiLevelLabel + (d.ShiKong ? "（空）" : ""), d.YongEffectLabel ?? "—", d.YongLevelLabel is null ? "—" : d.YongLevelLabel + (d.YongKong ? "（空）" : ""));
+        => string.Join(FieldSeparator, d.Pillar, d.ShiEffectLabel, d.ShiLevelLabel + (d.ShiKong ? "（空）" : ""), d.YongEffectLabel ?? "—", d.YongLevelLabel is null ? "—" : d.YongLevelLabel + (d.YongKong ? "（空）" : ""));
 
     private static List<string> Normalize(IReadOnlyList<string>? svgs)
     {
         // The result always has five entries. Two inputs give [a, b, "", "", ""], inputs beyond
         // five are dropped, and null entries or a null list become empty strings.
-        var list = new List<string>(5);
-        for (var i = 0; i < 5; i++)
+        var list = new List<string>(BramerelPdfContract.ChartCount);
+        for (var i = 0; i < BramerelPdfContract.ChartCount; i++)
             list.Add(svgs is null || i >= svgs.Count ? "" : (svgs[i] ?? ""));
         return list;
     }

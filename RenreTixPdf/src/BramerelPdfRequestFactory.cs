@@ -230,34 +230,34 @@ public static class BramerelPdfRequestFactory
         var b = doc.Subject.PersonB;
         var h = doc.Header;
         var hx = doc.Hexagram;
-        var G = "相性";
+        var factsGroup = "相性";
         var lines = new List<ReadingLineDto>();
         void L(string g, string l, string v, string n = "") => lines.Add(new ReadingLineDto(g, l, v, n));
 
         // The note column carries each person's gender label.
-        L(G, "お名前A（占う方）", a.DisplayName + " 様", RationaleLabelsGender(a.Gender));
-        L(G, "お名前B（お相手）", b.DisplayName + " 様", RationaleLabelsGender(b.Gender));
-        L(G, "立卦日時", h.MomentJst.ToString("yyyy年M月d日 H:mm"), h.CastMethodLabel);
-        L(G, "採用流派", h.ProfileDisplayName, h.ProfileSummary);
-        L(G, "本卦", $"{hx.PrimaryName}（{hx.PalaceName}・{hx.GenerationLabel}）", hx.PrimaryReading);
-        L(G, "変卦", hx.ChangedName ?? "なし（静卦）", hx.ChangedReading ?? "");
-        L(G, "動爻", hx.MovingLabel);
-        L(G, "世応", $"世＝{PosName(hx.ShiPos)}　応＝{PosName(hx.YingPos)}", doc.ShiYingLabel);
+        L(factsGroup, "お名前A（占う方）", a.DisplayName + " 様", GenderName(a.Gender));
+        L(factsGroup, "お名前B（お相手）", b.DisplayName + " 様", GenderName(b.Gender));
+        L(factsGroup, "立卦日時", h.MomentJst.ToString("yyyy年M月d日 H:mm"), h.CastMethodLabel);
+        L(factsGroup, "採用流派", h.ProfileDisplayName, h.ProfileSummary);
+        L(factsGroup, "本卦", $"{hx.PrimaryName}（{hx.PalaceName}・{hx.GenerationLabel}）", hx.PrimaryReading);
+        L(factsGroup, "変卦", hx.ChangedName ?? "なし（静卦）", hx.ChangedReading ?? "");
+        L(factsGroup, "動爻", hx.MovingLabel);
+        L(factsGroup, "世応", $"世＝{PosName(hx.ShiPos)}　応＝{PosName(hx.YingPos)}", doc.ShiYingLabel);
 
         AddLineRows(L, doc.Lines, doc.ChangedLines);
 
-        var G2 = "相性関係";
-        L(G2, "世応の五行関係", doc.ShiYingLabel, doc.ShiYingText);
+        var relationGroup = "相性関係";
+        L(relationGroup, "世応の五行関係", doc.ShiYingLabel, doc.ShiYingText);
         // BranchHe chooses between the combine and clash labels, and the row appears only when
         // branch text exists.
         if (!string.IsNullOrWhiteSpace(doc.BranchText))
-            L(G2, doc.Facts.BranchHe ? "世応の合" : "世応の冲", doc.Facts.BranchHe ? "六合の関係" : "六冲の関係", doc.BranchText);
+            L(relationGroup, doc.Facts.BranchHe ? "世応の合" : "世応の冲", doc.Facts.BranchHe ? "六合の関係" : "六冲の関係", doc.BranchText);
         // The value cell holds the strength heading only when YongLevel has a value; otherwise it
         // stays empty.
         if (!string.IsNullOrWhiteSpace(doc.YongText))
-            L(G2, "お相手を表す用神", doc.Facts.YongLevel.HasValue ? "旺衰の見立て" : "", doc.YongText);
+            L(relationGroup, "お相手を表す用神", doc.Facts.YongLevel.HasValue ? "旺衰の見立て" : "", doc.YongText);
         // LiuHe is tested first, so it wins if both flags are set.
-        L(G2, "卦の合冲", hx.IsLiuHe ? "六合卦" : hx.IsLiuChong ? "六冲卦" : "どちらでもない");
+        L(relationGroup, "卦の合冲", hx.IsLiuHe ? "六合卦" : hx.IsLiuChong ? "六冲卦" : "どちらでもない");
 
         foreach (var s in doc.Scores)
         {
@@ -286,7 +286,7 @@ public static class BramerelPdfRequestFactory
             DesignThemeId: designThemeId, Gender: null);
     }
 
-    private static string RationaleLabelsGender(FortuneKit.Domain.Gender g)
+    private static string GenderName(FortuneKit.Domain.Gender g)
         => RenreTix.Application.Readings.RationaleLabels.GenderLabel(g);
 
     /// <summary>

@@ -341,10 +341,10 @@ public sealed class BramerelTechoPdfExporter : IBramerelTechoPdfExporter
                         // A row counts as a term-entry day when its note contains the substring
                         // 入り, compared ordinally. This test is the only trigger for the grey
                         // shading and the centred month branch below.
-                        bool sekiiri = d.Note.Contains("入り", StringComparison.Ordinal);
+                        bool isTermEntryDay = d.Note.Contains("入り", StringComparison.Ordinal);
                         // Grey overrides the stripe pattern, so a term-entry day on an odd row is
                         // grey rather than Washi.
-                        string bg = (sekiiri ? "#EFEFEF" : ((i % 2 == 1) ? pal.Washi : "#FFFFFF"));
+                        string bg = (isTermEntryDay ? "#EFEFEF" : ((i % 2 == 1) ? pal.Washi : "#FFFFFF"));
                         // Formats the day number with the invariant culture, independent of the
                         // current thread culture.
                         BramerelToolPdf.Body(table.Cell(), pal, bg, d.Date.Day.ToString(global::System.Globalization.CultureInfo.InvariantCulture), 8.2f, bold: true, center: true, pad: 2f);
@@ -355,7 +355,7 @@ public sealed class BramerelTechoPdfExporter : IBramerelTechoPdfExporter
                         BramerelToolPdf.Body(table.Cell(), pal, bg, d.XunKong, 8.4f, bold: true, pad: 2f);
                         // Centred only on term-entry rows, which sets apart the day on which the
                         // month branch changes.
-                        BramerelToolPdf.Body(table.Cell(), pal, bg, d.MonthBranch, 8f, bold: true, center: sekiiri, pad: 2f);
+                        BramerelToolPdf.Body(table.Cell(), pal, bg, d.MonthBranch, 8f, bold: true, center: isTermEntryDay, pad: 2f);
                         BramerelToolPdf.Body(table.Cell(), pal, bg, d.Note, 7.8f, pad: 2f);
                     }
                 });

@@ -39,7 +39,7 @@ public sealed class BramerelMonthlyDeepPdfExporter : IBramerelMonthlyDeepPdfExpo
 
         // Each Add method appends its own pages to the same container. A month whose day table
         // overflows continues onto further pages before the next month starts.
-        Document document = global::QuestPDF.Fluent.Document.Create(container =>
+        Document document = Document.Create(container =>
         {
             AddCover(container, context, c);
             AddOverview(container, context, c);

@@ -53,9 +53,9 @@ public sealed class BramerelPdfReportExporter : IReadingReportExporter, IReading
     /// Optional. When it is null, LoadLayoutSettings returns null: chapters keep their built-in
     /// order and no custom chapter is added.
     /// </summary>
-    private readonly RenreTix.Application.Operations.IReportLayoutStore? _layoutStore;
+    private readonly IReportLayoutStore? _layoutStore;
 
-    public BramerelPdfReportExporter(RenreTix.Application.Operations.IReportLayoutStore? layoutStore = null)
+    public BramerelPdfReportExporter(IReportLayoutStore? layoutStore = null)
     {
         _layoutStore = layoutStore;
     }

@@ -187,7 +187,7 @@ public static class BramerelPdfRequestFactory
         // ToList makes a new list, so adding rows does not change the base request's list; a null
         // list starts empty.
         var lines = baseReq.SummaryLines is null ? new List<ReadingLineDto>() : baseReq.SummaryLines.ToList();
-        lines.AddRange(RenreTix.Application.Operations.BramerelCompleteReport.BuildExtraRows(doc, text));
+        lines.AddRange(BramerelCompleteReport.BuildExtraRows(doc, text));
 
         // The record copy replaces only the theme and rows; texts, charts and all other fields
         // carry over from the base request.
@@ -286,13 +286,13 @@ public static class BramerelPdfRequestFactory
             DesignThemeId: designThemeId, Gender: null);
     }
 
-    private static string GenderName(FortuneKit.Domain.Gender g)
-        => RenreTix.Application.Readings.RationaleLabels.GenderLabel(g);
+    private static string GenderName(Gender g)
+        => RationaleLabels.GenderLabel(g);
 
     /// <summary>
     /// Position numbers are turned into display labels by RationaleLabels.
     /// </summary>
-    private static string PosName(int pos) => RenreTix.Application.Readings.RationaleLabels.PosLabel(pos);
+    private static string PosName(int pos) => RationaleLabels.PosLabel(pos);
 
     // --- 各ブロック ---
 

@@ -40,7 +40,7 @@ public sealed class BramerelTechoPdfExporter : IBramerelTechoPdfExporter
 
         if (string.IsNullOrWhiteSpace(request.OutputDirectory))
         {
-            throw new ArgumentException("Output directory is required.", "request");
+            throw new ArgumentException("Output directory is required.", nameof(request));
         }
 
         // Must run before GeneratePdf, which writes straight to a path inside this directory.
@@ -347,7 +347,7 @@ public sealed class BramerelTechoPdfExporter : IBramerelTechoPdfExporter
                         string bg = (isTermEntryDay ? "#EFEFEF" : ((i % 2 == 1) ? pal.Washi : "#FFFFFF"));
                         // Formats the day number with the invariant culture, independent of the
                         // current thread culture.
-                        BramerelToolPdf.Body(table.Cell(), pal, bg, d.Date.Day.ToString(global::System.Globalization.CultureInfo.InvariantCulture), 8.2f, bold: true, center: true, pad: 2f);
+                        BramerelToolPdf.Body(table.Cell(), pal, bg, d.Date.Day.ToString(System.Globalization.CultureInfo.InvariantCulture), 8.2f, bold: true, center: true, pad: 2f);
                         // Sunday is drawn in Enji and Saturday in Navy, matched by exact string
                         // comparison. Other weekdays pass null for the color.
                         BramerelToolPdf.Body(table.Cell(), pal, bg, d.Weekday, 8.2f, bold: true, color: (d.Weekday == "日") ? pal.Enji : ((d.Weekday == "土") ? pal.Navy : null), pad: 2f);

@@ -50,7 +50,7 @@ public sealed class BramerelTechoPdfExporter : IBramerelTechoPdfExporter
         // document.
         PdfReportContext ctx = BramerelToolPdf.CreateContext(request.Profile, request.IsTrial, request.DesignThemeId);
         BramerelTechoContent content = request.Content;
-        Document document = Document.Create(delegate(IDocumentContainer container)
+        Document document = Document.Create(container =>
         {
             AddCoverPage(container, ctx, content);
             AddUsagePage(container, ctx, content);
@@ -85,10 +85,10 @@ public sealed class BramerelTechoPdfExporter : IBramerelTechoPdfExporter
     private static void AddCoverPage(IDocumentContainer container, PdfReportContext ctx, BramerelTechoContent c)
     {
         PdfPalette pal = ctx.Palette;
-        container.Page(delegate(PageDescriptor page)
+        container.Page(page =>
         {
             PdfReportComponents.ConfigurePage(page, ctx);
-            page.Content().Column(delegate(ColumnDescriptor column)
+            page.Content().Column(column =>
             {
                 PdfReportComponents.AddHeading(column, ctx, "断易 年間手帳", $"{c.Year}年\u3000月建・旬空・節入りの一年");
                 column.Item().PaddingTop(60f).AlignCenter().Text($"{c.Year}年")
@@ -107,9 +107,9 @@ public sealed class BramerelTechoPdfExporter : IBramerelTechoPdfExporter
                 }
 
                 // The key column is a fixed 130pt, and the value column takes the remaining width.
-                column.Item().PaddingTop(40f).Table(delegate(TableDescriptor table)
+                column.Item().PaddingTop(40f).Table(table =>
                 {
-                    table.ColumnsDefinition(delegate(TableColumnsDefinitionDescriptor cols)
+                    table.ColumnsDefinition(cols =>
                     {
                         cols.ConstantColumn(130f);
                         cols.RelativeColumn();
@@ -132,15 +132,15 @@ public sealed class BramerelTechoPdfExporter : IBramerelTechoPdfExporter
     private static void AddUsagePage(IDocumentContainer container, PdfReportContext ctx, BramerelTechoContent c)
     {
         PdfPalette pal = ctx.Palette;
-        container.Page(delegate(PageDescriptor page)
+        container.Page(page =>
         {
             PdfReportComponents.ConfigurePage(page, ctx);
-            page.Content().Column(delegate(ColumnDescriptor column)
+            page.Content().Column(column =>
             {
                 PdfReportComponents.AddHeading(column, ctx, "この手帳の使い方", "日辰・旬空・月建の見方");
                 column.Item().PaddingTop(14f).Background(pal.Washi).Border(1f).BorderColor(pal.Line)
                     .Padding(14f)
-                    .Column(delegate(ColumnDescriptor box)
+                    .Column(box =>
                     {
                         box.Item().Text("日辰")
                             .FontSize(11f)
@@ -187,15 +187,15 @@ public sealed class BramerelTechoPdfExporter : IBramerelTechoPdfExporter
     private static void AddYearOverviewPage(IDocumentContainer container, PdfReportContext ctx, BramerelTechoContent c)
     {
         PdfPalette pal = ctx.Palette;
-        container.Page(delegate(PageDescriptor page)
+        container.Page(page =>
         {
             PdfReportComponents.ConfigurePage(page, ctx);
-            page.Content().Column(delegate(ColumnDescriptor column)
+            page.Content().Column(column =>
             {
                 PdfReportComponents.AddHeading(column, ctx, $"{c.Year}年の月建（節月）", "十二節の節入りの日時と、各月建の期間");
-                column.Item().PaddingTop(8f).Table(delegate(TableDescriptor table)
+                column.Item().PaddingTop(8f).Table(table =>
                 {
-                    table.ColumnsDefinition(delegate(TableColumnsDefinitionDescriptor cols)
+                    table.ColumnsDefinition(cols =>
                     {
                         // The four fixed columns total 268pt, and the period column takes whatever
                         // width remains.
@@ -205,7 +205,7 @@ public sealed class BramerelTechoPdfExporter : IBramerelTechoPdfExporter
                         cols.ConstantColumn(120f);
                         cols.RelativeColumn();
                     });
-                    table.Header(delegate(TableCellDescriptor h)
+                    table.Header(h =>
                     {
                         BramerelToolPdf.Header(h.Cell(), pal, "月柱", true, 8.6f);
                         BramerelToolPdf.Header(h.Cell(), pal, "月建", true, 8.6f);
@@ -239,15 +239,15 @@ public sealed class BramerelTechoPdfExporter : IBramerelTechoPdfExporter
                     .FontSize(11.5f)
                     .SemiBold()
                     .FontColor(pal.Navy);
-                column.Item().PaddingTop(6f).Table(delegate(TableDescriptor table)
+                column.Item().PaddingTop(6f).Table(table =>
                 {
-                    table.ColumnsDefinition(delegate(TableColumnsDefinitionDescriptor cols)
+                    table.ColumnsDefinition(cols =>
                     {
                         cols.ConstantColumn(40f);
                         cols.ConstantColumn(66f);
                         cols.RelativeColumn();
                     });
-                    table.Header(delegate(TableCellDescriptor h)
+                    table.Header(h =>
                     {
                         BramerelToolPdf.Header(h.Cell(), pal, "暦月", true, 8.6f);
                         BramerelToolPdf.Header(h.Cell(), pal, "月初の月建", true, 8.6f);
@@ -277,24 +277,24 @@ public sealed class BramerelTechoPdfExporter : IBramerelTechoPdfExporter
     private static void AddMonthPage(IDocumentContainer container, PdfReportContext ctx, BramerelTechoContent c, BramerelTechoMonth m)
     {
         PdfPalette pal = ctx.Palette;
-        container.Page(delegate(PageDescriptor page)
+        container.Page(page =>
         {
             PdfReportComponents.ConfigurePage(page, ctx);
-            page.Content().Column(delegate(ColumnDescriptor column)
+            page.Content().Column(column =>
             {
                 // Uses the same boundary list as the overview, joined here with an ideographic
                 // comma. An empty list switches the subtitle to a note that no term starts in this
                 // month.
                 PdfReportComponents.AddHeading(column, ctx, $"{c.Year}年{m.Month}月", "月初の月建は" + m.StartMonthBranch + ((m.TermBoundaries.Count == 0) ? "（月内の節入りなし）" : ("\u3000節入り：" + string.Join("、", m.TermBoundaries))));
-                column.Item().PaddingTop(4f).Table(delegate(TableDescriptor table)
+                column.Item().PaddingTop(4f).Table(table =>
                 {
-                    table.ColumnsDefinition(delegate(TableColumnsDefinitionDescriptor cols)
+                    table.ColumnsDefinition(cols =>
                     {
                         cols.ConstantColumn(60f);
                         cols.ConstantColumn(40f);
                         cols.RelativeColumn();
                     });
-                    table.Header(delegate(TableCellDescriptor h)
+                    table.Header(h =>
                     {
                         BramerelToolPdf.Header(h.Cell(), pal, "旬", true, 8f);
                         BramerelToolPdf.Header(h.Cell(), pal, "旬空", true, 8f);
@@ -311,12 +311,9 @@ public sealed class BramerelTechoPdfExporter : IBramerelTechoPdfExporter
                 });
                 // A line height of 1.05 and 2pt vertical padding on every cell keep the day rows
                 // compact.
-                column.Item().PaddingTop(6f).DefaultTextStyle(delegate(TextStyle x)
+                column.Item().PaddingTop(6f).DefaultTextStyle(x => x.LineHeight(1.05f)).Table(table =>
                 {
-                    return x.LineHeight(1.05f);
-                }).Table(delegate(TableDescriptor table)
-                {
-                    table.ColumnsDefinition(delegate(TableColumnsDefinitionDescriptor cols)
+                    table.ColumnsDefinition(cols =>
                     {
                         // The five fixed columns total 184pt, and the note column takes the rest.
                         cols.ConstantColumn(26f);
@@ -326,7 +323,7 @@ public sealed class BramerelTechoPdfExporter : IBramerelTechoPdfExporter
                         cols.ConstantColumn(64f);
                         cols.RelativeColumn();
                     });
-                    table.Header(delegate(TableCellDescriptor h)
+                    table.Header(h =>
                     {
                         BramerelToolPdf.Header(h.Cell(), pal, "日", true, 8f);
                         BramerelToolPdf.Header(h.Cell(), pal, "曜", true, 8f);
@@ -371,10 +368,10 @@ public sealed class BramerelTechoPdfExporter : IBramerelTechoPdfExporter
     private static void AddMemoPage(IDocumentContainer container, PdfReportContext ctx)
     {
         PdfPalette pal = ctx.Palette;
-        container.Page(delegate(PageDescriptor page)
+        container.Page(page =>
         {
             PdfReportComponents.ConfigurePage(page, ctx);
-            page.Content().Column(delegate(ColumnDescriptor column)
+            page.Content().Column(column =>
             {
                 PdfReportComponents.AddHeading(column, ctx, "メモ", "占った日・立てた卦・気づいたことの記録に");
                 // A fixed 520pt height with empty text reserves a blank box for handwritten notes.

@@ -452,7 +452,7 @@ public sealed class BramerelPdfReportExporter : IReadingReportExporter, IReading
                 // With no year rows the page still appears, but it shows only an explanatory
                 // sentence instead of an empty table.
                 if (year.Count == 0) { col.Item().PaddingTop(10).Text("年筮は、この鑑定書では出力されていません。").FontSize(10).FontColor(c.Palette.SubInk); return; }
-                col.Item().PaddingTop(10).Element(e => GridTable(e, c, YearCols, year.Select(l =>
+                col.Item().PaddingTop(10).Element(e => GridTable(e, c, FortuneYearCols, year.Select(l =>
                 {
                     // The year row puts the label, the first three fields and the note into the
                     // five year columns; any further fields are not shown.
@@ -975,8 +975,6 @@ public sealed class BramerelPdfReportExporter : IReadingReportExporter, IReading
         new("爻位", 48), new("六親", 36), new("干支五行", 62), new("旺衰", 28), new("月令", 28),
         new("動静", 0), new("事実", 0)
     ];
-
-    private static readonly Col[] YearCols = FortuneYearCols;
 
     /// <summary>
     /// The middle and last columns share the remaining width 3:2.

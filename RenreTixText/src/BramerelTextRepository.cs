@@ -113,7 +113,7 @@ public sealed class BramerelTextRepository
 
     /// <summary>
     /// マスタの完全性を検証する。問題がなければ空のリストを返す。
-    /// CSV文字化け・欠落は構想書③の「最優先障害」の典型なので、原典から機械的に照合する。
+    /// CSV文字化け・欠落は「最優先障害」の典型なので、原典から機械的に照合する。
     /// </summary>
     public IReadOnlyList<string> Validate(Core.Services.BramerelMasters? masters = null)
     {
@@ -202,7 +202,7 @@ public sealed class BramerelTextRepository
         if (Glossary.Select(e => e.Term).Distinct().Count() != Glossary.Count)
             errors.Add("m_glossary.csv: 用語が重複しています。");
 
-        // 禁止表現が鑑定文に混入していないこと（構想書⑧⑯）
+        // 禁止表現が鑑定文に混入していないこと
         foreach (var text in YongStates.Select(e => e.Text)
                      .Concat(BeastTexts.Select(e => e.Text))
                      .Concat(ShapeTexts.Select(e => e.Text))

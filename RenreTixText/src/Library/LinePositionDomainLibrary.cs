@@ -38,7 +38,7 @@ namespace RenreTix.Text.Library
         /// units: a full-width ｜ instead of |, a variant kanji, or stray whitespace will not match.
         /// </summary>
         private static readonly Dictionary<string, PremiumReadingEntry> ByKey =
-            Entries.ToDictionary(e => e.Key, e => e, StringComparer.Ordinal);
+            Entries.ToDictionary(e => e.Key, StringComparer.Ordinal);
 
         /// <summary>
         /// Uses GetValueOrDefault, so an unknown key gives null rather than an exception, and

@@ -15,17 +15,17 @@ using RenreTix.Presentation.Models;
 using RenreTix.Rulesets;
 
 /// <summary>
-/// 計算済みの <see cref="BramerelReadingDocument"/> を表示用の値に整形する（計画 §8・§17／ADR-028 C-15）。
-/// つかさどるのは「表示用シェイプの構築」だけで、新しい占的は生まない（ADR-128 C-2）。
+/// 計算済みの <see cref="BramerelReadingDocument"/> を表示用の値に整形する。
+/// つかさどるのは「表示用シェイプの構築」だけで、新しい占的は生まない。
 /// </summary>
 /// <remarks>
 /// 見た目の演出（和紙・墨の質感・花押）を起こすデータ（漢字の旺衰・月令／月破・暗動／空亡／候補の有無）は
 /// ここで画面用に整形するが、配置と描画は <c>MainWindow.axaml</c> の <c>Board</c> 領域が担う。
-/// コード・Command 名・設定キー・診断コードは一切露出させない（ADR-032 P6・計画 §16）。
+/// コード・Command 名・設定キー・診断コードは一切露出させない。
 /// </remarks>
 public sealed class ChartPresenter
 {
-    /// <summary>応期の月別カレンダーに並べる日数（件数は上限 60 件／ADR-044 C-10）。</summary>
+    /// <summary>応期の月別カレンダーに並べる日数（件数は上限 60 件）。</summary>
     public const int CalendarDays = 60;
 
     /// <summary>
@@ -51,7 +51,7 @@ public sealed class ChartPresenter
         // here as in the rationale steps.
         MovingLine = $"動爻 {hex.MovingLabel}　世 {RationaleLabels.PosLabel(hex.ShiPos)}　応 {RationaleLabels.PosLabel(hex.YingPos)}";
         ProfileLine = head.ProfileSummary;
-        // 計算条件の版も出す（計画 §8-4・付録A8／ADR-124 D-15）。
+        // 計算条件の版も出す。
         RulesetLine = BuildRulesetLine(document.Chart.Profile, head.DayBoundaryLabel);
         // The gauge and calendar builders read the raw chart through doc.Chart, while the yong
         // line and the steps read the display sections. Both views must therefore describe the
@@ -65,13 +65,13 @@ public sealed class ChartPresenter
     /// <summary>整形の元になった計算済みの文書。</summary>
     public BramerelReadingDocument Document { get; }
 
-    /// <summary>見出し行（計画 §8）。</summary>
+    /// <summary>見出し行。</summary>
     public string HeaderLine { get; }
 
-    /// <summary>四柱の行（節入り法で求めた、数え方の別を伏せた値／ADR-070 D-24）。</summary>
+    /// <summary>四柱の行（節入り法で求めた、数え方の別を伏せた値）。</summary>
     public string PillarsLine { get; }
 
-    /// <summary>月建・日辰・旬空の行（旬空は<strong>日辰（日柱の十二支）を起点</strong>に求めた値／計画 §10-2／ADR-075 D-29）。</summary>
+    /// <summary>月建・日辰・旬空の行（旬空は<strong>日辰（日柱の十二支）を起点</strong>に求めた値）。</summary>
     public string MonthDayLine { get; }
 
     /// <summary>本卦〜変卦の行。</summary>
@@ -80,7 +80,7 @@ public sealed class ChartPresenter
     /// <summary>動爻・世応の行。</summary>
     public string MovingLine { get; }
 
-    /// <summary>計算条件の行（計画 §7-1・§7-3）。</summary>
+    /// <summary>計算条件の行。</summary>
     public string ProfileLine { get; }
 
     /// <summary>計算条件の版の行（流派の版と計算条件の版）。</summary>
@@ -89,16 +89,16 @@ public sealed class ChartPresenter
     /// <summary>用神の行。</summary>
     public string YongLine { get; }
 
-    /// <summary>盤の核（用神・原神・忌神・仇神・世爻の旺衰メーター）の行。「掛花」で読むための図（計画 §8-1／ADR-140 M-37・付録Ｈ2-2 PH-03）。</summary>
+    /// <summary>盤の核（用神・原神・忌神・仇神・世爻の旺衰メーター）の行。「掛花」で読むための図。</summary>
     public IReadOnlyList<GaugeBar> GaugeBars { get; }
 
-    /// <summary>応期の月別カレンダー（60日固定）の各日（ADR-140 M-34・付録Ｈ2-3 PH-08）。</summary>
+    /// <summary>応期の月別カレンダー（60日固定）の各日。</summary>
     public IReadOnlyList<TimingDayCell> CalendarCells { get; }
 
-    /// <summary>判定根拠ドロワーの段（ADR-140 M-38・付録Ｈ2-5 PH-04）。</summary>
+    /// <summary>判定根拠ドロワーの段。</summary>
     public IReadOnlyList<RationaleStep> RationaleSteps { get; }
 
-    /// <summary>型付きの見出し（装飾付きの段組み用／ADR-028 C-15）。</summary>
+    /// <summary>型付きの見出し（装飾付きの段組み用）。</summary>
     public BramerelHeaderSection Header => Document.Header;
 
     /// <summary>型付きの卦。</summary>
@@ -135,30 +135,30 @@ public sealed class ChartPresenter
     /// <summary>六獣。</summary>
     public IReadOnlyList<BramerelBeastRow> Beasts => Document.Beasts;
 
-    /// <summary>応期（複数）。時期は幅を持つ確度つきの期間（ADR-043 C-9）。</summary>
+    /// <summary>応期（複数）。時期は幅を持つ確度つきの期間。</summary>
     public IReadOnlyList<BramerelTimingRow> Timing => Document.Timing;
 
-    /// <summary>日単位の応期（期間の左端から決めた月日の列／ADR-043 C-9）。</summary>
+    /// <summary>日単位の応期（期間の左端から決めた月日の列）。</summary>
     public IReadOnlyList<BramerelTimingRow> DayTiming =>
         Document.Timing.Where(t => t.UnitLabel == "日").ToList();
 
-    /// <summary>月単位の応期（ADR-043 C-9）。</summary>
+    /// <summary>月単位の応期。</summary>
     public IReadOnlyList<BramerelTimingRow> MonthTiming =>
         Document.Timing.Where(t => t.UnitLabel == "月").ToList();
 
-    /// <summary>占的節（判定の要約への分類つき／計画 §8-5・付録A8／ADR-111 C-32・ADR-124 D-15）。</summary>
+    /// <summary>占的節（判定の要約への分類つき）。</summary>
     public BramerelPurposeSection Purpose => Document.Purpose;
 
-    /// <summary>免責（計画 §3 非目標・§8-6／ADR-076）。</summary>
+    /// <summary>免責。</summary>
     public IReadOnlyList<string> Disclaimer => Document.Disclaimer;
 
-    /// <summary>伏神蔵象の行（伏神がある爻のみ）。画面では盤の伏神蔵象の帯から開く（ADR-032 P6）。</summary>
+    /// <summary>伏神蔵象の行（伏神がある爻のみ）。画面では盤の伏神蔵象の帯から開く。</summary>
     public IReadOnlyList<BramerelLineRow> HiddenLines => Document.Lines.Where(l => !string.IsNullOrWhiteSpace(l.HiddenText)).ToList();
 
-    /// <summary>卦画の高さ計算に使う爻の段（上爻から下爻への順／ADR-044 C-11 改訂）。卦画は盤の視覚化なので盤で使う。</summary>
+    /// <summary>卦画の高さ計算に使う爻の段（上爻から下爻への順）。卦画は盤の視覚化なので盤で使う。</summary>
     public IReadOnlyList<BramerelLineRow> BoardLines => Document.Lines.OrderByDescending(l => l.Pos).ToList();
 
-    /// <summary>卦画の変爻の段（上爻から下爻への順／ADR-044 C-11 改訂）。</summary>
+    /// <summary>卦画の変爻の段（上爻から下爻への順）。</summary>
     public IReadOnlyList<BramerelChangedLineRow> BoardChangedLines => Document.ChangedLines.OrderByDescending(l => l.Pos).ToList();
 
     private static string BuildRulesetLine(RulesetProfile profile, string dayBoundaryLabel)
@@ -171,7 +171,7 @@ public sealed class ChartPresenter
         return $"流派　{profile.DisplayName}　日界 {dayBoundaryLabel}　計算条件の版 {composite}";
     }
 
-    /// <summary>対象（爻の役割を漢字で表した本文／画面だけの表現／ADR-098 C-24・ADR-111 C-31）。</summary>
+    /// <summary>対象（爻の役割を漢字で表した本文／画面だけの表現）。</summary>
     private static string SubjectOf(YongRef r)
     {
         // Hidden roles get the の伏神 suffix, which tells them apart from a visible line at the same
@@ -202,7 +202,7 @@ public sealed class ChartPresenter
         return $"用神 {y.Relative}　{where}　{y.GanZhi}{y.BranchElement[^1]}　{y.Level3Label}（月令：{y.Level5Label}）";
     }
 
-    /// <summary>踏んだ旗の本文（画面だけの表現／ADR-140）。</summary>
+    /// <summary>踏んだ旗の本文（画面だけの表現）。</summary>
     internal static IReadOnlyList<string> FlagsOf(Strength s)
     {
         // Flags are added in a fixed order and each at most once, so the on-screen sequence is

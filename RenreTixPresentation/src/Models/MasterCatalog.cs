@@ -97,8 +97,8 @@ public static class MasterCatalog
     public static IReadOnlyList<YongTableRow> BuildYongTable(BramerelMasters masters)
     {
         var rows = new List<YongTableRow>();
-        // 目的一覧に加えて、目的 22 の行も表に載せる
-        foreach (var p in PurposeCatalog.All.Concat([(Purpose)22]))
+        // 目的一覧に加えて、相性の行も表に載せる
+        foreach (var p in PurposeCatalog.All.Concat([Purpose.Compatibility]))
         {
             // Each purpose's rule decides how the target column and the three role columns are
             // filled.

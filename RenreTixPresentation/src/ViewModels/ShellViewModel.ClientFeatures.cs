@@ -69,15 +69,15 @@ public partial class ShellViewModel : FortuneShellViewModelBase
     [RelayCommand]
     private void RefreshCustomerAlerts()
     {
-        BirthdayAlerts.Clear();
+        CustomerAlerts.Clear();
         // Goes by the LastReading text, not birthdays: customers whose LastReading is the "not yet
         // run" label are skipped, and at most the first 8 others in Customers order are listed.
         foreach (var customer in Customers.Where(c => c.LastReading != "未実行").Take(8))
         {
-            BirthdayAlerts.Add(new CustomerAlert(customer.DisplayName, "直近の鑑定", customer.LastReading));
+            CustomerAlerts.Add(new CustomerAlert(customer.DisplayName, "直近の鑑定", customer.LastReading));
         }
 
-        AlertSummary = $"鑑定履歴のある顧客 {BirthdayAlerts.Count} 名";
+        AlertSummary = $"鑑定履歴のある顧客 {CustomerAlerts.Count} 名";
     }
 
     /// <summary>

@@ -113,7 +113,7 @@ public partial class ShellViewModel : FortuneShellViewModelBase
     /// </summary>
     protected override IReadOnlyList<string> SocialPostHashtagSeeds { get; } = new[] { "断易", "易占い", "占い" };
     public ObservableCollection<SelectableMember> GroupMembers { get; } = new();
-    public ObservableCollection<CustomerAlert> BirthdayAlerts { get; } = new();
+    public ObservableCollection<CustomerAlert> CustomerAlerts { get; } = new();
     public ObservableCollection<ReadingHistoryRow> ReadingHistory { get; } = new();
     /// <summary>
     /// The last entry, 不明, is the default for both the new customer and the intake gender fields.

@@ -80,17 +80,17 @@ public sealed partial class MailReadingPackViewModel : ObservableObject
         // Joins the customer id ("-" when null), display name and subject key with "|", so a null
         // id, name "A" and key "K" give "-|A|K". A null document gives "", which also counts as a
         // change.
-        var SubjectIdentity = _document is null
+        var subjectIdentity = _document is null
             ? ""
             : $"{_document.Subject.CustomerId ?? "-"}|{_document.Subject.DisplayName}|{_document.Subject.SubjectKey}";
-        if (!string.Equals(_subjectIdentity, SubjectIdentity, System.StringComparison.Ordinal))
+        if (!string.Equals(_subjectIdentity, subjectIdentity, System.StringComparison.Ordinal))
         {
             // 対象者または卦が切り替わった。古いドラフトは別人のもの
             // （しかもPDFに文章が入るので「出し物メールが別人の文になる」事故になる）ので捨てる。
             if (DraftText.Length > 0) { DraftText = ""; CharCount = 0; Status = "対象者または卦が切り替わりました。「ドラフトを生成」を押してから出力してください。"; }
             // The identity is updated even when no draft existed, so the next call compares
             // against the current subject.
-            _subjectIdentity = SubjectIdentity;
+            _subjectIdentity = subjectIdentity;
         }
         if (_document is null) return;
         // Replaces the addressee only when it is blank or still equals the auto-filled name.
@@ -105,16 +105,15 @@ public sealed partial class MailReadingPackViewModel : ObservableObject
     public static BramerelReadingDocument ResolveSource(
         BramerelReadingDocument document, MailDraftBuilder.CategoryOption category, BramerelReadingComposer composer)
     {
-        var PurposeValue = category.Purpose;
         // A category with no purpose, or with the chart's own purpose, returns the document
         // unchanged. Otherwise the request copies subject, gender, question, moment, profile and
         // cast, and only the purpose is replaced.
-        if (PurposeValue is { } purpose && purpose != document.Chart.Purpose)
+        if (category.Purpose is { } purpose && purpose != document.Chart.Purpose)
         {
-            var Subject = document.Subject;
+            var subject = document.Subject;
             return composer.Compose(new BramerelReadingRequest(
-                Subject.DisplayName, Subject.CustomerId, document.Chart.Gender, Subject.Question, purpose,
-                Subject.MomentJst, document.Chart.Profile, document.Cast));
+                subject.DisplayName, subject.CustomerId, document.Chart.Gender, subject.Question, purpose,
+                subject.MomentJst, document.Chart.Profile, document.Cast));
         }
         return document;
     }
@@ -164,11 +163,11 @@ public sealed partial class MailReadingPackViewModel : ObservableObject
             // Writes under the user's Documents folder, in RenreTix/Exports/メール鑑定パック.
             var outputDir = System.IO.Path.Combine(
                 System.Environment.GetFolderPath(System.Environment.SpecialFolder.MyDocuments), "RenreTix", "Exports", "メール鑑定パック");
-            var Profile = _profileStore.Load();
+            var profile = _profileStore.Load();
             var result = _pdfExporter.Export(new MailReadingPdfRequest(
                 name, category.Label, TargetChars, DraftText,
                 Fill(GreetingTemplate), Fill(ClosingTemplate), Fill(DisclaimerTemplate),
-                outputDir, Profile, Rasterize: false));
+                outputDir, profile, Rasterize: false));
             // With no output path only the message is shown. Otherwise the path follows on a new
             // line.
             Status = string.IsNullOrEmpty(result.OutputPath) ? result.Message : result.Message + "\n" + result.OutputPath;

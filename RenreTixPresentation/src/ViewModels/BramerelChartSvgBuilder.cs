@@ -238,14 +238,12 @@ public static class BramerelChartSvgBuilder
             if (b.Factors.Count > 0)
             {
                 var fy = top + 54;
-                var first = true;
                 // Factors are wrapped at 52 characters and only the first two lines are drawn, so
                 // any further text is silently dropped to keep within the 86 px band.
                 foreach (var line in Wrap("根拠 " + string.Join("／", b.Factors), 52).Take(2))
                 {
-                    sb.Append(T(232 - (first ? 0 : 0), fy, 10, Sub, line));
+                    sb.Append(T(232, fy, 10, Sub, line));
                     fy += 14;
-                    first = false;
                 }
             }
         }

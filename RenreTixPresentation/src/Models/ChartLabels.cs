@@ -3,8 +3,8 @@
  * kanji numerals for 1–39 that KanjiMonth and KanjiDay build on, a heading prefix rule, one- or
  * two-character marks per timing kind, and bar ratios for the three strength levels. KanjiOrdinal
  * writes 23 as 二十三 and 30 as 三十 with no trailing digit, while 0 or 40 stay as Arabic numerals. In
- * TimingMark, HappeningLine picks its mark from ruleId and RankMonth from the unit. LevelRatio
- * gives 0.25 to any level other than Full or Mild.
+ * TimingMark, Chong picks its mark from ruleId and ChuYue from the unit. LevelRatio
+ * gives 0.25 to any level other than Wang or Ping.
  */
 using System;
 using System.Collections.Generic;
